@@ -16,10 +16,10 @@ using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json.Linq;
 using Pelbedex.TM1.AI.Tools.Slice;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Pelbedex.TM1.AI.Tools.MdxForm
 {
+    using Excel = Microsoft.Office.Interop.Excel;
     /// <summary>
     /// FORMAT. Styling for a built MDX form's block (colors, bolds, alignment, borders, number
     /// format) and conditional formatting on its data cells.

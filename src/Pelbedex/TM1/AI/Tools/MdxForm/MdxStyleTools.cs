@@ -5,7 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
-using Pelbedex.TM1.AI.Tools.Slice.ConditionalFormat;
+using static Pelbedex.TM1.AI.Tools.Slice.ConditionalFormat;
 
 namespace Pelbedex.TM1.AI.Tools.MdxForm
 {

@@ -12,10 +12,10 @@ using Pelbedex.TM1.ActiveFormV2;
 using Pelbedex.TM1.API;
 using ExcelDna.Integration;
 using Newtonsoft.Json.Linq;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Pelbedex.TM1.AI.Tools.Slice
 {
+    using Excel = Microsoft.Office.Interop.Excel;
     /// <summary>
     /// LLM-facing tool that inserts an empty ActiveForm (a slice of a TM1 view
     /// on the given cube) at the user's current Excel selection.

@@ -11,10 +11,10 @@ using System.Collections.Generic;
 using ExcelDna.Integration;
 using Newtonsoft.Json.Linq;
 using Pelbedex.TM1.ActiveFormV2;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Pelbedex.TM1.AI.Tools.Slice
 {
+    using Excel = Microsoft.Office.Interop.Excel;
     /// <summary>
     /// Active-form slice tool: adds the descendants of an element that is already on the active form's
     /// row axis by drilling on that element's row, so the descendants land below it.

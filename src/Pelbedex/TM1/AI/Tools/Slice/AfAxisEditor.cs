@@ -13,10 +13,10 @@ using System.Linq;
 using ExcelDna.Integration;
 using Newtonsoft.Json.Linq;
 using Pelbedex.TM1.AI.Tools;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Pelbedex.TM1.AI.Tools.Slice
 {
+    using Excel = Microsoft.Office.Interop.Excel;
     /// <summary>
     /// AI slice tools that insert or delete a member on the active form's
     /// column or row axis. The tools are registered as requiring confirmation

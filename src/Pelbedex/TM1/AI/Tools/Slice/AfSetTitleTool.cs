@@ -11,11 +11,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using Addin;
 using Pelbedex.TM1.API;
-using Excel = Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json.Linq;
 
 namespace Pelbedex.TM1.AI.Tools.Slice
 {
+    using Excel = Microsoft.Office.Interop.Excel;
     /// <summary>
     /// Sets a title element in the workbook: replaces the subnm element in the title cell formula
     /// of the matching cube with the element resolved for the requested target.

@@ -10,11 +10,11 @@
 using System;
 using ExcelDna.Integration;
 using Newtonsoft.Json.Linq;
-using Excel = Microsoft.Office.Interop.Excel;
 using Pelbedex.TM1.AI.Tools.MdxForm;
 
 namespace Pelbedex.TM1.AI.Tools.Slice
 {
+    using Excel = Microsoft.Office.Interop.Excel;
     /// <summary>
     /// Active-form slice tool "apply_conditional_format". It paints Excel cell-value FormatConditions
     /// onto the active form's data body, onto the selection, or onto a located MDX form's data range.

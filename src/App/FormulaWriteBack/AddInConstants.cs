@@ -1,0 +1,23 @@
+// Accessor for the string resource App.FormulaWriteBack.AddInConstants; the resource is not in this repository, so each member returns null.
+using System.Resources;
+
+namespace App.FormulaWriteBack
+{
+    internal static class AddInConstants
+    {
+        static readonly ResourceManager resources = new ResourceManager("App.FormulaWriteBack.AddInConstants", typeof(AddInConstants).Assembly);
+
+        static string Read(string name)
+        {
+            try { return resources.GetString(name); }
+            catch (MissingManifestResourceException) { return null; }
+        }
+
+        public static string G => Read(nameof(G));
+        public static string E => Read(nameof(E));
+        public static string e => Read(nameof(e));
+        public static string d => Read(nameof(d));
+        public static string bxf => Read(nameof(bxf));
+        public static string F => Read(nameof(F));
+    }
+}

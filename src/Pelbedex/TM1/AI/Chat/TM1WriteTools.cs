@@ -1,0 +1,20 @@
+// Accessor for the string resource Pelbedex.TM1.AI.Chat.TM1WriteTools; the resource is not in this repository, so each member returns null.
+using System.Resources;
+
+namespace Pelbedex.TM1.AI.Chat
+{
+    internal static class TM1WriteTools
+    {
+        static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.AI.Chat.TM1WriteTools", typeof(TM1WriteTools).Assembly);
+
+        static string Read(string name)
+        {
+            try { return resources.GetString(name); }
+            catch (MissingManifestResourceException) { return null; }
+        }
+
+        public static string Name => Read(nameof(Name));
+        public static string OperationCheck => Read(nameof(OperationCheck));
+        public static string KeyPrefix => Read(nameof(KeyPrefix));
+    }
+}

@@ -1,0 +1,9 @@
+namespace Pelbedex.TM1.BestPractices
+{
+    public enum RuleSeverity
+    {
+        Info,
+        Warning,
+        Error
+    }
+}

@@ -1,0 +1,57 @@
+// Stand-in for Excel-DNA's ExcelDna.Integration.CustomUI namespace: ribbon and custom task pane types for the add-in's start.
+using System;
+
+namespace ExcelDna.Integration.CustomUI
+{
+    public abstract class ExcelRibbon
+    {
+        // The add-in returns its ribbon XML; the host reads it to know the buttons and their onAction callbacks.
+        public virtual string GetCustomUI(string RibbonID) => null;
+    }
+
+    public interface IRibbonControl
+    {
+        string Id { get; }
+        string Tag { get; }
+    }
+
+    // The host makes one for the pressed button and passes it to the ribbon's callback.
+    public class RibbonControl : IRibbonControl
+    {
+        public RibbonControl(string id, string tag)
+        {
+            Id = id;
+            Tag = tag;
+        }
+
+        public string Id { get; }
+        public string Tag { get; }
+    }
+
+    public enum CustomTaskPaneDockPosition
+    {
+        Left,
+        Top,
+        Right,
+        Bottom,
+        Floating
+    }
+
+    public class CustomTaskPane
+    {
+        public object ContentControl { get; internal set; }
+        public string Title { get; set; }
+        public bool Visible { get; set; }
+        public int Width { get; set; }
+        public CustomTaskPaneDockPosition DockPosition { get; set; }
+    }
+
+    public static class CustomTaskPaneFactory
+    {
+        public static CustomTaskPane CreateCustomTaskPane(Type userControlType, string title) =>
+            CreateCustomTaskPane(Activator.CreateInstance(userControlType), title);
+
+        public static CustomTaskPane CreateCustomTaskPane(object control, string title) =>
+            new CustomTaskPane { ContentControl = control, Title = title };
+    }
+}
