@@ -1,8 +1,55 @@
+using System;
+using System.IO;
 using ExcelDna.Integration;
+using Microsoft.Office.Interop.Excel;
 
 namespace Pelbedex.TM1
 {
     public partial class AddIn : IExcelAddIn
     {
+        public static Settings Settings;
+
+        /// <summary>The selection, kept on every selection change for the commands.</summary>
+        public static Range _selectedCell;
+
+        private static Application application;
+
+        public static Settings B() => Settings;
+
+        /// <summary>
+        /// Called by Excel-DNA when the add-in loads: settings, logging, then Excel's events. A part
+        /// that fails to start is logged and the rest goes on.
+        /// </summary>
+        public void AutoOpen()
+        {
+            Settings = Settings.Load(Path.GetDirectoryName(typeof(AddIn).Assembly.Location));
+            Start("logging", Addin.LoggingSetup.InitializeLogging);
+            application = (Application)ExcelDnaUtil.Application;
+            application.SheetSelectionChange += OnSheetSelectionChange;
+            Info("Add-in started");
+        }
+
+        public void AutoClose()
+        {
+            application.SheetSelectionChange -= OnSheetSelectionChange;
+            Info("Add-in closed");
+        }
+
+        private static void Start(string part, Action start)
+        {
+            try
+            {
+                start();
+            }
+            catch (Exception ex)
+            {
+                Error(ex, "{0} failed to start", part);
+            }
+        }
+
+        private static void OnSheetSelectionChange(object sheet, Range target)
+        {
+            _selectedCell = target;
+        }
     }
 }
