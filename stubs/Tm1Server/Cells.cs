@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Tm1Server
 {
@@ -40,30 +41,50 @@ namespace Tm1Server
 
         public static string Format(object v) => v is string s ? s : ToDouble(v).ToString("#,0.00", CultureInfo.InvariantCulture);
 
-        // Writes a leaf or string cell; a consolidated cell takes a proportional spread.
-        public static void Write(Cube cube, Element[] tuple, object value)
+        // Writes a value: text to a string cell, a number to a leaf, a number to a consolidation
+        // as a proportional spread, or a spreading command: code (P proportional, RP proportional to
+        // the reference cell, S or LS equal, R repeat, C clear), then + add, ~ subtract or * multiply,
+        // then a direction (ignored: one cell), then the number, e.g. P100, S+50, RP100, C.
+        public static void Write(Cube cube, Element[] tuple, string value, Cube refCube, Element[] reference)
         {
-            if (IsString(tuple)) cube.Store[Cube.Key(tuple)] = value?.ToString() ?? "";
-            else if (IsConsolidated(tuple)) Spread(cube, tuple, ToDouble(value), "P");
-            else cube.Store[Cube.Key(tuple)] = ToDouble(value);
+            if (IsString(tuple)) { cube.Store[Cube.Key(tuple)] = value ?? ""; return; }
+            if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
+            {
+                if (IsConsolidated(tuple)) Spread(cube, tuple, "P", "", number, refCube, reference);
+                else cube.Store[Cube.Key(tuple)] = number;
+                return;
+            }
+            var m = Regex.Match(value ?? "", @"^(RP|LS|P|S|R|C)([+~*]?)(?:\(1\)|[LRUD<>^|]*)(-?\d*\.?\d*)$", RegexOptions.IgnoreCase);
+            if (!m.Success) throw new HttpError(400, "InvalidValue", "\"" + value + "\" is not a number or a spreading command");
+            double.TryParse(m.Groups[3].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out number);
+            Spread(cube, tuple, m.Groups[1].Value.ToUpperInvariant(), m.Groups[2].Value, number, refCube, reference ?? tuple);
         }
 
-        // Spreads a value over the leaves under a cell: P proportional to their values (equal when they add up to 0), S equal.
-        public static void Spread(Cube cube, Element[] tuple, double value, string method)
+        static void Spread(Cube cube, Element[] tuple, string code, string op, double v, Cube refCube, Element[] reference)
         {
-            if (IsString(tuple)) throw new MdxException("Cannot spread to a string cell");
-            var leaves = Leaves(cube, tuple);
-            double total = ToDouble(Value(cube, tuple));
+            var leaves = Leaves(tuple);
             double weights = leaves.Sum(l => l.Item2);
+            double total = ToDouble(Value(cube, tuple));
+            double target = Apply(op, total, v);
+            // The reference leaf of a leaf: the reference cell with its consolidations replaced by the leaf's elements.
+            Element[] RefLeaf(Element[] leaf) => reference.Select((r, k) => r.IsConsolidated ? leaf.FirstOrDefault(e => Model.Same(e.Dimension.Name, r.Dimension.Name)) ?? r : r).ToArray();
+            double refTotal = code == "RP" ? leaves.Sum(l => l.Item2 * ToDouble(Value(refCube, RefLeaf(l.Item1)))) : 0;
             foreach (var (leaf, weight) in leaves)
             {
-                double v = method == "P" && total != 0 ? ToDouble(Value(cube, leaf)) * value / total : value / weights;
-                cube.Store[Cube.Key(leaf)] = v;
+                double current = ToDouble(Value(cube, leaf));
+                double n =
+                    code == "P" ? (total != 0 ? current * target / total : target / weights) :
+                    code == "RP" ? (refTotal != 0 ? ToDouble(Value(refCube, RefLeaf(leaf))) * target / refTotal : target / weights) :
+                    code == "S" || code == "LS" ? Apply(op, current, op == "*" ? v : v / weights) :
+                    code == "R" ? Apply(op, current, v) : 0;
+                cube.Store[Cube.Key(leaf)] = n;
             }
         }
 
+        static double Apply(string op, double current, double v) => op == "+" ? current + v : op == "~" ? current - v : op == "*" ? current * v : v;
+
         // The leaf cells under a cell with their weights.
-        static List<(Element[], double)> Leaves(Cube cube, Element[] tuple)
+        static List<(Element[], double)> Leaves(Element[] tuple)
         {
             var result = new List<(Element[], double)> { (new Element[0], 1.0) };
             foreach (var e in tuple)

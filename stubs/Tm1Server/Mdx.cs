@@ -40,22 +40,23 @@ namespace Tm1Server
         {
             public List<Token> Tokens;
             public Mdx Owner;
-            public object Evaluate(Cube cube, Element[] context) => new Mdx(Owner.model, Owner.sessionSets, Tokens, Owner.calcs).Number(cube, context);
+            public object Evaluate(Cube cube, Element[] context) => new Mdx(Owner.model, Owner.privates, Tokens, Owner.calcs).Number(cube, context);
         }
 
         readonly Model model;
-        readonly Dictionary<string, Set> sessionSets;
+        readonly Func<Dimension, List<Subset>> privates;
         readonly List<Element> calcs;
         readonly List<Token> tokens;
         int pos;
         Cube numberCube;
         Element[] numberContext;
 
-        public Mdx(Model model, Dictionary<string, Set> sessionSets, string text) : this(model, sessionSets, Tokenize(text), new List<Element>()) { }
+        // privates: the user's private subsets of a dimension, found before the public ones.
+        public Mdx(Model model, Func<Dimension, List<Subset>> privates, string text) : this(model, privates, Tokenize(text), new List<Element>()) { }
 
-        Mdx(Model model, Dictionary<string, Set> sessionSets, List<Token> tokens, List<Element> calcs)
+        Mdx(Model model, Func<Dimension, List<Subset>> privates, List<Token> tokens, List<Element> calcs)
         {
-            this.model = model; this.sessionSets = sessionSets; this.tokens = tokens; this.calcs = calcs;
+            this.model = model; this.privates = privates; this.tokens = tokens; this.calcs = calcs;
         }
 
         static List<Token> Tokenize(string s)
@@ -107,7 +108,9 @@ namespace Tm1Server
         MdxException Syntax() => new MdxException("Syntax error at or near: '" + (Peek()?.ToString() ?? "end of statement") + "'");
         void End() { if (Peek() != null) throw Syntax(); }
 
-        static readonly string[] Keywords = { "ON", "FROM", "WHERE", "SELECT", "WITH", "MEMBER", "SET", "AS", "NON", "EMPTY", "EXCEPT", "COLUMNS", "ROWS" };
+        static readonly string[] Keywords = { "ON", "FROM", "WHERE", "SELECT", "WITH", "MEMBER", "AS", "NON", "EMPTY", "COLUMNS", "ROWS" };
+
+        static MdxException NotFound(string name) => new MdxException("\"" + name + "\" can not be found");
 
         // ---- entry points ----
 
@@ -123,9 +126,8 @@ namespace Tm1Server
             var q = new Query();
             if (Accept("WITH"))
             {
-                while (Is("MEMBER") || Is("SET"))
+                while (Accept("MEMBER"))
                 {
-                    bool member = Next().Text.Equals("MEMBER", StringComparison.OrdinalIgnoreCase);
                     var parts = Path();
                     Expect("AS");
                     List<Token> body;
@@ -133,7 +135,7 @@ namespace Tm1Server
                     else
                     {
                         int start = pos, depth = 0;
-                        while (Peek() != null && !(depth == 0 && (Is(",") || Is("MEMBER") || Is("SET") || Is("SELECT"))))
+                        while (Peek() != null && !(depth == 0 && (Is(",") || Is("MEMBER") || Is("SELECT"))))
                         {
                             if (Is("(") || Is("{")) depth++;
                             if (Is(")") || Is("}")) depth--;
@@ -142,12 +144,8 @@ namespace Tm1Server
                         body = tokens.GetRange(start, pos - start);
                     }
                     while (Accept(",")) { Next(); Expect("="); Next(); }
-                    if (member)
-                    {
-                        var dim = model.Dimension(parts[0]) ?? throw new MdxException("Dimension not found: " + parts[0]);
-                        calcs.Add(new Element { Name = parts.Last(), Type = "Numeric", Dimension = dim, Calc = new Calc { Tokens = body, Owner = this } });
-                    }
-                    else sessionSets["[" + parts.Last() + "]"] = ToSet(new Mdx(model, sessionSets, body, calcs).Expr());
+                    var dim = model.Dimension(parts[0]) ?? throw NotFound("[" + parts[0] + "]");
+                    calcs.Add(new Element { Name = parts.Last(), Type = "Numeric", Dimension = dim, Calc = new Calc { Tokens = body, Owner = this } });
                 }
             }
             Expect("SELECT");
@@ -166,7 +164,7 @@ namespace Tm1Server
             }
             Expect("FROM");
             var cubeName = Next().Text;
-            q.Cube = model.Cube(cubeName) ?? throw new MdxException("Cube not found: " + cubeName);
+            q.Cube = model.Cube(cubeName) ?? throw NotFound("[" + cubeName + "]");
             if (Accept("WHERE"))
             {
                 var w = Expr();
@@ -253,17 +251,15 @@ namespace Tm1Server
 
         object Resolve(List<string> parts)
         {
-            var name = "[" + string.Join("].[", parts) + "]";
-            if (sessionSets.TryGetValue(name, out var session)) return new Set(session.Dims, session);
             var calc = calcs.FirstOrDefault(c => Model.Same(c.Name, parts.Last()) && Model.Same(c.Dimension.Name, parts[0]));
             if (calc != null) return calc;
-            var dim = model.Dimension(parts[0]) ?? throw new MdxException("Dimension not found: " + name);
+            var dim = model.Dimension(parts[0]) ?? throw NotFound("[" + string.Join("].[", parts) + "]");
             if (parts.Count == 1 || (parts.Count == 2 && Model.Same(parts[1], dim.Name))) return dim;
             var e = dim.Element(parts.Last());
             if (e != null) return e;
-            var subset = parts.Count == 3 ? dim.Subset(parts[2]) : null;
+            var subset = parts.Count == 3 ? FindSubset(dim, parts[2]) : null;
             if (subset != null) return SubsetSet(dim, subset);
-            throw new MdxException("Member not found: " + name);
+            throw NotFound("[" + dim.Name + "].[" + dim.Name + "].[" + parts.Last() + "]");
         }
 
         object Property(object v)
@@ -299,9 +295,7 @@ namespace Tm1Server
                 case "TM1SUBSETTOSET":
                     {
                         var dim = ToDim(args[0]);
-                        var subsetName = (string)args[1];
-                        if (sessionSets.TryGetValue("[" + dim.Name + "].[" + dim.Name + "].[" + subsetName + "]", out var session)) return new Set(session.Dims, session);
-                        return SubsetSet(dim, dim.Subset(subsetName) ?? throw new MdxException("Subset not found: " + subsetName));
+                        return SubsetSet(dim, FindSubset(dim, (string)args[1]) ?? throw NotFound("[" + dim.Name + "].[" + dim.Name + "].[" + args[1] + "]"));
                     }
                 case "DESCENDANTS":
                     {
@@ -366,14 +360,11 @@ namespace Tm1Server
             foreach (var c in e.Children) Descend(c, at + 1, depth, flag, result);
         }
 
-        static Set SubsetSetOf(Model model, Dictionary<string, Set> sessionSets, Dimension dim, Subset subset) =>
-            subset.Elements != null ? One(dim, subset.Elements.Select(n => dim.Element(n))) : new Mdx(model, sessionSets, subset.Expression).ParseSet();
+        Subset FindSubset(Dimension dim, string name) => privates(dim).FirstOrDefault(s => Model.Same(s.Name, name)) ?? dim.Subset(name);
 
-        Set SubsetSet(Dimension dim, Subset subset) => SubsetSetOf(model, sessionSets, dim, subset);
-
-        // The elements of a public subset, from its list or its expression.
-        public static List<Element> SubsetElements(Model model, Dimension dim, Subset subset) =>
-            SubsetSetOf(model, new Dictionary<string, Set>(), dim, subset).Select(t => t[0]).ToList();
+        // A subset's set: its element list, or its expression evaluated now.
+        public Set SubsetSet(Dimension dim, Subset subset) =>
+            subset.Elements != null ? One(dim, subset.Elements.Select(n => dim.Element(n))) : new Mdx(model, privates, subset.Expression).ParseSet();
 
         static Set One(Dimension dim, IEnumerable<Element> elements) => new Set(new List<Dimension> { dim }, elements.Select(e => new[] { e }));
 

@@ -13,6 +13,9 @@ namespace Tm1Server
         public List<Dimension> Dimensions = new List<Dimension>();
         public List<Cube> Cubes = new List<Cube>();
         public List<Process> Processes = new List<Process>();
+        public List<Chore> Chores = new List<Chore>();
+        public Dictionary<string, string> ErrorLogFiles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public List<Content> Applications = new List<Content>();
 
         public static Model Load(string path)
         {
@@ -59,8 +62,9 @@ namespace Tm1Server
 
     public class Subset
     {
-        public string Name, Expression;
+        public string Name, Alias, Expression;
         public List<string> Elements;
+        public bool ExpandAbove;
     }
 
     public class Dimension
@@ -116,13 +120,14 @@ namespace Tm1Server
     public class View
     {
         public string Name, Mdx;
+        public Dictionary<string, string> Aliases = new Dictionary<string, string>();
         public bool Private, SuppressEmptyColumns, SuppressEmptyRows;
         public List<ViewAxis> Columns = new List<ViewAxis>(), Rows = new List<ViewAxis>(), Titles = new List<ViewAxis>();
     }
 
     public class ViewAxis
     {
-        public string Dimension, Subset, Expression, Selected;
+        public string Dimension, Subset, Alias, Expression, Selected;
         public List<string> Elements;
     }
 
@@ -138,12 +143,38 @@ namespace Tm1Server
         public List<Parameter> Parameters = new List<Parameter>();
     }
 
+    public class Chore
+    {
+        public string Name;
+    }
+
+    // A folder (with Contents) or a document (with its bytes) of the Applications tree.
+    public class Content
+    {
+        public string Name, Type;
+        public byte[] Bytes;
+        public List<Content> Contents = new List<Content>();
+    }
+
+    public class Annotation
+    {
+        public string Id, Text, Creator, Created;
+        public List<string> Tuple;
+    }
+
+    public class DrillthroughScript
+    {
+        public string Name, Type;
+    }
+
     public class Cube
     {
         public string Name;
         public List<string> Dimensions = new List<string>();
         public List<View> Views = new List<View>();
         public List<CellValue> Cells = new List<CellValue>();
+        public List<Annotation> Annotations = new List<Annotation>();
+        public List<DrillthroughScript> DrillthroughScripts = new List<DrillthroughScript>();
         [JsonIgnore] public List<Dimension> Dims;
         [JsonIgnore] public Dictionary<string, object> Store = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
+using Pelbedex.TM1.API;
 
 namespace Pelbedex.TM1
 {
@@ -17,13 +18,19 @@ namespace Pelbedex.TM1
         public static Settings B() => Settings;
 
         /// <summary>
-        /// Called by Excel-DNA when the add-in loads: settings, logging, then Excel's events. A part
+        /// Called by Excel-DNA when the add-in loads: settings, logging, the TM1 servers, then Excel's events. A part
         /// that fails to start is logged and the rest goes on.
         /// </summary>
         public void AutoOpen()
         {
             Settings = Settings.Load(Path.GetDirectoryName(typeof(AddIn).Assembly.Location));
             Start("logging", Addin.LoggingSetup.InitializeLogging);
+            foreach (InstanceSettings server in Settings.Instances)
+            {
+                Instance instance = new Instance(server.Name, server.BaseUrl, server.User, server.Password);
+                Instances.Current[server.Name] = instance;
+                Start("TM1 server " + server.Name, () => Info("TM1 server {0} logged in: {1}", server.Name, instance.LoginAsync().Result));
+            }
             application = (Application)ExcelDnaUtil.Application;
             application.SheetSelectionChange += OnSheetSelectionChange;
             Info("Add-in started");
