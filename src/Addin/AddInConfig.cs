@@ -8,5 +8,7 @@ namespace Addin
     static class AddInConfig
     {
         public static Settings B() => AddIn.Settings;
+
+        public static Settings Instance() => AddIn.Settings;
     }
 }

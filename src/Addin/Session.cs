@@ -5,10 +5,20 @@ namespace Addin
 {
     internal class Session
     {
-        public Labels.PulseToggle Account { get; set; }
+        private Labels.PulseToggle account;
+        private string token;
+        private string region;
 
-        public string Token { get; set; }
+        public Labels.PulseToggle Account() => account;
 
-        public string Region { get; set; }
+        public void Account(Labels.PulseToggle value) => account = value;
+
+        public string Token() => token;
+
+        public void Token(string value) => token = value;
+
+        public string Region() => region;
+
+        public void Region(string value) => region = value;
     }
 }

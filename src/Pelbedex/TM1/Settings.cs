@@ -26,8 +26,53 @@ namespace Pelbedex.TM1
 
         public bool EnableSheetCalculateEvent { get; set; }
 
+        /// <summary>Usage logging: the workbook registry also reads the version name and calculates on open when these are on.</summary>
+        public bool VersionCheck { get; set; }
+
+        public bool CalculateOnOpen { get; set; }
+
+        /// <summary>Usage logging: the logging server per workbook caption, looked up from these URLs when on.</summary>
+        public bool LogServerLookup { get; set; }
+
+        public string LogServerLookupKey { get; set; }
+
+        public List<string> LogServerLookupUrls { get; set; } = new List<string>();
+
+        public bool LogServerLookupHttps { get; set; }
+
+        /// <summary>Usage logging: how many rows and columns of a sheet are inspected.</summary>
+        public int InspectRows { get; set; } = 50;
+
+        public int InspectColumns { get; set; } = 20;
+
+        private string saveAsName;
+
         /// <summary>Debug logging: LoggingSetup writes from Debug upward when true.</summary>
         public bool G() => DebugLogging;
+
+        // The names the usage logging reads the settings by (AddInConfig.B()).
+        public string A() => UrlInUse;
+
+        public bool a() => LogServerLookup;
+
+        public string B() => LogServerLookupKey;
+
+        public IList<string> b() => LogServerLookupUrls;
+
+        public bool C() => LogServerLookupHttps;
+
+        public int F() => InspectRows;
+
+        public int f() => InspectColumns;
+
+        public bool IsVersionCheckEnabled() => VersionCheck;
+
+        public bool IsCalculateOnOpenEnabled() => CalculateOnOpen;
+
+        /// <summary>The name of a workbook being saved under another name, kept from before the save to after it.</summary>
+        public void b(string name) => saveAsName = name;
+
+        public string g() => saveAsName;
 
         public static Settings Load(string folder)
         {
