@@ -33,7 +33,7 @@ namespace Addin
 
         protected override void Write(LogEventInfo logEvent)
         {
-            if (!LogForwarder.IsEnabled() && MessageFilter.IsFiltered(logEvent.Message))
+            if (!LogForwarder.IsEnabled() || MessageFilter.IsFiltered(logEvent.Message))
             {
                 return;
             }

@@ -8,7 +8,7 @@ using System;
 
 namespace Addin
 {
-    class SheetInfo
+    class SheetInfo : SheetInfoAccessors
     {
         private String sheetName;
 

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace Addin
 {
-    internal class TransferRecord
+    internal class TransferRecord : TransferRecordAccessors
     {
         public string Name { get; set; }
 

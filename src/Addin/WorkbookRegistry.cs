@@ -91,7 +91,7 @@ namespace Addin
             string hostFileName = Environment.GetEnvironmentVariable(Labels.Text09);
             Pelbedex.TM1.AddIn.Debug("Work-1602 A(Workbook,t) Source data: wb name={0}, FullName={1}, CommonLibraryHostFileName={2}", workbook.Name, workbook.FullName, hostFileName);
 
-            if (workbook.FullName.Contains(hostFileName)&& workbook.Name.StartsWith("TM1Library_R"))
+            if (hostFileName != null && workbook.FullName.Contains(hostFileName)&& workbook.Name.StartsWith("TM1Library_R"))
             {
                 record.Format = Localization.Messages.LibrarySourceType();
 

@@ -216,7 +216,7 @@ namespace Addin
                                     OnLogUploaded;
                                 client.UploadStringAsync(
                                     new System.Uri(
-                                        serverUrl +
+                                        session.Region() +
                                         endpoint), Localization.Messages.NR(), body, session);
                             }
                         }

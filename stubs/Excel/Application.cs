@@ -6,6 +6,7 @@ namespace Microsoft.Office.Interop.Excel
 {
     public delegate void AppEvents_WorkbookOpenEventHandler(Workbook Wb);
     public delegate void AppEvents_WorkbookActivateEventHandler(Workbook Wb);
+    public delegate void AppEvents_WorkbookDeactivateEventHandler(Workbook Wb);
     public delegate void AppEvents_WorkbookBeforeCloseEventHandler(Workbook Wb, ref bool Cancel);
     public delegate void AppEvents_WorkbookBeforeSaveEventHandler(Workbook Wb, bool SaveAsUI, ref bool Cancel);
     public delegate void AppEvents_WorkbookAfterSaveEventHandler(Workbook Wb, bool Success);
@@ -72,6 +73,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public event AppEvents_WorkbookOpenEventHandler WorkbookOpen;
         public event AppEvents_WorkbookActivateEventHandler WorkbookActivate;
+        public event AppEvents_WorkbookDeactivateEventHandler WorkbookDeactivate;
         public event AppEvents_WorkbookBeforeCloseEventHandler WorkbookBeforeClose;
         public event AppEvents_WorkbookBeforeSaveEventHandler WorkbookBeforeSave;
         public event AppEvents_WorkbookAfterSaveEventHandler WorkbookAfterSave;
@@ -83,6 +85,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public void RaiseWorkbookOpen(Workbook wb) { if (EnableEvents) WorkbookOpen?.Invoke(wb); }
         public void RaiseWorkbookActivate(Workbook wb) { if (EnableEvents) WorkbookActivate?.Invoke(wb); }
+        public void RaiseWorkbookDeactivate(Workbook wb) { if (EnableEvents) WorkbookDeactivate?.Invoke(wb); }
         public void RaiseWorkbookAfterSave(Workbook wb, bool success) { if (EnableEvents) WorkbookAfterSave?.Invoke(wb, success); }
         public void RaiseSheetSelectionChange(object sh, Range target) { if (EnableEvents) SheetSelectionChange?.Invoke(sh, target); }
         public void RaiseSheetCalculate(object sh) { if (EnableEvents) SheetCalculate?.Invoke(sh); }

@@ -65,9 +65,11 @@ namespace ExcelHost
             {
                 case "": break;
                 case "new":
+                    if (Excel.ActiveWorkbook != null) Excel.RaiseWorkbookDeactivate(Excel.ActiveWorkbook);
                     Excel.RaiseWorkbookActivate(Excel.Workbooks.Add());
                     break;
                 case "open":
+                    if (Excel.ActiveWorkbook != null) Excel.RaiseWorkbookDeactivate(Excel.ActiveWorkbook);
                     Workbook book = Excel.Workbooks.Add();
                     book.SaveAs(argument);
                     Excel.RaiseWorkbookOpen(book);

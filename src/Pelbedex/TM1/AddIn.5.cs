@@ -33,12 +33,38 @@ namespace Pelbedex.TM1
             }
             application = (Application)ExcelDnaUtil.Application;
             application.SheetSelectionChange += OnSheetSelectionChange;
+            Start("workbook events", () =>
+            {
+                application.WorkbookOpen += Addin.WorkbookEvents.HandleWorkbookOpen;
+                application.WorkbookDeactivate += Addin.WorkbookEvents.LogWorkbookEvent;
+                application.WorkbookBeforeClose += Addin.WorkbookEvents.HandleWorkbookChange;
+                application.WorkbookBeforeSave += Addin.WorkbookEvents.ApplyWorkbookFlag;
+                application.WorkbookAfterSave += Addin.WorkbookEvents.SyncActiveWorkbook;
+                application.SheetActivate += Addin.WorkbookEvents.OnSheetActivate;
+                application.SheetCalculate += Addin.WorkbookEvents.OnSheetCalculate;
+            });
+            Start("Pulse reporting", () =>
+            {
+                Addin.PulseReporter.SendReport(Settings);
+                application.WorkbookActivate += Addin.PulseReporter.ReportWorkbook;
+                application.SheetActivate += Addin.PulseReporter.ReportWorksheet;
+            });
             Info("Add-in started");
         }
 
         public void AutoClose()
         {
             application.SheetSelectionChange -= OnSheetSelectionChange;
+            application.WorkbookOpen -= Addin.WorkbookEvents.HandleWorkbookOpen;
+            application.WorkbookDeactivate -= Addin.WorkbookEvents.LogWorkbookEvent;
+            application.WorkbookBeforeClose -= Addin.WorkbookEvents.HandleWorkbookChange;
+            application.WorkbookBeforeSave -= Addin.WorkbookEvents.ApplyWorkbookFlag;
+            application.WorkbookAfterSave -= Addin.WorkbookEvents.SyncActiveWorkbook;
+            application.SheetActivate -= Addin.WorkbookEvents.OnSheetActivate;
+            application.SheetCalculate -= Addin.WorkbookEvents.OnSheetCalculate;
+            application.WorkbookActivate -= Addin.PulseReporter.ReportWorkbook;
+            application.SheetActivate -= Addin.PulseReporter.ReportWorksheet;
+            Start("Pulse sending", Addin.LogForwarder.D);
             Info("Add-in closed");
         }
 

@@ -45,6 +45,16 @@ namespace Pelbedex.TM1
 
         public int InspectColumns { get; set; } = 20;
 
+        /// <summary>Pulse: send the add-in's log lines and operations to PulseServer, the URL that takes the log batches.</summary>
+        public bool PulseSendLogs { get; set; }
+
+        public bool PulseLogIncludeMdx { get; set; }
+
+        public string PulseServer { get; set; }
+
+        /// <summary>Pulse: the lowest level of the log lines sent.</summary>
+        public static NLog.LogLevel UserMinimumLevel { get; set; } = NLog.LogLevel.Info;
+
         private string saveAsName;
 
         /// <summary>Debug logging: LoggingSetup writes from Debug upward when true.</summary>
