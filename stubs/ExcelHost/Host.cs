@@ -32,7 +32,7 @@ namespace ExcelHost
             Type[] types;
             try { types = Assembly.LoadFrom(addInPath).GetTypes(); }
             catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-            foreach (Type type in types.Where(t => !t.IsAbstract))
+            foreach (Type type in types.Where(t => !t.IsAbstract && Loads(t)))
             {
                 if (typeof(IExcelAddIn).IsAssignableFrom(type))
                     addIns.Add((IExcelAddIn)Activator.CreateInstance(type));
@@ -152,6 +152,13 @@ namespace ExcelHost
                 }
                 sheet.Calculate();
             }
+        }
+
+        // A type that mono cannot load (a WPF control, or a type holding one) is skipped: the add-in's WPF screens do not run here.
+        static bool Loads(Type type)
+        {
+            try { typeof(IExcelAddIn).IsAssignableFrom(type); return true; }
+            catch (TypeLoadException) { return false; }
         }
 
         static List<string> Arguments(string text)

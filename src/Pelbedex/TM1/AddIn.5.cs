@@ -17,6 +17,10 @@ namespace Pelbedex.TM1
 
         public static Settings B() => Settings;
 
+        public static Settings AddinOptions => Settings;
+
+        public static SettingsManager SettingsManager { get; } = new SettingsManager();
+
         /// <summary>
         /// Called by Excel-DNA when the add-in loads: settings, logging, the TM1 servers, then Excel's events. A part
         /// that fails to start is logged and the rest goes on.

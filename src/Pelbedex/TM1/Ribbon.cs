@@ -15,6 +15,7 @@ namespace Pelbedex.TM1
     {
         private static readonly Dictionary<string, Action> commands = new Dictionary<string, Action>
         {
+            { "ArcAssistant", AI.Assistant.ShowChatPane },
         };
 
         public override string GetCustomUI(string RibbonID)

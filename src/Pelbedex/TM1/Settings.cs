@@ -26,6 +26,20 @@ namespace Pelbedex.TM1
 
         public bool EnableSheetCalculateEvent { get; set; }
 
+        /// <summary>The worksheet functions ArcAssistant and ArcAssistant.Data answer only when true.</summary>
+        public bool EnableArcAssistant { get; set; }
+
+        /// <summary>The key the worksheet functions send to the Arc assistant.</summary>
+        public string AIAPIKey { get; set; }
+
+        /// <summary>The chat's permission mode for changing tool calls: ask, acceptEdits or bypassPermissions.</summary>
+        public string Chat_PermissionMode { get; set; }
+
+        /// <summary>Names of settings the user may not change.</summary>
+        public List<string> Locked { get; set; } = new List<string>();
+
+        public bool IsLocked(string name) => Locked.Contains(name);
+
         /// <summary>Debug logging: LoggingSetup writes from Debug upward when true.</summary>
         public bool G() => DebugLogging;
 

@@ -6,6 +6,8 @@
  * MemberHelper.EscapeURLName. The requests are listed in the project's REST contract.
  */
 using Newtonsoft.Json;
+using Pelbedex.TM1.AI.Chat;
+using Pelbedex.TM1.AI.Llm;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using RestSharp.Authenticators;
@@ -399,9 +401,21 @@ namespace Pelbedex.TM1.API
             return Check(client.Execute(Request(Method.GET, path + "/Document/Content", null))).RawBytes;
         }
 
+        /// <summary>
+        /// Sends the prompt as one user message to the assistant at the Arc URL of the settings
+        /// (POST /slice, through the chat's client) and returns the reply's text. The client sends
+        /// no credentials, so the key is not sent; the payload carries the temperature but no token
+        /// count.
+        /// </summary>
         public string ArcAssistantRequest(string apiKey, string prompt, int maxTokens, float temperature)
         {
-            throw new NotSupportedException("A TM1 instance has no assistant endpoint.");
+            var request = new ChatRequest
+            {
+                Messages = new List<ChatMessage> { new ChatMessage { Role = ChatRole.User, Content = prompt } },
+                MaxTokens = maxTokens,
+                Temperature = temperature,
+            };
+            return LlmClientFactory.Create(AddIn.Settings.UrlInUse).ChatAsync(request).Result.Text;
         }
 
         // Transport

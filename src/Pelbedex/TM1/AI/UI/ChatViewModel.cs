@@ -420,7 +420,8 @@ namespace Pelbedex.TM1.AI.UI
                 // this answer only.
                 UiDispatcher.Invoke(() => { pendingReply.Content = shown;
                     PendingChoices.Clear();
-                    if (choices != null) foreach (string c in choices) PendingChoices.Add(c); });
+                    if (choices != null) foreach (string c in choices) PendingChoices.Add(c);
+                    pendingReply.Choices = choices?.Select(c => new ChatChoice { Label = c, Key = c }).ToList(); });
             }
             catch (OperationCanceledException)
             {
