@@ -36,6 +36,8 @@ namespace Microsoft.Office.Interop.Excel
             Items.FirstOrDefault(b => Refs.Same(b.FullName, System.IO.Path.GetFullPath(Filename))) ?? throw new NotSupportedException("The Excel stand-in reads no workbook files: " + Filename);
 
         public Workbook this[object Index] => Index is string name ? Items.First(b => Refs.Same(b.Name, name)) : Items[Convert.ToInt32(Index) - 1];
+
+        public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
     }
 
     public interface _Workbook

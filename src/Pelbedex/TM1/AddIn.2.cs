@@ -22,7 +22,6 @@ using Pelbedex.TM1.UDF;
 using Pelbedex.TM1.DB;
 
 using EXCEL = Microsoft.Office.Interop.Excel;
-using Pelbedex.Query;
 
 namespace Pelbedex.TM1
 {
@@ -34,7 +33,7 @@ namespace Pelbedex.TM1
         /// </summary>
         public static void DataSpreadUI()
         {
-            var dialog = new DataSpreading(activeFormula, GetSelectedNumericValue());
+            var dialog = new UI.DataSpreading(activeFormula, GetSelectedNumericValue());
             if (dialog.ShowDialog() == true)
             {
                 Instance instance = null;
@@ -246,11 +245,11 @@ namespace Pelbedex.TM1
             // status uses the string trace function.
             if (activeCell.Status == "cellisupdateable")
             {
-                formula = string.Format("{0}api/v1/Cubes('{1}')/tm1.TraceCellCalculation(Cells=['{2}'])", General().UrlInUse, MemberHelper.EscapeURLName(instance.Name), MemberHelper.EscapeURLName(activeFormula.Cube), mdxElements);
+                formula = string.Format("{0}api/v1/Cubes('{1}')/tm1.TraceCellCalculation(Cells=['{2}'])", General().UrlInUse, MemberHelper.EscapeURLName(activeFormula.Cube), mdxElements);
             }
             else
             {
-                formula = string.Format("{0}api/v1/Cubes('{1}')/tm1.TraceStringCellCalculation(Cells=['{2}'])", General().UrlInUse, MemberHelper.EscapeURLName(instance.Name), MemberHelper.EscapeURLName(activeFormula.Cube), mdxElements);
+                formula = string.Format("{0}api/v1/Cubes('{1}')/tm1.TraceStringCellCalculation(Cells=['{2}'])", General().UrlInUse, MemberHelper.EscapeURLName(activeFormula.Cube), mdxElements);
             }
 
             // The address is opened in a browser window rather than fetched here.

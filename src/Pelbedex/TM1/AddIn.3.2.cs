@@ -9,14 +9,9 @@ using Converter = System.Convert;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using Pelbedex.TM1.Connect;
 using Pelbedex.TM1.DB;
-using Pelbedex.TM1.Subset;
-using Pelbedex.TM1.View;
-using Pelbedex.TM1.View.ViewParser;
 using ExcelDna.Integration.CustomUI;
 using Microsoft.Office.Interop.Excel;
-using TM1;
 using Application = Microsoft.Office.Interop.Excel.Application;
 using CheckBox = System.Windows.Controls.CheckBox;
 using Cursor = Microsoft.Office.Interop.Excel.XlMousePointer;
@@ -57,7 +52,7 @@ namespace Pelbedex.TM1
 
                     // Spreading only applies when the typed text is numeric and also parses as a
                     // spread operator. Any other value takes the single-cell path below.
-                    if (valueToProcess.ToString().IsNumeric() && DataSpread.IsDataSpreadOperator(valueToProcess.ToString()))
+                    if (!valueToProcess.ToString().IsNumeric() && DataSpread.IsDataSpreadOperator(valueToProcess.ToString()))
                     {
                         Debug($"DataSpread detected for cell {targetChange.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing)}");
 

@@ -25,6 +25,7 @@ namespace Pelbedex.TM1
         {
             Settings = Settings.Load(Path.GetDirectoryName(typeof(AddIn).Assembly.Location));
             Start("logging", Addin.LoggingSetup.InitializeLogging);
+            Start("licence", () => License = Addin.LicenseProvider.LoadLicense());
             foreach (InstanceSettings server in Settings.Instances)
             {
                 Instance instance = new Instance(server.Name, server.BaseUrl, server.User, server.Password);
@@ -33,12 +34,14 @@ namespace Pelbedex.TM1
             }
             application = (Application)ExcelDnaUtil.Application;
             application.SheetSelectionChange += OnSheetSelectionChange;
+            application.SheetChange += OnSheetChange;
             Info("Add-in started");
         }
 
         public void AutoClose()
         {
             application.SheetSelectionChange -= OnSheetSelectionChange;
+            application.SheetChange -= OnSheetChange;
             Info("Add-in closed");
         }
 
@@ -57,6 +60,12 @@ namespace Pelbedex.TM1
         private static void OnSheetSelectionChange(object sheet, Range target)
         {
             _selectedCell = target;
+            Start("selection", () => KeepSelectedFormula(target));
+        }
+
+        private static void OnSheetChange(object sheet, Range target)
+        {
+            WorksheetChange_Internal(target);
         }
     }
 }

@@ -21,7 +21,6 @@ using Match = System.Text.RegularExpressions.Match;
 using Pelbedex.TM1.Actions;
 using Pelbedex.TM1.DB;
 using Pelbedex.TM1.UI;
-using Const = Pelbedex.TM1.Core.Const;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Exception = System.Exception;
@@ -35,7 +34,6 @@ using ExcelDna.Integration.Rtd;
 using Binding = System.Windows.Data.Binding;
 using MenuItem = System.Windows.Controls.MenuItem;
 using MessageBox = System.Windows.MessageBox;
-using Settings = Pelbedex.TM1.UI.Settings;
 
 namespace Pelbedex.TM1
 {

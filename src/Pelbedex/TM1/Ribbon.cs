@@ -15,6 +15,9 @@ namespace Pelbedex.TM1
     {
         private static readonly Dictionary<string, Action> commands = new Dictionary<string, Action>
         {
+            { "DataSpreadUI", AddIn.DataSpreadUI },
+            { "TraceRules", AddIn.TraceRules },
+            { "CellAudit", AddIn.CellAudit },
         };
 
         public override string GetCustomUI(string RibbonID)

@@ -26,6 +26,9 @@ namespace Pelbedex.TM1
 
         public bool EnableSheetCalculateEvent { get; set; }
 
+        /// <summary>What a write-back recalculates (WriteBackRefreshType): 0 the sheet as the code decides, 1 the active sheet, 2 all sheets.</summary>
+        public int RefreshOnWriteback { get; set; }
+
         /// <summary>Debug logging: LoggingSetup writes from Debug upward when true.</summary>
         public bool G() => DebugLogging;
 

@@ -16,7 +16,7 @@ namespace Pelbedex.TM1.DB
     /// <summary>
     /// Analyses DB() and DefineCalc() formulas for cell auditing.
     /// </summary>
-    public static class CellAuditQuery
+    public static partial class CellAuditQuery
     {
         /// <summary>
         /// Compared as case-insensitive prefixes of the whole formula text, so =dbrw( matches, but

@@ -892,7 +892,7 @@ namespace Pelbedex.TM1.UI
                 // members as they stood at the last OK.
                 this.UpdateReferenceCell();
                 var mdxQuery = new MDXQuery(this.cubeCombo.SelectedValue.ToString());
-                Axis axis = new Axis(false);
+                MDX.Axis axis = new MDX.Axis(false);
 
                 Pelbedex.TM1.MDX.Tuple tuple = new Pelbedex.TM1.MDX.Tuple();
                 tuple.AddMembers(this.SelectedOption.Reference.Cell);
