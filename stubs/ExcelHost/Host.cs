@@ -32,11 +32,12 @@ namespace ExcelHost
             Type[] types;
             try { types = Assembly.LoadFrom(addInPath).GetTypes(); }
             catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-            foreach (Type type in types.Where(t => !t.IsAbstract))
+            // Types whose base cannot load here (a WPF window under Mono) are left out.
+            foreach (Type type in types.Where(Loads))
             {
-                if (typeof(IExcelAddIn).IsAssignableFrom(type))
+                if (!type.IsAbstract && typeof(IExcelAddIn).IsAssignableFrom(type))
                     addIns.Add((IExcelAddIn)Activator.CreateInstance(type));
-                else if (typeof(ExcelRibbon).IsAssignableFrom(type))
+                else if (!type.IsAbstract && typeof(ExcelRibbon).IsAssignableFrom(type))
                 {
                     var ribbon = (ExcelRibbon)Activator.CreateInstance(type);
                     foreach (XElement button in XDocument.Parse(ribbon.GetCustomUI("Microsoft.Excel.Workbook")).Descendants().Where(e => e.Name.LocalName == "button"))
@@ -54,7 +55,20 @@ namespace ExcelHost
             ExcelAsyncUtil.RunQueuedMacros();
         }
 
-        Worksheet Sheet => (Worksheet)Excel.ActiveSheet;
+        static bool Loads(Type type)
+        {
+            try
+            {
+                typeof(IExcelAddIn).IsAssignableFrom(type);
+                return true;
+            }
+            catch (TypeLoadException)
+            {
+                return false;
+            }
+        }
+
+                Worksheet Sheet => (Worksheet)Excel.ActiveSheet;
 
         /// <summary>Does one command; false once the command was quit.</summary>
         public bool Run(string line)
