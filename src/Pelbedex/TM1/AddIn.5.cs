@@ -29,6 +29,7 @@ namespace Pelbedex.TM1
         {
             Settings = Settings.Load(Path.GetDirectoryName(typeof(AddIn).Assembly.Location));
             Start("logging", Addin.LoggingSetup.InitializeLogging);
+            Start("licence", () => License = Addin.LicenseProvider.LoadLicense());
             foreach (InstanceSettings server in Settings.Instances)
             {
                 Instance instance = new Instance(server.Name, server.BaseUrl, server.User, server.Password);
@@ -53,6 +54,7 @@ namespace Pelbedex.TM1
                 application.WorkbookActivate += Addin.PulseReporter.ReportWorkbook;
                 application.SheetActivate += Addin.PulseReporter.ReportWorksheet;
             });
+            application.SheetChange += OnSheetChange;
             Info("Add-in started");
         }
 
@@ -69,6 +71,7 @@ namespace Pelbedex.TM1
             application.WorkbookActivate -= Addin.PulseReporter.ReportWorkbook;
             application.SheetActivate -= Addin.PulseReporter.ReportWorksheet;
             Start("Pulse sending", Addin.LogForwarder.D);
+            application.SheetChange -= OnSheetChange;
             Info("Add-in closed");
         }
 
@@ -87,6 +90,12 @@ namespace Pelbedex.TM1
         private static void OnSheetSelectionChange(object sheet, Range target)
         {
             _selectedCell = target;
+            Start("selection", () => KeepSelectedFormula(target));
+        }
+
+        private static void OnSheetChange(object sheet, Range target)
+        {
+            WorksheetChange_Internal(target);
         }
     }
 }

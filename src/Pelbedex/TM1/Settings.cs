@@ -71,6 +71,9 @@ namespace Pelbedex.TM1
 
         public bool IsLocked(string name) => Locked.Contains(name);
 
+        /// <summary>What a write-back recalculates (WriteBackRefreshType): 0 the sheet as the code decides, 1 the active sheet, 2 all sheets.</summary>
+        public int RefreshOnWriteback { get; set; }
+
         /// <summary>Debug logging: LoggingSetup writes from Debug upward when true.</summary>
         public bool G() => DebugLogging;
 
