@@ -17,6 +17,8 @@ namespace Pelbedex.TM1
         /// <summary>Filled at AutoOpen by Addin.LicenseProvider.LoadLicense; invalid until then.</summary>
         public static License License = new License();
 
+        public static License AddinInfo => License;
+
         /// <summary>The selected cell's formula as it was before an edit (the write-back puts it back).</summary>
         private static string formula = "";
 
@@ -44,6 +46,8 @@ namespace Pelbedex.TM1
         public static string bgs => Path.GetDirectoryName(typeof(AddIn).Assembly.Location);
 
         public static Settings General() => Settings;
+
+        public static Settings config() => Settings;
 
         public static Settings NAMESPACE_OBJ => Settings;
 

@@ -119,6 +119,24 @@ namespace Pelbedex.TM1
             return consolidation;
         }
 
+        /// <summary>A range's values (a 2-D array) as CSV: a line per row; a field with a comma, quote or line break is quoted.</summary>
+        public static string ConvertExcelArrayToCSV(object values)
+        {
+            var array = (Array)values;
+            var lines = new List<string>();
+            for (int row = array.GetLowerBound(0); row <= array.GetUpperBound(0); row++)
+            {
+                var fields = new List<string>();
+                for (int column = array.GetLowerBound(1); column <= array.GetUpperBound(1); column++)
+                {
+                    string text = Convert.ToString(array.GetValue(row, column), CultureInfo.InvariantCulture);
+                    fields.Add(text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? text : "\"" + text.Replace("\"", "\"\"") + "\"");
+                }
+                lines.Add(string.Join(",", fields));
+            }
+            return string.Join("\n", lines);
+        }
+
         private static List<string> RawArguments(string formula)
         {
             var texts = new List<string>();

@@ -19,6 +19,7 @@ namespace Pelbedex.TM1
             { "DataSpreadUI", AddIn.DataSpreadUI },
             { "TraceRules", AddIn.TraceRules },
             { "CellAudit", AddIn.CellAudit },
+            { "PasteFromClipboard", Addin.ClipboardFormulaPaster.PasteFromClipboard },
         };
 
         public override string GetCustomUI(string RibbonID)
