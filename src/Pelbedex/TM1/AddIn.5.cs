@@ -53,6 +53,8 @@ namespace Pelbedex.TM1
                 application.WorkbookActivate += Addin.PulseReporter.ReportWorkbook;
                 application.SheetActivate += Addin.PulseReporter.ReportWorksheet;
             });
+            Start("Excel tools", () => AI.Assistant.Tools.Register(new AI.Tools.Excel.ExcelToolExecutor()));
+            Start("TM1 REST tools", () => AI.Assistant.Tools.Register(new AI.Tools.Arc.ArcToolExecutor()));
             Info("Add-in started");
         }
 

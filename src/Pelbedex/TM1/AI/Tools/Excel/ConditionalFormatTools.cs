@@ -67,7 +67,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
             string range = (string)a["range"];
             // An absent, null or unparseable append counts as true here, and that value decides
             // whether existing formats are deleted.
-            bool clearExisting = GetNullableBool(a, "append") ?? true;
+            bool clearExisting = !(GetNullableBool(a, "append") ?? false);
             JArray rules = a["rules"] as JArray;
 
             // These checks return a completed task before anything is queued to Excel, so a call

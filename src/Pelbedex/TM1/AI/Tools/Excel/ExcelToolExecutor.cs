@@ -27,7 +27,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
             WriteTools.Register(this);
             FormatTools.Register(this);
             ConditionalFormatTools.Register(this);
-            AuditTools.Register(this);
+            // AuditTools.Register(this); (in once FunctionHelper, Addin.SheetsDetector and BestPracticeReviewerDialog build)
             SheetTools.Register(this);
             ChartTools.Register(this);
             PdfExportTools.Register(this);
@@ -40,6 +40,8 @@ namespace Pelbedex.TM1.AI.Tools.Excel
             // definitions stay in _tools.
             _handlers[def.Name] = handler;
         }
+
+        internal void Register(ToolDefinition def, System.Func<ToolCall, Task<ToolResult>> handler) => AddTool(def, handler);
 
         public IEnumerable<ToolDefinition> GetTools() => _tools;
 
@@ -56,5 +58,9 @@ namespace Pelbedex.TM1.AI.Tools.Excel
         /// Casts the Excel-DNA host object each call; callers use it from queued macro work.
         /// </summary>
         internal static Application GetExcelApplication() => (Application)ExcelDnaUtil.Application;
+
+        internal static Application App => GetExcelApplication();
+
+        internal static Application Excel() => GetExcelApplication();
     }
 }
