@@ -55,6 +55,7 @@ namespace Pelbedex.TM1
                 application.SheetActivate += Addin.PulseReporter.ReportWorksheet;
             });
             application.SheetChange += OnSheetChange;
+            Start("TM1 REST tools", () => AI.Assistant.Tools.Register(new AI.Tools.Arc.ArcToolExecutor()));
             Info("Add-in started");
         }
 

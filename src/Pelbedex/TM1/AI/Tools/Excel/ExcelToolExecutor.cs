@@ -41,6 +41,8 @@ namespace Pelbedex.TM1.AI.Tools.Excel
             _handlers[def.Name] = handler;
         }
 
+        internal void Register(ToolDefinition def, System.Func<ToolCall, Task<ToolResult>> handler) => AddTool(def, handler);
+
         public IEnumerable<ToolDefinition> GetTools() => _tools;
 
         public Task<ToolResult> ExecuteAsync(ToolCall call)
@@ -56,5 +58,9 @@ namespace Pelbedex.TM1.AI.Tools.Excel
         /// Casts the Excel-DNA host object each call; callers use it from queued macro work.
         /// </summary>
         internal static Application GetExcelApplication() => (Application)ExcelDnaUtil.Application;
+
+        internal static Application App => GetExcelApplication();
+
+        internal static Application Excel() => GetExcelApplication();
     }
 }
