@@ -17,9 +17,13 @@ namespace Pelbedex.TM1
 {
     public static class FunctionHelper
     {
+        private static readonly System.Resources.ResourceManager texts = new System.Resources.ResourceManager("Pelbedex.TM1.FunctionHelper", typeof(FunctionHelper).Assembly);
+
+        /// <summary>The text a TM1 function answers when its server is not connected; from a resource that is not in this repository (null).</summary>
         public static string ErrorConnect()
         {
-            return "#CONNECT";
+            try { return texts.GetString(nameof(ErrorConnect)); }
+            catch (System.Resources.MissingManifestResourceException) { return null; }
         }
 
         /// <summary>The argument texts of the formula's outer call; a quoted text loses its quotes.</summary>
