@@ -56,6 +56,7 @@ namespace Pelbedex.TM1
             });
             application.SheetChange += OnSheetChange;
             Start("TM1 REST tools", () => AI.Assistant.Tools.Register(new AI.Tools.Arc.ArcToolExecutor()));
+            Start("MCP tools", () => AI.Assistant.Tools.Register(new AI.Tools.Mcp.McpToolExecutor(() => Settings.UrlInUse, () => null)));
             Info("Add-in started");
         }
 

@@ -15,7 +15,7 @@ using Newtonsoft.Json.Linq;
 using Pelbedex.TM1.API;
 using Pelbedex.TM1.AI.Tools.Slice;
 using App.ButtonMigration;
-using Tm1Rest = App.ButtonMigration.C;
+using Tm1Rest = App.ButtonMigration.AgentToolHelpers;
 
 namespace Pelbedex.TM1.AI.Tools.Explorer
 {

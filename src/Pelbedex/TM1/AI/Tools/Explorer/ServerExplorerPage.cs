@@ -8,6 +8,7 @@
 using System;
 using System.Threading.Tasks;
 using Pelbedex.TM1.UI;
+using Pelbedex.TM1.AI.Agent;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

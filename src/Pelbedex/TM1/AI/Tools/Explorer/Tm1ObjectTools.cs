@@ -20,6 +20,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using Messages = global::Localization.Messages;
+using C = App.ButtonMigration.AgentToolHelpers;
 
 namespace Pelbedex.TM1.AI.Tools.Explorer
 {
