@@ -22,6 +22,18 @@ namespace Pelbedex.TM1
             return "#CONNECT";
         }
 
+        public static string ErrorConnect(string instance)
+        {
+            return ErrorConnect();
+        }
+
+        /// <summary>The cell whose worksheet function is computing.</summary>
+        public static ExcelCell CallingCell()
+        {
+            Range cell = (Range)ExcelDnaUtil.Caller;
+            return new ExcelCell { WorksheetName = cell.Worksheet.Name, Address = cell.Address[false, false], Row = cell.Row, Column = cell.Column };
+        }
+
         /// <summary>The argument texts of the formula's outer call; a quoted text loses its quotes.</summary>
         public static List<string> ExtractFormulaParameters(string formula)
         {

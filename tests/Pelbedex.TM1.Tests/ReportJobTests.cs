@@ -1,0 +1,60 @@
+using System.IO;
+using ExcelHost;
+using Microsoft.Office.Interop.Excel;
+using Xunit;
+
+namespace Pelbedex.TM1.Tests
+{
+    [Collection("TM1 server")]
+    public class ReportJobTests
+    {
+        private static Host Start()
+        {
+            var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
+            host.Run("new");
+            return host;
+        }
+
+        private static Range Cell(Host host, string address) => ((Worksheet)host.Excel.ActiveSheet).Range[address];
+
+        [Fact]
+        public void MdxFormRefusesWhileTheLicenceIsInvalidAndBehindTheGateChecksItsServer()
+        {
+            var host = Start();
+            host.Run("type K1 =MDXFORM(\"1\",\"Nowhere\",\"SELECT {} ON 0 FROM [Sales]\")");
+            host.Run("calc");
+            Assert.Null(Cell(host, "K1").Value2);
+            License saved = AddIn.License;
+            AddIn.License = new License { IsValid = true };
+            try
+            {
+                host.Run("calc");
+                Assert.Equal("#VALUE!", Cell(host, "K1").Value2);
+            }
+            finally
+            {
+                AddIn.License = saved;
+            }
+            host.Run("quit");
+        }
+
+        [Fact]
+        public void MdxFormWithoutAnIdIsAnErrorAtTheCallingCell()
+        {
+            var host = Start();
+            host.Run("type K2 =MDXFORM(\"\",\"Sample\",\"SELECT {} ON 0 FROM [Sales]\")");
+            License saved = AddIn.License;
+            AddIn.License = new License { IsValid = true };
+            try
+            {
+                host.Run("calc");
+                Assert.Equal("#VALUE!", Cell(host, "K2").Value2);
+            }
+            finally
+            {
+                AddIn.License = saved;
+            }
+            host.Run("quit");
+        }
+    }
+}
