@@ -18,6 +18,22 @@ namespace Pelbedex.TM1.Tests
         private static Range Cell(Host host, string address) => ((Worksheet)host.Excel.ActiveSheet).Range[address];
 
         [Fact]
+        public void OnCalculateTheStartClearsAReportAreaBelowItsFormulaRow()
+        {
+            var host = Start();
+            host.Run("type A20 =MDXFORM(\"R1\",\"Sample\",\"SELECT {[Month].[Jan]} ON 0, {[Region].[France]} ON 1 FROM [Sales]\")");
+            host.Run("type A21 old");
+            host.Run("type B23 old");
+            Worksheet sheet = (Worksheet)host.Excel.ActiveSheet;
+            sheet.Names.Add("TM1REFRESH_R1", sheet.Range["A20:C23"]);
+            host.Run("calc");
+            Assert.Null(Cell(host, "A21").Value2);
+            Assert.Null(Cell(host, "B23").Value2);
+            Assert.StartsWith("=MDXFORM(", (string)Cell(host, "A20").Formula);
+            host.Run("quit");
+        }
+
+        [Fact]
         public void MdxFormRefusesWhileTheLicenceIsInvalidAndBehindTheGateChecksItsServer()
         {
             var host = Start();

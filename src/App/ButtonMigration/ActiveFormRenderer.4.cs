@@ -79,7 +79,7 @@ namespace App.ButtonMigration
                 Trace("ApplyStyle - {0}", style.Key);
 
                 Range rngCopy = styledRange[style.Key];
-                rngCopy = rngCopy.Resize(rngCopy.Rows.Count, (startColumnToAppend - rngCopy.Column));
+                rngCopy = rngCopy.Resize[rngCopy.Rows.Count, (startColumnToAppend - rngCopy.Column)];
 
                 Trace("ApplyStyle - Copy {0}");
                 styledRange[style.Key].Copy();

@@ -52,6 +52,7 @@ namespace App.ButtonMigration
 
         private static Dictionary<string, List<string>> formRegisteredFormNamesServerDic = new Dictionary<string, List<string>>();
         private static Dictionary<string, List<string>> columnLabelsByView = new Dictionary<string, List<string>>();
+        private static Dictionary<string, List<string>> rowLabelsByView = new Dictionary<string, List<string>>();
         private static Dictionary<string, string> displayNames = new Dictionary<string, string>();
         private static List<string> pendingKeys = new List<string>();
         private static Dictionary<string, string> aliasMap = new Dictionary<string, string>();

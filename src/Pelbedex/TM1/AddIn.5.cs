@@ -55,6 +55,11 @@ namespace Pelbedex.TM1
                 application.SheetActivate += Addin.PulseReporter.ReportWorksheet;
             });
             application.SheetChange += OnSheetChange;
+            Start("report refresh and drill", () =>
+            {
+                application.SheetCalculate += RefreshReports;
+                application.SheetBeforeDoubleClick += DrillReport;
+            });
             Start("TM1 REST tools", () => AI.Assistant.Tools.Register(new AI.Tools.Arc.ArcToolExecutor()));
             Info("Add-in started");
         }
@@ -73,6 +78,8 @@ namespace Pelbedex.TM1
             application.SheetActivate -= Addin.PulseReporter.ReportWorksheet;
             Start("Pulse sending", Addin.LogForwarder.D);
             application.SheetChange -= OnSheetChange;
+            application.SheetCalculate -= RefreshReports;
+            application.SheetBeforeDoubleClick -= DrillReport;
             Info("Add-in closed");
         }
 
@@ -97,6 +104,16 @@ namespace Pelbedex.TM1
         private static void OnSheetChange(object sheet, Range target)
         {
             WorksheetChange_Internal(target);
+        }
+
+        private static void RefreshReports(object sheet)
+        {
+            App.ButtonMigration.ActiveFormRenderer.RefreshSheet((Worksheet)sheet);
+        }
+
+        private static void DrillReport(object sheet, Range target, ref bool cancel)
+        {
+            cancel = App.ButtonMigration.ActiveFormRenderer.TryDrillAtCell((Worksheet)sheet, target.Row, target.Column);
         }
     }
 }

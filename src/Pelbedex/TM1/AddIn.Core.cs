@@ -19,6 +19,8 @@ namespace Pelbedex.TM1
 
         public static License AddinInfo => License;
 
+        public static License bgr => License;
+
         /// <summary>The selected cell's formula as it was before an edit (the write-back puts it back).</summary>
         private static string formula = "";
 

@@ -15,7 +15,7 @@ namespace Pelbedex.TM1.AF
 
         public int Column { get; set; }
 
-        public Member Member { get; set; }
+        public API.Member Member { get; set; }
 
         public int RptRowID { get; set; }
 
@@ -29,7 +29,7 @@ namespace Pelbedex.TM1.AF
 
         public int CellColumn { get; set; }
 
-        public ActiveFormElement(bool drillable, string address, Member member, int column, int rowId, string sheetRow, string viewID)
+        public ActiveFormElement(bool drillable, string address, API.Member member, int column, int rowId, string sheetRow, string viewID)
         {
             this.Drillable = drillable;
             this.Address = address;

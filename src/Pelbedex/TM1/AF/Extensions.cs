@@ -42,7 +42,7 @@ namespace Pelbedex.TM1.AF
             {
                 // Any earlier dictionary at the same address is replaced, so members from a
                 // previous query are dropped, not merged.
-                ActiveFormRenderer.MembersByDimension[addresses[k]] = new Dictionary<string, Member>();
+                ActiveFormRenderer.MembersByDimension[addresses[k]] = new Dictionary<string, API.Member>();
             }
 
             for (int i = 0; i < rows; i++)
