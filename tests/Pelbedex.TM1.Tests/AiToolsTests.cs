@@ -27,5 +27,32 @@ namespace Pelbedex.TM1.Tests
             Assert.Contains("TM1 returned 404", Call("rest_access", "{method:'GET', path:'/Nothing', instance:'Sample'}").Error);
             host.Run("quit");
         }
+
+        [Fact]
+        public void AnAddressSplitsIntoItsSheetWithoutQuotesAndTheLocalPart()
+        {
+            WriteTools.SplitSheetAndLocal("'Q1 Data'!B2", out string sheet, out string local);
+            Assert.Equal(("Q1 Data", "B2"), (sheet, local));
+            WriteTools.SplitSheetAndLocal("B2:C3", out sheet, out local);
+            Assert.Equal((null, "B2:C3"), (sheet, local));
+            WriteTools.SplitSheetAndLocal("!A1", out sheet, out local);
+            Assert.Equal((null, "A1"), (sheet, local));
+        }
+
+        [Fact]
+        public void AWrittenNumberBecomesANumberAndOtherTextStaysText()
+        {
+            Assert.Equal(1.5d, WriteTools.CoerceScalar("1.5"));
+            Assert.Equal("abc", WriteTools.CoerceScalar("abc"));
+        }
+
+        [Fact]
+        public void AHexColourBecomesTheBgrNumberAndAnythingElseIsRefused()
+        {
+            Assert.True(FormatTools.TryParseOleColor("#1F4E79", out int ole));
+            Assert.Equal(0x794E1F, ole);
+            Assert.False(FormatTools.TryParseOleColor("1F4E7", out ole));
+            Assert.False(FormatTools.TryParseOleColor("GG0000", out ole));
+        }
     }
 }

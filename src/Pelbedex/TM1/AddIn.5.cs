@@ -19,6 +19,11 @@ namespace Pelbedex.TM1
 
         public static Settings AddinOptions => Settings;
 
+        public static Settings TM1() => Settings;
+
+        /// <summary>The connection whose UrlInUse is the Arc server.</summary>
+        public static Settings GetActiveConnection() => Settings;
+
         public static SettingsManager SettingsManager { get; } = new SettingsManager();
 
         /// <summary>
@@ -56,6 +61,7 @@ namespace Pelbedex.TM1
             });
             application.SheetChange += OnSheetChange;
             Start("TM1 REST tools", () => AI.Assistant.Tools.Register(new AI.Tools.Arc.ArcToolExecutor()));
+            Start("Excel tools", () => AI.Assistant.Tools.Register(new AI.Tools.Excel.ExcelToolExecutor()));
             Info("Add-in started");
         }
 

@@ -70,7 +70,7 @@ namespace Pelbedex.TM1
             DBParametersCached.Clear();
             formula = Convert.ToString(((Range)target.Cells[1, 1]).Formula);
             CellQueryData = formula;
-            activeFormula = formula.StartsWith("=" + TM1.Formula.DBR, StringComparison.OrdinalIgnoreCase) ? GetDBFormulaFromExcelFormula(target.Worksheet.Application, formula, ((Range)target.Cells[1, 1]).Value2) : null;
+            activeFormula = formula.StartsWith("=" + Pelbedex.TM1.Formula.DBR, StringComparison.OrdinalIgnoreCase) ? GetDBFormulaFromExcelFormula(target.Worksheet.Application, formula, ((Range)target.Cells[1, 1]).Value2) : null;
         }
     }
 

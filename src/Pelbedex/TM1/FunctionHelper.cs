@@ -169,5 +169,11 @@ namespace Pelbedex.TM1
             text = text.Trim();
             return text.Length > 1 && text.StartsWith("\"") && text.EndsWith("\"") ? text.Substring(1, text.Length - 2).Replace("\"\"", "\"") : text;
         }
+
+        /// <summary>Empties the per-formula cache of evaluated arguments, so the next read evaluates them again.</summary>
+        public static void ClearArgumentEvaluationCache()
+        {
+            AddIn.DBParametersCached.Clear();
+        }
     }
 }

@@ -4,6 +4,10 @@
  */
 using System;
 using System.Globalization;
+using System.Threading.Tasks;
+using System.Windows.Interop;
+using System.Windows.Media;
+using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
 
 namespace Pelbedex.TM1
@@ -40,6 +44,34 @@ namespace Pelbedex.TM1
         public static string ToLowerAndRemoveSpaces(string text)
         {
             return text?.Replace(" ", "").ToLowerInvariant();
+        }
+
+        /// <summary>The column letters of a 1-based column number: 1 is A, 27 is AA.</summary>
+        public static string NumberToColumnLetter(int column)
+        {
+            string letters = "";
+            for (; column > 0; column = (column - 1) / 26)
+                letters = (char)('A' + (column - 1) % 26) + letters;
+            return letters;
+        }
+
+        /// <summary>Runs the function on Excel's macro queue; the task ends with its result or its exception.</summary>
+        public static Task<T> RunAsMacro<T>(Func<T> function)
+        {
+            var tcs = new TaskCompletionSource<T>();
+            ExcelAsyncUtil.QueueAsMacro(() =>
+            {
+                try { tcs.SetResult(function()); }
+                catch (Exception ex) { tcs.SetException(ex); }
+            });
+            return tcs.Task;
+        }
+
+        /// <summary>Draws the window without the graphics card. The window comes as object: no WPF type in Helper's signatures, which the start loads.</summary>
+        public static void EnableSoftwareRendering(object window)
+        {
+            if (System.Windows.PresentationSource.FromVisual((Visual)window) is HwndSource source)
+                source.CompositionTarget.RenderMode = RenderMode.SoftwareOnly;
         }
     }
 }

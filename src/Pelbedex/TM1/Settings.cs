@@ -105,6 +105,19 @@ namespace Pelbedex.TM1
         {
             return JsonConvert.DeserializeObject<Settings>(File.ReadAllText(Path.Combine(folder, FileName)));
         }
+
+        /// <summary>Best-practice review: the highlight colours (HTML hex); the two BestPracticeCheck colours, when set, replace the defaults.</summary>
+        public string HighlightBackgroundColourDefaultValue { get; set; } = "#FFFF00";
+
+        public string HighlightFontColourDefaultValue { get; set; } = "#FF0000";
+
+        public string BestPracticeCheckBackgroundColour { get; set; }
+
+        public string BestPracticeCheckFontColour { get; set; }
+
+        /// <summary>The name the highlight reads its default colours by (AddIn.TM1().Configurations).</summary>
+        [JsonIgnore]
+        public Settings Configurations => this;
     }
 
     public class InstanceSettings

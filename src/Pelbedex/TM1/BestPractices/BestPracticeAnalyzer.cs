@@ -48,6 +48,12 @@ namespace Pelbedex.TM1.BestPractices
         public const string IdDuplicateDbra = "duplicate-dbra";
         public const string IdOrphanSubnm = "orphan-subnm";
 
+        // The ids under the names the reviewer's Fix button reads: pick a master, clear the cell, switch to DBRW.
+        public const string RuleBestPracticesOnlyId = IdDuplicateSubnm;
+        public const string RuleBestCalculationOrderId = IdDuplicateDbra;
+        public const string RuleCreateNewVariableId = IdOrphanSubnm;
+        public const string RuleBestApiCallsId = IdDbrInsteadOfDbrw;
+
         /// <summary>
         /// Case-insensitive on the id, so IsBuiltinRuleId("Multiple-DB") is true; AddBuiltin looks
         /// labels up here with the indexer, which throws for an unlisted id.

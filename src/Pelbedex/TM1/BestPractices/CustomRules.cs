@@ -15,6 +15,7 @@ using System.Text.RegularExpressions;
 using Pelbedex.TM1.UI;
 using RestSharp;
 using YamlDotNet.Serialization;
+using YamlDotNet.Serialization.NamingConventions;
 
 namespace Pelbedex.TM1.BestPractices
 {
