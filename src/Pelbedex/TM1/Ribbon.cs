@@ -20,6 +20,7 @@ namespace Pelbedex.TM1
             { "TraceRules", AddIn.TraceRules },
             { "CellAudit", AddIn.CellAudit },
             { "PasteFromClipboard", Addin.ClipboardFormulaPaster.PasteFromClipboard },
+            { "BestPracticeReview", () => UI.BestPracticeReviewerDialog.Open(AI.Tools.Excel.ExcelToolExecutor.GetExcelApplication().ActiveSheet as Microsoft.Office.Interop.Excel.Worksheet, out _) },
         };
 
         public override string GetCustomUI(string RibbonID)

@@ -74,8 +74,8 @@ namespace Pelbedex.TM1.BestPractices
                         SavedFontColorIndex = Convert.ToInt32(range.Font.ColorIndex),
                     });
 
-                    range.Interior.Color = ColorTranslator.FromHtml(backgroundHex);
-                    range.Font.Color = ColorTranslator.FromHtml(fontHex);
+                    range.Interior.Color = ColorTranslator.ToOle(ColorTranslator.FromHtml(backgroundHex));
+                    range.Font.Color = ColorTranslator.ToOle(ColorTranslator.FromHtml(fontHex));
                 }
                 catch (Exception exception)
                 {
