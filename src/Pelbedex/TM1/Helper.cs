@@ -73,5 +73,16 @@ namespace Pelbedex.TM1
             if (System.Windows.PresentationSource.FromVisual((Visual)window) is HwndSource source)
                 source.CompositionTarget.RenderMode = RenderMode.SoftwareOnly;
         }
+
+        /// <summary>The action buttons of the sheet: the JSON list kept in its custom property (the name the button migrator writes it under).</summary>
+        public static System.Collections.Generic.List<Button.TM1Action> GetTM1Actions(Worksheet worksheet)
+        {
+            foreach (CustomProperty property in worksheet.CustomProperties)
+            {
+                if (property.Name == Localization.Messages.fd())
+                    return Newtonsoft.Json.JsonConvert.DeserializeObject<System.Collections.Generic.List<Button.TM1Action>>((string)property.Value);
+            }
+            return new System.Collections.Generic.List<Button.TM1Action>();
+        }
     }
 }

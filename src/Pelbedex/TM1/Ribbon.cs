@@ -21,6 +21,7 @@ namespace Pelbedex.TM1
             { "CellAudit", AddIn.CellAudit },
             { "PasteFromClipboard", Addin.ClipboardFormulaPaster.PasteFromClipboard },
             { "BestPracticeReview", () => UI.BestPracticeReviewerDialog.Open(AI.Tools.Excel.ExcelToolExecutor.GetExcelApplication().ActiveSheet as Microsoft.Office.Interop.Excel.Worksheet, out _) },
+            { "MigrateButtons", () => System.Windows.MessageBox.Show(App.ButtonMigration.WorkbookButtonMigrator.ProcessActiveWorkbook(AI.Tools.Excel.ExcelToolExecutor.GetExcelApplication(), out _)) },
         };
 
         public override string GetCustomUI(string RibbonID)

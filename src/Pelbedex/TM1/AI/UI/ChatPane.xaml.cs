@@ -153,7 +153,7 @@ namespace Pelbedex.TM1.AI.UI
 
 		private async void OnConfirmClick(object sender, RoutedEventArgs e)
 		{
-			if (!(sender is Button button))
+			if (!(sender is System.Windows.Controls.Button button))
 			{
 				return;
 			}
