@@ -175,5 +175,13 @@ namespace Pelbedex.TM1
         {
             AddIn.DBParametersCached.Clear();
         }
+
+        /// <summary>The kind of the TM1 function that the formula (or a call fragment without "=") starts with; NONE for any other.</summary>
+        public static FunctionType CheckFormulaType(string formula)
+        {
+            string text = (formula ?? "").TrimStart('=', ' ');
+            int open = text.IndexOf('(');
+            return open > 0 && Enum.TryParse(text.Substring(0, open).Trim(), true, out FunctionType type) && type.ToString() == text.Substring(0, open).Trim().ToUpperInvariant() ? type : FunctionType.NONE;
+        }
     }
 }

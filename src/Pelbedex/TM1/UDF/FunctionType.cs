@@ -12,6 +12,7 @@ namespace Pelbedex.TM1.UDF
         SUBNM,
         TM1RPTROW,
         TM1RPTVIEW,
-        NONE
+        NONE,
+        DBS, DBSW, DBSS, DBSA, DBRA
     }
 }

@@ -11,7 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using Pelbedex.TM1.UI;
-using Pelbedex.TM1.DB.CellAuditQuery;
+using static Pelbedex.TM1.DB.CellAuditQuery;
 using NLog;
 using NLog.Targets;
 using System.ComponentModel;
