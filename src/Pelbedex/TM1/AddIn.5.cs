@@ -21,6 +21,8 @@ namespace Pelbedex.TM1
 
         public static Settings TM1() => Settings;
 
+        public static Settings Config() => Settings;
+
         /// <summary>The connection whose UrlInUse is the Arc server.</summary>
         public static Settings GetActiveConnection() => Settings;
 

@@ -183,5 +183,11 @@ namespace Pelbedex.TM1
             int open = text.IndexOf('(');
             return open > 0 && Enum.TryParse(text.Substring(0, open).Trim(), true, out FunctionType type) && type.ToString() == text.Substring(0, open).Trim().ToUpperInvariant() ? type : FunctionType.NONE;
         }
+
+        /// <summary>The members of a virtual consolidation body without their brackets: "[a] + [b]" gives a, b.</summary>
+        public static IList<string> SplitConsolidationTrimBrackets(string text)
+        {
+            return SplitConsolidation(text).Members.ConvertAll(member => member.Trim('[', ']'));
+        }
     }
 }

@@ -118,6 +118,9 @@ namespace Pelbedex.TM1
         /// <summary>The name the highlight reads its default colours by (AddIn.TM1().Configurations).</summary>
         [JsonIgnore]
         public Settings Configurations => this;
+
+        /// <summary>Cell audit: a DBRW argument that names a subset is audited as that subset.</summary>
+        public bool? SupportSubsetsInDBRW { get; set; }
     }
 
     public class InstanceSettings

@@ -164,7 +164,7 @@ namespace Pelbedex.TM1.UI
             tm1InstanceName = null;
             tm1CubeName = null;
             parseResult = null;
-            formulaType = FunctionType.NONE;
+            this.formulaType = FunctionType.NONE;
             metadataUdf = null;
             IsSubnm = false;
             IsDbra = false;
