@@ -189,5 +189,12 @@ namespace Pelbedex.TM1
         {
             return SplitConsolidation(text).Members.ConvertAll(member => member.Trim('[', ']'));
         }
+
+        /// <summary>Logs that the server could not be reached and gives the connect error value.</summary>
+        public static string ErrorConnect(string instance)
+        {
+            AddIn.Error("Could not connect to the TM1 server '{0}'", instance);
+            return ErrorConnect();
+        }
     }
 }

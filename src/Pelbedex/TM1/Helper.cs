@@ -84,5 +84,18 @@ namespace Pelbedex.TM1
             }
             return new System.Collections.Generic.List<Button.TM1Action>();
         }
+
+        /// <summary>A copy of the object that shares nothing with it (through JSON).</summary>
+        public static T DeepCopy<T>(T value)
+        {
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(Newtonsoft.Json.JsonConvert.SerializeObject(value));
+        }
+
+        /// <summary>The value of a cell reference such as Sheet1!A1; text that is no reference comes back as it is.</summary>
+        public static string EvaluateExcelReference(string text)
+        {
+            object value = ((Application)ExcelDnaUtil.Application).Evaluate(text);
+            return value is string || value is double ? Convert.ToString(value, CultureInfo.InvariantCulture) : text;
+        }
     }
 }
