@@ -19,6 +19,13 @@ namespace Pelbedex.TM1
 
         public static Settings AddinOptions => Settings;
 
+        public static Settings TM1() => Settings;
+
+        public static Settings Config() => Settings;
+
+        /// <summary>The connection whose UrlInUse is the Arc server.</summary>
+        public static Settings GetActiveConnection() => Settings;
+
         public static SettingsManager SettingsManager { get; } = new SettingsManager();
 
         /// <summary>
@@ -61,6 +68,7 @@ namespace Pelbedex.TM1
                 application.SheetBeforeDoubleClick += DrillReport;
             });
             Start("TM1 REST tools", () => AI.Assistant.Tools.Register(new AI.Tools.Arc.ArcToolExecutor()));
+            Start("Excel tools", () => AI.Assistant.Tools.Register(new AI.Tools.Excel.ExcelToolExecutor()));
             Start("MCP tools", () => AI.Assistant.Tools.Register(new AI.Tools.Mcp.McpToolExecutor(() => Settings.UrlInUse, () => null)));
             Info("Add-in started");
         }

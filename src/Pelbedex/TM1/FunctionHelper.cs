@@ -26,11 +26,6 @@ namespace Pelbedex.TM1
             catch (System.Resources.MissingManifestResourceException) { return null; }
         }
 
-        public static string ErrorConnect(string instance)
-        {
-            return ErrorConnect();
-        }
-
         /// <summary>The cell whose worksheet function is computing.</summary>
         public static ExcelCell CallingCell()
         {
@@ -184,6 +179,33 @@ namespace Pelbedex.TM1
         {
             text = text.Trim();
             return text.Length > 1 && text.StartsWith("\"") && text.EndsWith("\"") ? text.Substring(1, text.Length - 2).Replace("\"\"", "\"") : text;
+        }
+
+        /// <summary>Empties the per-formula cache of evaluated arguments, so the next read evaluates them again.</summary>
+        public static void ClearArgumentEvaluationCache()
+        {
+            AddIn.DBParametersCached.Clear();
+        }
+
+        /// <summary>The kind of the TM1 function that the formula (or a call fragment without "=") starts with; NONE for any other.</summary>
+        public static FunctionType CheckFormulaType(string formula)
+        {
+            string text = (formula ?? "").TrimStart('=', ' ');
+            int open = text.IndexOf('(');
+            return open > 0 && Enum.TryParse(text.Substring(0, open).Trim(), true, out FunctionType type) && type.ToString() == text.Substring(0, open).Trim().ToUpperInvariant() ? type : FunctionType.NONE;
+        }
+
+        /// <summary>The members of a virtual consolidation body without their brackets: "[a] + [b]" gives a, b.</summary>
+        public static IList<string> SplitConsolidationTrimBrackets(string text)
+        {
+            return SplitConsolidation(text).Members.ConvertAll(member => member.Trim('[', ']'));
+        }
+
+        /// <summary>Logs that the server could not be reached and gives the connect error value.</summary>
+        public static string ErrorConnect(string instance)
+        {
+            AddIn.Error("Could not connect to the TM1 server '{0}'", instance);
+            return ErrorConnect();
         }
     }
 }
