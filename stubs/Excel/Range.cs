@@ -104,6 +104,9 @@ namespace Microsoft.Office.Interop.Excel
                         : value is string s && s.StartsWith("=") ? Refs.Move(s, r - a.R1, c - a.C1) : value);
         }
 
+        // The stand-in calculates no formulas (the host works out the values of the registered functions).
+        public dynamic Calculate() => null;
+
         // Host hook: stores the value the host worked out for each formula cell of the range, keeping the formula.
         public void SetCalculatedValue(object value)
         {

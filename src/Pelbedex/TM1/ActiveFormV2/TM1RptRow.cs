@@ -46,6 +46,7 @@ namespace Pelbedex.TM1.ActiveFormV2
         public Boolean Drill { get { return drill; } set { drill = value; } }
         public String Value { get { return value; } set { this.value = value; } }
         public String Expression { get { return expression; } set { expression = value; } }
+        public IMember RowMember { get; set; }
 
         public String HierarchyExpression
         {
