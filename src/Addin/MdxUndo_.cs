@@ -38,7 +38,7 @@ namespace Addin
             if (request == null) return;
             // Title, Caption and Footer fill the slots where RollbackSteps passes server, workbook
             // and cube, so these must agree or the entries are never found.
-            var value = WorksheetHelper.TakeTake(thisApp, request.Title, request.Caption, request.Footer, request.FirstRow, request.LastRow);
+            var value = WorksheetHelper.GetFormFingerprint(thisApp, request.Title, request.Caption, request.Footer, request.FirstRow, request.LastRow);
             if (value == null) return; // error: no take
             var cubeKey = CubeKey(request.Title, request.Caption, request.Footer);
             if (!Entries.TryGetValue(cubeKey, out var operations)) Entries[cubeKey] = operations = new List<CacheEntry>();
@@ -70,7 +70,7 @@ namespace Addin
             var peak = operations[operations.Count - 1];
             // Only the newest snapshot is compared; a mismatch discards the whole history for this
             // key.
-            if (WorksheetHelper.TakeTake(thisApp, server, workbook, cube, peak.Request.FirstRow, peak.Request.LastRow)
+            if (WorksheetHelper.GetFormFingerprint(thisApp, server, workbook, cube, peak.Request.FirstRow, peak.Request.LastRow)
                 != peak.Value)
             {
                 operations.Clear();
@@ -81,7 +81,7 @@ namespace Addin
             {
                 var item = operations[operations.Count - 1];
                 operations.RemoveAt(operations.Count - 1);
-                WorksheetHelper.Restore(thisApp, item.Request, false);
+                WorksheetHelper.RestoreState(thisApp, item.Request, false);
                 redo.Add(item);
             }
             MdxFormSink.Rebuild(thisApp, server, workbook);
