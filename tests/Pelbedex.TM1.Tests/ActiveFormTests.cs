@@ -22,8 +22,8 @@ namespace Pelbedex.TM1.Tests
 
         private static ExcelCell At(int row, int column) => new ExcelCell { Row = row, Column = column };
 
-        // A form as its view formula describes it: the view cell, one row and one column header,
-        // and the data range below them. (Titles are Pelbedex.TM1.Member, whose pattern is a hidden
+        // A form laid out as the report expects: the view cell at B3, the column header five rows
+        // below it at C8, the row header and the data from row 9. (Titles are Pelbedex.TM1.Member, whose pattern is a hidden
         // text: the type does not initialise here.)
         private static ActiveForm Form(Worksheet sheet)
         {
@@ -31,7 +31,7 @@ namespace Pelbedex.TM1.Tests
             {
                 ID = "F1",
                 TM1RptView = new TM1RptView(At(3, 2), "Sample", "Sales", ZeroSuppressionOptions.ZeroSuppressionOnRow, new object[0]),
-                TM1RptDataRange = sheet.Range["B10:D12"]
+                TM1RptDataRange = sheet.Range["C9:D12"]
             };
             form.TM1RptRows.Add(new TM1RptRow(At(9, 2), "Sales", "Region", "Region", null, null, null, false, " {[Region].[Region].[France]} ", 0, true));
             form.TM1RptColumns.Add(new TM1RptColumn { Cell = At(8, 3), Dimension = "Month", MDX = "{[Month].[Month].[Jan]}" });
@@ -55,7 +55,7 @@ namespace Pelbedex.TM1.Tests
             Assert.Equal("{[Region].[Region].[France]}", state.Query.Rows.Single().Set);
             Assert.Equal("Month", state.Query.Columns.Single().Hierarchy);
             Assert.True(state.IsDirty);
-            Assert.Equal(10, state.ColumnOffset);
+            Assert.Equal(9, state.ColumnOffset);
             Assert.Equal(3, state.ColumnLimit);
         }
 
@@ -100,6 +100,35 @@ namespace Pelbedex.TM1.Tests
 
             form.NoResults = true;
             Assert.Null(ActiveFormMdxBuilder.BuildReportRequest(sheet, form, out error));
+        }
+
+        [Fact]
+        public void TheLayoutCheckWantsHeadersInPlaceAndNoOtherFormOverlapping()
+        {
+            Worksheet sheet = Sheet();
+            ActiveForm form = Form(sheet);
+            SliceState state = ActiveFormMdxBuilder.BuildReportRequest(sheet, form, out string error);
+            Assert.Null(ActiveFormMdxBuilder.CheckReportLayout(sheet, form, state));
+
+            form.TM1RptColumns[0].Cell = At(7, 3);
+            Assert.Contains("F1", ActiveFormMdxBuilder.CheckReportLayout(sheet, form, state));
+            form.TM1RptColumns[0].Cell = At(8, 3);
+
+            string key = ActiveFormMdxBuilder.SheetFullPath(sheet);
+            var other = new ActiveForm { ID = "F2", TM1RptView = new TM1RptView(At(5, 8), "Sample", "Sales", ZeroSuppressionOptions.NoZeroSuppression, new object[0]) };
+            ActiveForm.ActiveForms[key] = new System.Collections.Concurrent.ConcurrentDictionary<string, ActiveForm>();
+            ActiveForm.ActiveForms[key]["F1"] = form;
+            ActiveForm.ActiveForms[key]["F2"] = other;
+            try
+            {
+                Assert.Contains("F2", ActiveFormMdxBuilder.CheckReportLayout(sheet, form, state));
+                other.TM1RptView.Cell = At(20, 2);
+                Assert.Null(ActiveFormMdxBuilder.CheckReportLayout(sheet, form, state));
+            }
+            finally
+            {
+                ActiveForm.ActiveForms.TryRemove(key, out _);
+            }
         }
 
         [Fact]
