@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Pelbedex.TM1.API;
-using Pelbedex.TM1.AI.Core;
 using Pelbedex.TM1.AI.Tools.Slice;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

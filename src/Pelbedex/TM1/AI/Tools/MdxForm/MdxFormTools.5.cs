@@ -193,7 +193,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
 		/// Moves one dimension to rows, columns or headers, optionally limiting it to the named
 		/// elements.
 		/// </summary>
-		static async Task<ActionOutcome> ApplyLayoutAsync(FormContext context, JObject args)
+		static async Task<ActionOutcome> ApplyTitleAsync(FormContext context, JObject args)
 		{
 			string dimensionName = ResolveElementName(context, (string)args[Localization.Messages.wc()]);
 			// The axis is matched after trimming and lowercasing, so spacing and case do not

@@ -15,7 +15,7 @@ namespace Pelbedex.TM1.AI.Tools.Slice
     /// dimension each axis carries and which member sits in which sheet cell,
     /// plus resolution of a requested element against the live hierarchy.
     /// </summary>
-    public static class AfColumnHelper
+    public static partial class AfColumnHelper
     {
         /// <summary>
         /// Picks the cellset axes that best match the Active Form's data range:

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using Pelbedex.TM1.AI.Infrastructure;
 
 namespace Pelbedex.TM1.AI.Tools.Slice
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 
 using Pelbedex.TM1.API;
-using Pelbedex.TM1.AI.Helpers;
-using Pelbedex.TM1.AI.Services;
 
 namespace Pelbedex.TM1.AI.Tools.Slice
 {

@@ -57,6 +57,10 @@ namespace Pelbedex.TM1.AI.Tools.Slice
             _handlers[definition.Name] = handler;
         }
 
+        internal void Register(ToolDefinition definition, Func<ToolCall, Task<ToolResult>> handler) => RegisterTool(definition, handler);
+
+        internal void Add(ToolDefinition definition, Func<ToolCall, Task<ToolResult>> handler) => RegisterTool(definition, handler);
+
         public IEnumerable<ToolDefinition> GetTools()
         {
             return _tools;
