@@ -19,6 +19,7 @@ namespace Addin
         public int Depth;
         public bool ShowTotals;
         public bool IsHidden;
+        public string a; // the display attribute of the axis members; null shows their names
 
         public AxisOptions()
         {

@@ -24,5 +24,25 @@ namespace Pelbedex.TM1
                 }
             }
         }
+
+        // A rebuild redraws the active forms of the sheet from the server, then recalculates it.
+        public static void RebuildSheet()
+        {
+            Worksheet sheet = (Worksheet)((Application)ExcelDnaUtil.Application).ActiveSheet;
+            App.ButtonMigration.ActiveFormRenderer.RefreshSheet(sheet);
+            sheet.Calculate();
+        }
+
+        public static void RebuildAllSheets()
+        {
+            foreach (Workbook book in ((Application)ExcelDnaUtil.Application).Workbooks)
+            {
+                foreach (Worksheet sheet in book.Worksheets)
+                {
+                    App.ButtonMigration.ActiveFormRenderer.RefreshSheet(sheet);
+                    sheet.Calculate();
+                }
+            }
+        }
     }
 }

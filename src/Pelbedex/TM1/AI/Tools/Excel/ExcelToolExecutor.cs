@@ -62,5 +62,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
         internal static Application App => GetExcelApplication();
 
         internal static Application Excel() => GetExcelApplication();
+
+        internal static Application GetApplication() => GetExcelApplication();
     }
 }

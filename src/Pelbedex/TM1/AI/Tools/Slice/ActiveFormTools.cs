@@ -12,6 +12,7 @@ using Pelbedex.TM1.ActiveFormV2;
 using Pelbedex.TM1.API;
 using ExcelDna.Integration;
 using Newtonsoft.Json.Linq;
+using Tuple = System.Tuple;
 
 namespace Pelbedex.TM1.AI.Tools.Slice
 {

@@ -28,7 +28,7 @@ namespace Pelbedex.TM1.AI.Tools.Slice
     /// over each target dimension, collects their candidates, de-dups, and
     /// either auto-picks a confident winner or returns ranked suggestions.
     /// </summary>
-    public static class ResolveElementTool
+    public static partial class ResolveElementTool
     {
         /// <summary>
         /// One dimension and hierarchy to search, plus the members already on that axis, which are
