@@ -41,7 +41,7 @@ namespace Pelbedex.TM1.AI.Tools.Slice
                     }
                     // If the report view or its title list is missing, the result is an empty
                     // titles array rather than an error.
-                    var titles = form.TM1RptView != null && form.TM1RptView.Titles != null ? form.TM1RptView.Titles : new System.Collections.Generic.List<Pelbedex.BLL.Member>();
+                    var titles = form.TM1RptView != null && form.TM1RptView.Titles != null ? form.TM1RptView.Titles : new System.Collections.Generic.List<Pelbedex.TM1.Member>();
                     var result = new JObject
                     {
                         [@"titles"] = new JArray(titles.Select(t => (JToken)t.MemberToString()))
@@ -108,15 +108,15 @@ namespace Pelbedex.TM1.AI.Tools.Slice
                         return;
                     }
                     var crossDrill = new Pelbedex.TM1.ActiveFormV2.CrossDrill();
-                    crossDrill.Titles = new System.Collections.Generic.List<Pelbedex.BLL.Member>();
-                    crossDrill.TitlesFromRows = new System.Collections.Generic.List<Pelbedex.BLL.Member>();
+                    crossDrill.Titles = new System.Collections.Generic.List<Pelbedex.TM1.Member>();
+                    crossDrill.TitlesFromRows = new System.Collections.Generic.List<Pelbedex.TM1.Member>();
                     int i = 0;
                     // Each member of the selected row tuple is pinned as a title and also recorded
                     // as coming from the rows. Hierarchies are taken by position, so member i
                     // pairs with hierarchy i.
                     foreach (var element in form.Cellset.Axes[1].Tuples[clickedRow].Members)
                     {
-                        var _member = new Pelbedex.BLL.Member(((Pelbedex.TM1.API.NameResult)form.Cellset.Axes[1].Hierarchies[i].Dimension).Name, ((Pelbedex.TM1.API.NameResult)form.Cellset.Axes[1].Hierarchies[i]).Name, element.Name);
+                        var _member = new Pelbedex.TM1.Member(((Pelbedex.TM1.API.NameResult)form.Cellset.Axes[1].Hierarchies[i].Dimension).Name, ((Pelbedex.TM1.API.NameResult)form.Cellset.Axes[1].Hierarchies[i]).Name, element.Name);
                         crossDrill.Titles.Add(_member);
                         crossDrill.TitlesFromRows.Add(_member);
                         // Padding ends up holding the indent of the last member in the tuple.
