@@ -29,6 +29,10 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
         /// .COLS, .DATA and .BACKUPS after the id.
         /// </summary>
         private const string Prefix = "MDXFORM";
+        // Prefixes of the names a rendered form's slice, slicer and slicer label carry, followed by the form id.
+        public const string NameSlice = "MDXFORMSLICE.";
+        public const string NameSlicer = "MDXFORMSLICER.";
+        public const string NameSlicerLabel = "MDXFORMSLICERLABEL.";
         /// <summary>
         /// Captures the first double-quoted argument of the first CellGetN, CellGetS or DimSiz
         /// call, ignoring case; the group allows doubled quotes, which is how a quote is written
