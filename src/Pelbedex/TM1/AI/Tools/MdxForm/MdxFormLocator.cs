@@ -198,7 +198,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
         {
             // Counts any name prefixed MDXFORM., part names included, without checking the anchor
             // formula, so it can be true where Find returns no block.
-            return SheetNames(sheet).Keys.Any(n => n.StartsWith(Prefix + ".", StringComparison.OrdinalIgnoreCase));
+            return SheetNames(sheet).Keys.Any(n => n.StartsWith(NameSlice, StringComparison.OrdinalIgnoreCase));
         }
 
         public static Dictionary<string, Range> SheetNames(Worksheet sheet)
