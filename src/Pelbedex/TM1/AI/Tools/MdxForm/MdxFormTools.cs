@@ -351,6 +351,8 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
                 get { return names; }
                 private set { names = value; }
             }
+
+            public List<string> Aliases() => Names;
         }
 
         /// <summary>

@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+using ExcelDna.Integration;
+using Microsoft.Office.Interop.Excel;
+using Pelbedex.TM1.API;
+
+namespace Pelbedex.TM1.AI.Tools.MdxForm
+{
+    public static partial class MdxFormTools
+    {
+        /// <summary>The running Excel application the forms are written into.</summary>
+        private static Application ExcelApplication() => (Application)ExcelDnaUtil.Application;
+
+        /// <summary>The state of one form build (BuildMdxAsync): the cube asked for, the query and its MDX, and where Render put the form.</summary>
+        private sealed partial class ExpectedNameMatcher
+        {
+            public string ExpectedName;
+            public string Label;
+            public Instance Instance;
+            /// <summary>The cube name that matched ExpectedName.</summary>
+            public string Description;
+            /// <summary>The aliases written beside the form.</summary>
+            public List<string> Items;
+            /// <summary>The MDX text of the form.</summary>
+            public string Key;
+            public MdxQuery Query;
+            /// <summary>The number of title rows (headers of the parsed form), 0 for none.</summary>
+            public int Depth;
+            public int EndIndex;
+            public FormArguments Arguments;
+
+            internal bool Matches(string name) => EqualsIgnoreCase(name, ExpectedName);
+        }
+    }
+}
