@@ -370,7 +370,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
         /// Success leaves Result null and sets result.Query. The two axes and the title specs share
         /// one seen-dimensions set, so a dimension may appear only once across the whole view.
         /// </summary>
-        private static async Task<BuildResult> LoadViewAsync(Instance server, string cube, JObject request)
+        internal static async Task<BuildResult> LoadViewAsync(Instance server, string cube, JObject request)
         {
             BuildResult result = new BuildResult();
             string[] cubeDimensions;

@@ -114,7 +114,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
 		/// Adds elements when isAdding is true and removes them otherwise, always within one
 		/// dimension on rows or columns.
 		/// </summary>
-		static async Task<ActionOutcome> ApplyOptionsAsync(FormContext context, JObject args, bool isAdding)
+		internal static async Task<ActionOutcome> ApplyOptionsAsync(FormContext context, JObject args, bool isAdding)
 		{
 			DimensionMatcher matcher = new DimensionMatcher();
 			List<string> requestedNames = ToStringList(args[Localization.Messages.qD()]);
@@ -193,7 +193,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
 		/// Moves one dimension to rows, columns or headers, optionally limiting it to the named
 		/// elements.
 		/// </summary>
-		static async Task<ActionOutcome> ApplyTitleAsync(FormContext context, JObject args)
+		internal static async Task<ActionOutcome> ApplyTitleAsync(FormContext context, JObject args)
 		{
 			string dimensionName = ResolveElementName(context, (string)args[Localization.Messages.wc()]);
 			// The axis is matched after trimming and lowercasing, so spacing and case do not
@@ -279,7 +279,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
 		/// Sets a header filter to one element, or removes a header when the remove argument is a
 		/// JSON boolean true.
 		/// </summary>
-		static async Task<ActionOutcome> ApplyFiltersAsync(FormContext context, JObject args)
+		internal static async Task<ActionOutcome> ApplyFiltersAsync(FormContext context, JObject args)
 		{
 			string elementName = (string)args[Localization.Messages.RW()];
 			string dimensionName = ResolveElementName(context, (string)args[Localization.Messages.wc()]);

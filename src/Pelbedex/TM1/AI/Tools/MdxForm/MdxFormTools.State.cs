@@ -10,6 +10,23 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
         /// <summary>The running Excel application the forms are written into.</summary>
         private static Application ExcelApplication() => (Application)ExcelDnaUtil.Application;
 
+        /// <summary>An outcome that ends the edit with the given result.</summary>
+        private static ActionOutcome WrapResult(ToolResult result) => new ActionOutcome { Result = result };
+
+        /// <summary>An outcome that ends the edit with a note and writes nothing (the query is unchanged).</summary>
+        private static ActionOutcome WrapMessage(string message) => new ActionOutcome { Succeeded = true, Message = message };
+
+        /// <summary>Puts the edited query on the context; RunWithContextAsync then writes it to the form with the summary.</summary>
+        private static ActionOutcome ReplaceQuery(FormContext context, MdxQuery query, string summary)
+        {
+            context.Query = query;
+            return new ActionOutcome { Message = summary };
+        }
+
+        /// <summary>The edit context of a loaded form: its instance and a copy of its query to edit.</summary>
+        private static FormContext CreateContext(CheckOutcome source) =>
+            new FormContext { Instance = source.Instance, Selection = source, Query = source.Query()?.Clone() };
+
         /// <summary>The state of one form build (BuildMdxAsync): the cube asked for, the query and its MDX, and where Render put the form.</summary>
         private sealed partial class ExpectedNameMatcher
         {

@@ -365,9 +365,9 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
             public ParsedForm Parsed;
             public string Error;
 
-            public MdxQuery Query
+            public MdxQuery Query()
             {
-                get { return Parsed != null ? Parsed.Query : null; }
+                return Parsed != null ? Parsed.Query : null;
             }
         }
 

@@ -17,7 +17,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Pelbedex.TM1.AI.Tools.MdxForm {
 	public static partial class MdxFormTools {
-		private static async Task<ActionOutcome> ApplyLayoutAsync(FormContext context, JObject args) {
+		internal static async Task<ActionOutcome> ApplyLayoutAsync(FormContext context, JObject args) {
 			// The flag is set only when the argument is a JSON boolean true, so a missing value or
 			// a string such as "true" means an exchange of two members.
 			var swap = (args[Localization.Messages.SwapProperty()] as JValue)?.Value is true;
