@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Messages = Localization.Messages;
+using Tuple = System.Tuple;
 
 namespace Pelbedex.TM1.AI.Tools.MdxForm
 {

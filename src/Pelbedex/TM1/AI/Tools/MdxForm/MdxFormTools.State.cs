@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
 using Pelbedex.TM1.API;
@@ -26,6 +27,17 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
         /// <summary>The edit context of a loaded form: its instance and a copy of its query to edit.</summary>
         private static FormContext CreateContext(CheckOutcome source) =>
             new FormContext { Instance = source.Instance, Selection = source, Query = source.Query()?.Clone() };
+
+        /// <summary>The element name a resolved axis target stands for.</summary>
+        private static string WrapMessage(Slice.AfColumnHelper.AxisTarget target) => target.Element;
+
+        /// <summary>The dimension of the context's query (rows, columns or headers) that the given name names, ignoring case; else the name itself.</summary>
+        private static string ResolveElementName(FormContext context, string name)
+        {
+            if (name == null || context.Query == null) return name;
+            var dims = context.Query.Columns.Concat(context.Query.Rows).Select(f => f.Dimension).Concat(context.Query.Headers.Select(h => h.Dimension));
+            return dims.FirstOrDefault(d => EqualsIgnoreCase(d, name.Trim())) ?? name;
+        }
 
         /// <summary>The state of one form build (BuildMdxAsync): the cube asked for, the query and its MDX, and where Render put the form.</summary>
         private sealed partial class ExpectedNameMatcher

@@ -16,6 +16,7 @@ using Pelbedex.TM1.AI;
 using Pelbedex.TM1.AI.Tools.Slice;
 using Newtonsoft.Json.Linq;
 using Messages = Localization.Messages;
+using Tuple = System.Tuple;
 
 namespace Pelbedex.TM1.AI.Tools.MdxForm
 {
@@ -386,6 +387,9 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
             {
                 Names = new List<string>();
             }
+
+            public List<string> Elements() => Names;
+            public List<string> ElementNames() => Names;
 
             public List<string> Names
             {

@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using Pelbedex.TM1.API;
 using Pelbedex.TM1.AI.Tools.Slice;
 using Newtonsoft.Json.Linq;
+using Tuple = System.Tuple;
 
 namespace Pelbedex.TM1.AI.Tools.MdxForm {
 	public static partial class MdxFormTools {
