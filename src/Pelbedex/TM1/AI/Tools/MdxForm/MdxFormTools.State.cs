@@ -11,6 +11,9 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
         /// <summary>The running Excel application the forms are written into.</summary>
         private static Application ExcelApplication() => (Application)ExcelDnaUtil.Application;
 
+        /// <summary>The refusal the form tools give while the licence is not valid.</summary>
+        internal static string BuildStatusText() => "The MDX form tools need a valid licence.";
+
         /// <summary>An outcome that ends the edit with the given result.</summary>
         private static ActionOutcome WrapResult(ToolResult result) => new ActionOutcome { Result = result };
 

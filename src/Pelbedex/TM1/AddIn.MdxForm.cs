@@ -4,6 +4,9 @@ namespace Pelbedex.TM1
 {
     public partial class AddIn
     {
+        /// <summary>The licence, under the name the MDX-form style tool reads it by.</summary>
+        public static License BridgeGuard => License;
+
         /// <summary>Frees rows 1 to 9 for the form markers: inserts rows at the top until the sheet's content starts at row 10, and returns how many rows it inserted.</summary>
         public static int A(Worksheet sheet)
         {
