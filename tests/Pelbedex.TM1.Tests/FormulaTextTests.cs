@@ -21,13 +21,13 @@ namespace Pelbedex.TM1.Tests
             Assert.Equal(new List<string> { "\"a,b\"", "F(1, 2)", "C3" }, FormulaParts.CallArgs("SUBNM(\"a,b\", F(1, 2), C3)", "SUBNM"));
             Assert.Null(FormulaParts.CallArgs("SUBNMX(1)", "SUBNM"));
             Assert.Null(FormulaParts.CallArgs("F(a) & F(b)", "F"));
-            Assert.Equal("{SUBNM(1, , new)}", FormulaParts.ReplaceCallArg("SUBNM(1)", "SUBNM", 2, "new"));
+            Assert.Equal("=SUBNM(1, , new)", FormulaParts.ReplaceCallArg("=SUBNM(1)", "SUBNM", 2, "new"));
         }
 
         [Fact]
         public void FormulaPartsSplitsConcatenationsAndUnquotesLiterals()
         {
-            Assert.Equal(new List<string> { "A1", "\"x & y\"", "B2" }, FormulaParts.Concat("{A1 & \"x & y\" & B2"));
+            Assert.Equal(new List<string> { "A1", "\"x & y\"", "B2" }, FormulaParts.Concat("=A1 & \"x & y\" & B2"));
             Assert.Equal("a\"b", FormulaParts.StringLiteral("\"a\"\"b\""));
             Assert.Null(FormulaParts.StringLiteral("\"a\"b\""));
             Assert.Equal("\"a\"\"b\"", FormulaParts.Quote("a\"b"));

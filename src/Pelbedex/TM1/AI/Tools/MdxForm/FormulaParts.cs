@@ -2,8 +2,8 @@
  * Takes apart and rebuilds the text of cell formulas: the arguments of a single function call, the
  * terms of an & concatenation, and double-quoted literals. All splitting goes through SplitTop. It
  * ignores separators inside quoted text and inside parentheses or braces, and it skips quoted runs
- * with EndOfString, where a doubled quote is an escape. Only a leading brace is removed before
- * parsing, and ReplaceCallArg writes its result wrapped in braces again.
+ * with EndOfString, where a doubled quote is an escape. Only a leading equals sign is removed before
+ * parsing, and ReplaceCallArg writes its result with the equals sign again.
  */
 using System.Collections.Generic;
 using System.Text;
@@ -74,14 +74,14 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
 
             // The function name keeps its casing from the formula, and arguments are rejoined with
             // ", ", so their original spacing is not kept.
-            return "{" + body.Substring(0, function.Length) + "("
-                + string.Join(", ", args) + ")}";
+            return "=" + body.Substring(0, function.Length) + "("
+                + string.Join(", ", args) + ")";
         }
 
         //   the parts of a & f1 & f2 ... formula, braces off
         public static List<string> Concat(string formula)
         {
-            // Example: {A1 & B2 yields A1 and B2. An & inside a quoted literal or parentheses does
+            // Example: =A1 & B2 yields A1 and B2. An & inside a quoted literal or parentheses does
             // not split.
             return SplitTop(Unbrace(formula), '&');
         }
@@ -144,8 +144,8 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
         {
             string body = (formula ?? string.Empty).Trim();
 
-            // Only a leading brace is removed; anything at the end is left in place.
-            if (!body.StartsWith("{"))
+            // Only a leading equals sign is removed; anything at the end is left in place.
+            if (!body.StartsWith("="))
             {
                 return body;
             }
