@@ -275,6 +275,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
             public long RowOffset;
             public long ColumnOffset;
             public string Summary;
+            public string Message { get { return Summary; } set { Summary = value; } }
 
             internal bool IsRenderedRef()
             {

@@ -354,6 +354,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
             }
 
             public List<string> Aliases() => Names;
+            public List<string> Notes() => Names;
         }
 
         /// <summary>
