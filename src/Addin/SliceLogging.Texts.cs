@@ -1,17 +1,12 @@
 // Accessor for the string resource Addin.SliceLogging; the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace Addin
 {
     internal static class SliceLogging
     {
-        static readonly ResourceManager resources = new ResourceManager("Addin.SliceLogging", typeof(SliceLogging).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("Addin.SliceLogging");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string PushedContextSource => Read(nameof(PushedContextSource));
         public static string FallbackContextSource => Read(nameof(FallbackContextSource));

@@ -1,17 +1,12 @@
 // Accessor for the string resource Localization.Messages; the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace Localization
 {
     internal static class Messages
     {
-        static readonly ResourceManager resources = new ResourceManager("Localization.Messages", typeof(Messages).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("Localization.Messages");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string @and() => Read(nameof(@and));
         public static string @do() => Read(nameof(@do));

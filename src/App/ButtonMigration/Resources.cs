@@ -1,17 +1,12 @@
 // Accessor for the string resource App.ButtonMigration.Resources; the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace App.ButtonMigration
 {
     internal static class Resources
     {
-        static readonly ResourceManager resources = new ResourceManager("App.ButtonMigration.Resources", typeof(Resources).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("App.ButtonMigration.Resources");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string NavigationExecuteActiveFormError1 => Read(nameof(NavigationExecuteActiveFormError1));
         public static string NavigationExecuteActiveFormError1_0 => Read(nameof(NavigationExecuteActiveFormError1_0));
@@ -57,13 +52,9 @@ namespace App.ButtonMigration
 
         internal static class Constants
         {
-            static readonly ResourceManager resources = new ResourceManager("App.ButtonMigration.Resources.Constants", typeof(Constants).Assembly);
+            static readonly Localization.ResourceText resources = new Localization.ResourceText("App.ButtonMigration.Resources.Constants");
 
-            static string Read(string name)
-            {
-                try { return resources.GetString(name); }
-                catch (MissingManifestResourceException) { return null; }
-            }
+            static string Read(string name) => resources.Read(name);
 
             public static string ConstantNull => Read(nameof(ConstantNull));
             public static string ConstantIndentLevels => Read(nameof(ConstantIndentLevels));

@@ -1,17 +1,12 @@
 // Accessor for the string resource App.FormulaWriteBack.AddInConstants; the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace App.FormulaWriteBack
 {
     internal static class AddInConstants
     {
-        static readonly ResourceManager resources = new ResourceManager("App.FormulaWriteBack.AddInConstants", typeof(AddInConstants).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("App.FormulaWriteBack.AddInConstants");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string G => Read(nameof(G));
         public static string E => Read(nameof(E));

@@ -6,7 +6,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Resources;
 using Microsoft.Office.Interop.Excel;
 using Pelbedex.TM1.DB;
 
@@ -37,7 +36,7 @@ namespace Pelbedex.TM1
 
         private static readonly NotificationCentral notificationCentral = new NotificationCentral();
 
-        private static readonly ResourceManager texts = new ResourceManager("Pelbedex.TM1.AddIn", typeof(AddIn).Assembly);
+        private static readonly Localization.ResourceText texts = new Localization.ResourceText("Pelbedex.TM1.AddIn");
 
         /// <summary>Texts of the resource Pelbedex.TM1.AddIn, which is not in this repository: null.</summary>
         public static string VirtualExpressionPrefix => Text(nameof(VirtualExpressionPrefix));
@@ -60,11 +59,7 @@ namespace Pelbedex.TM1
             return GetDBFormulaFromExcelFormula(cell.Worksheet.Application, Convert.ToString(cell.Formula), cell.Value2);
         }
 
-        private static string Text(string name)
-        {
-            try { return texts.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        private static string Text(string name) => texts.Read(name);
 
         /// <summary>Keeps the selected cell's formula and, for a cube-cell formula, its request.</summary>
         private static void KeepSelectedFormula(Range target)

@@ -1,17 +1,12 @@
 // Accessor for the string resource Pelbedex.TM1.Constants; the resource is not in this repository, so each member returns null, except the constants whose values the code itself states.
-using System.Resources;
 
 namespace Pelbedex.TM1
 {
     internal static class Constants
     {
-        static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.Constants", typeof(Constants).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("Pelbedex.TM1.Constants");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string BestPracticeCheckHighlightBackgroundColour => Read(nameof(BestPracticeCheckHighlightBackgroundColour));
         public static string BestPracticeCheckHighlightFontColour => Read(nameof(BestPracticeCheckHighlightFontColour));

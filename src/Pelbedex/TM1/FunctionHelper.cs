@@ -17,14 +17,10 @@ namespace Pelbedex.TM1
 {
     public static class FunctionHelper
     {
-        private static readonly System.Resources.ResourceManager texts = new System.Resources.ResourceManager("Pelbedex.TM1.FunctionHelper", typeof(FunctionHelper).Assembly);
+        private static readonly Localization.ResourceText texts = new Localization.ResourceText("Pelbedex.TM1.FunctionHelper");
 
         /// <summary>The text a TM1 function answers when its server is not connected; from a resource that is not in this repository (null).</summary>
-        public static string ErrorConnect()
-        {
-            try { return texts.GetString(nameof(ErrorConnect)); }
-            catch (System.Resources.MissingManifestResourceException) { return null; }
-        }
+        public static string ErrorConnect() => texts.Read(nameof(ErrorConnect));
 
         /// <summary>The cell whose worksheet function is computing.</summary>
         public static ExcelCell CallingCell()

@@ -1,17 +1,12 @@
 // Accessor for the string resource Pelbedex.TM1.Utils (the button editor's texts); the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace Pelbedex.TM1
 {
     internal static class Utils
     {
-        static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.Utils", typeof(Utils).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("Pelbedex.TM1.Utils");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string GetDefault() => Read(nameof(GetDefault));
         public static string GetNew() => Read(nameof(GetNew));

@@ -1,17 +1,12 @@
 // Accessor for the string resource Pelbedex.TM1.Properties.Resources; the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace Pelbedex.TM1.Properties
 {
     internal static class Resources
     {
-        static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.Properties.Resources", typeof(Resources).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("Pelbedex.TM1.Properties.Resources");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string tool_add_descendants_to_active_form_json => Read(nameof(tool_add_descendants_to_active_form_json));
         public static string tool_add_descendants_to_active_form_description => Read(nameof(tool_add_descendants_to_active_form_description));

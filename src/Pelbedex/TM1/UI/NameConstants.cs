@@ -1,17 +1,12 @@
 // Accessor for the string resource Pelbedex.TM1.UI.NameConstants; the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace Pelbedex.TM1.UI
 {
     internal static class NameConstants
     {
-        static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.UI.NameConstants", typeof(NameConstants).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("Pelbedex.TM1.UI.NameConstants");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string Z => Read(nameof(Z));
     }

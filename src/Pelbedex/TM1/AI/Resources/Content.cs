@@ -1,17 +1,12 @@
 // Accessor for the string resource Pelbedex.TM1.AI.Resources.Content; the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace Pelbedex.TM1.AI.Resources
 {
     internal static class Content
     {
-        static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.AI.Resources.Content", typeof(Content).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("Pelbedex.TM1.AI.Resources.Content");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string slice_resolve_reason_name => Read(nameof(slice_resolve_reason_name));
         public static string model_placeholder_description => Read(nameof(model_placeholder_description));

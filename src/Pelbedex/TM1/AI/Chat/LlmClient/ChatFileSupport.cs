@@ -1,17 +1,12 @@
 // Accessor for the string resource Pelbedex.TM1.AI.Chat.LlmClient.ChatFileSupport; the resource is not in this repository, so each member returns null, except the constants whose values the code itself states.
-using System.Resources;
 
 namespace Pelbedex.TM1.AI.Chat.LlmClient
 {
     internal static class ChatFileSupport
     {
-        static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.AI.Chat.LlmClient.ChatFileSupport", typeof(ChatFileSupport).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("Pelbedex.TM1.AI.Chat.LlmClient.ChatFileSupport");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public const string Xlsx = ".xlsx";
         public const string Xlsm = ".xlsm";

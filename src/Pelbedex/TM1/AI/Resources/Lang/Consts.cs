@@ -1,17 +1,12 @@
 // Accessor for the string resource Pelbedex.TM1.AI.Resources.Lang.Consts; the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace Pelbedex.TM1.AI.Resources.Lang
 {
     internal static class Consts
     {
-        static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.AI.Resources.Lang.Consts", typeof(Consts).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("Pelbedex.TM1.AI.Resources.Lang.Consts");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string TOOL_RESOLVE_ELEMENT_NAME => Read(nameof(TOOL_RESOLVE_ELEMENT_NAME));
         public static string TOOL_RESOLVE_ELEMENT_DESCRIPTION => Read(nameof(TOOL_RESOLVE_ELEMENT_DESCRIPTION));

@@ -1,17 +1,12 @@
 // Accessor for the string resource Pelbedex.TM1.AI.Tools.MdxForm.Resources; the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace Pelbedex.TM1.AI.Tools.MdxForm
 {
     internal static class Resources
     {
-        static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.AI.Tools.MdxForm.Resources", typeof(Resources).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("Pelbedex.TM1.AI.Tools.MdxForm.Resources");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string CELLSET_CREATE => Read(nameof(CELLSET_CREATE));
         public static string EMPTY_THREAD_SANDED_ID => Read(nameof(EMPTY_THREAD_SANDED_ID));

@@ -1,17 +1,12 @@
 // Accessor for the string resource Pelbedex.TM1.AI.Tools.Slice.Aa; the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace Pelbedex.TM1.AI.Tools.Slice
 {
     internal static class Aa
     {
-        static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.AI.Tools.Slice.Aa", typeof(Aa).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("Pelbedex.TM1.AI.Tools.Slice.Aa");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string catalog_cubes => Read(nameof(catalog_cubes));
         public static string cubes_desc => Read(nameof(cubes_desc));

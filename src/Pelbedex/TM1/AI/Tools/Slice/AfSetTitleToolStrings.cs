@@ -1,17 +1,12 @@
 // Accessor for the string resource Pelbedex.TM1.AI.Tools.Slice.AfSetTitleToolStrings; the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace Pelbedex.TM1.AI.Tools.Slice
 {
     internal static class AfSetTitleToolStrings
     {
-        static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.AI.Tools.Slice.AfSetTitleToolStrings", typeof(AfSetTitleToolStrings).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("Pelbedex.TM1.AI.Tools.Slice.AfSetTitleToolStrings");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string SchemaJson() => Read(nameof(SchemaJson));
         public static string ToolName() => Read(nameof(ToolName));

@@ -1,17 +1,12 @@
 // Accessor for the string resource Pelbedex.TM1.AI.Tools.Slice.AiToolCatalog; the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace Pelbedex.TM1.AI.Tools.Slice
 {
     internal static class AiToolCatalog
     {
-        static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.AI.Tools.Slice.AiToolCatalog", typeof(AiToolCatalog).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("Pelbedex.TM1.AI.Tools.Slice.AiToolCatalog");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string ResolveElement => Read(nameof(ResolveElement));
         public static string ResolveElementDescription => Read(nameof(ResolveElementDescription));
@@ -24,13 +19,9 @@ namespace Pelbedex.TM1.AI.Tools.Slice
 
         internal static class Field
         {
-            static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.AI.Tools.Slice.AiToolCatalog.Field", typeof(Field).Assembly);
+            static readonly Localization.ResourceText resources = new Localization.ResourceText("Pelbedex.TM1.AI.Tools.Slice.AiToolCatalog.Field");
 
-            static string Read(string name)
-            {
-                try { return resources.GetString(name); }
-                catch (MissingManifestResourceException) { return null; }
-            }
+            static string Read(string name) => resources.Read(name);
 
             public static string Phrase => Read(nameof(Phrase));
             public static string Instance => Read(nameof(Instance));

@@ -1,17 +1,12 @@
 // Accessor for the string resource Pelbedex.TM1.AI.Tools.Slice.GLOBAL; the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace Pelbedex.TM1.AI.Tools.Slice
 {
     internal static class GLOBAL
     {
-        static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.AI.Tools.Slice.GLOBAL", typeof(GLOBAL).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("Pelbedex.TM1.AI.Tools.Slice.GLOBAL");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string toolInsertName => Read(nameof(toolInsertName));
         public static string resAfInsertDesc => Read(nameof(resAfInsertDesc));

@@ -1,17 +1,12 @@
 // Accessor for the string resource Pelbedex.TM1.AI.Tools.Slice.SLICE_LOC; the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace Pelbedex.TM1.AI.Tools.Slice
 {
     internal static class SLICE_LOC
     {
-        static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.AI.Tools.Slice.SLICE_LOC", typeof(SLICE_LOC).Assembly);
+        static readonly Localization.ResourceText resources = new Localization.ResourceText("Pelbedex.TM1.AI.Tools.Slice.SLICE_LOC");
 
-        static string Read(string name)
-        {
-            try { return resources.GetString(name); }
-            catch (MissingManifestResourceException) { return null; }
-        }
+        static string Read(string name) => resources.Read(name);
 
         public static string AfPivotParamsJson => Read(nameof(AfPivotParamsJson));
         public static string AfPivotToolName => Read(nameof(AfPivotToolName));

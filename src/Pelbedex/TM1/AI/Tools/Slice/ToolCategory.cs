@@ -1,5 +1,4 @@
 // Accessor for the string resource Pelbedex.TM1.AI.Tools.Slice.ToolCategory; the resource is not in this repository, so each member returns null.
-using System.Resources;
 
 namespace Pelbedex.TM1.AI.Tools.Slice
 {
@@ -7,13 +6,9 @@ namespace Pelbedex.TM1.AI.Tools.Slice
     {
         internal static class ToolCategoryConstants
         {
-            static readonly ResourceManager resources = new ResourceManager("Pelbedex.TM1.AI.Tools.Slice.ToolCategory.ToolCategoryConstants", typeof(ToolCategoryConstants).Assembly);
+            static readonly Localization.ResourceText resources = new Localization.ResourceText("Pelbedex.TM1.AI.Tools.Slice.ToolCategory.ToolCategoryConstants");
 
-            static string Read(string name)
-            {
-                try { return resources.GetString(name); }
-                catch (MissingManifestResourceException) { return null; }
-            }
+            static string Read(string name) => resources.Read(name);
 
             public static string SliceToolCategoryName => Read(nameof(SliceToolCategoryName));
         }
