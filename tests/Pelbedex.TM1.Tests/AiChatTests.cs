@@ -8,6 +8,8 @@ using Pelbedex.TM1.AI.Chat;
 using Pelbedex.TM1.AI.Llm;
 using Pelbedex.TM1.AI.Tools;
 using Pelbedex.TM1.API;
+using ExcelDna.Integration;
+using ExcelHost;
 using Xunit;
 
 namespace Pelbedex.TM1.Tests
@@ -145,6 +147,29 @@ namespace Pelbedex.TM1.Tests
             AddIn.Settings = Settings.Load(Path.GetDirectoryName(typeof(AddIn).Assembly.Location));
             var instance = new Instance("Any", "http://127.0.0.1:9/api/v1", "u", "p");
             Assert.Equal("You said: Sum up A1:B3", instance.ArcAssistantRequest("", "Sum up A1:B3", 0, 1f));
+        }
+
+        private class Confirm : IConfirmationCallback
+        {
+            public Task<bool> ConfirmAsync(ToolCall call, ToolDefinition def) => Task.FromResult(true);
+        }
+
+        [Fact]
+        public void AChatTurnThroughTheToolsOfTheStartListsTheSheetsAndWritesACell()
+        {
+            var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
+            host.Run("new");
+            var chat = new ChatOrchestrator(LlmClientFactory.Create(arc.Url), AI.Assistant.Tools, new Confirm()) { PermissionMode = Prefs.ModeAsk };
+            var history = new ChatHistory();
+            // The Excel tools run as queued macros: the turn goes on while the host runs them.
+            foreach (string text in new[] { "call list_sheets", "call write_cell_data address=Sheet1!B2 value=42" })
+            {
+                Task turn = chat.SendAsync(text, history, d => { });
+                while (!turn.Wait(10)) ExcelAsyncUtil.RunQueuedMacros();
+            }
+            Assert.Contains(history.Messages, m => m.Role == ChatRole.Assistant && m.Content != null && m.Content.StartsWith("list_sheets returned") && m.Content.Contains("Sheet1"));
+            Assert.Equal(42d, ((Microsoft.Office.Interop.Excel.Worksheet)host.Excel.ActiveSheet).Range["B2"].Value2);
+            host.Run("quit");
         }
     }
 }

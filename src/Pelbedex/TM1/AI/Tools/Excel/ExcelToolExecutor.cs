@@ -22,15 +22,22 @@ namespace Pelbedex.TM1.AI.Tools.Excel
 
         public ExcelToolExecutor()
         {
-            ReadTools.Register(this);
-            ExploreTools.Register(this);
-            WriteTools.Register(this);
-            FormatTools.Register(this);
-            ConditionalFormatTools.Register(this);
-            AuditTools.Register(this);
-            SheetTools.Register(this);
-            ChartTools.Register(this);
-            PdfExportTools.Register(this);
+            Family(ReadTools.Register);
+            Family(ExploreTools.Register);
+            Family(WriteTools.Register);
+            Family(FormatTools.Register);
+            Family(ConditionalFormatTools.Register);
+            Family(AuditTools.Register);
+            Family(SheetTools.Register);
+            Family(ChartTools.Register);
+            Family(PdfExportTools.Register);
+        }
+
+        /// <summary>Runs one family's registration; a family that stops (a tool name or schema that is a hidden text) is logged and the others still register.</summary>
+        private void Family(System.Action<ExcelToolExecutor> register)
+        {
+            try { register(this); }
+            catch (System.Exception ex) { AddIn.Error(ex, "Tool family {0} did not register", register.Method.DeclaringType.Name); }
         }
 
         internal void AddTool(ToolDefinition def, System.Func<ToolCall, Task<ToolResult>> handler)

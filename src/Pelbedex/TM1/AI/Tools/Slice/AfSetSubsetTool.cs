@@ -290,7 +290,7 @@ namespace Pelbedex.TM1.AI.Tools.Slice
 			// leaves the earlier removals and additions in place.
 			foreach (string s in toRemove)
 			{
-				ToolResult r = await AfAxisEditor.RemoveMemberAsync(s, atTop);
+				ToolResult r = await AfAxisEditor.InvokeRowAxisTool(s, atTop);
 				if (!r.Success)
 				{
 					string err = r.Error ?? r.Content ?? "";
@@ -302,7 +302,7 @@ namespace Pelbedex.TM1.AI.Tools.Slice
 			}
 			foreach (string s in toAdd)
 			{
-				ToolResult r = await AfAxisEditor.AddMemberAsync(s, atTop);
+				ToolResult r = await AfAxisEditor.InvokeColumnAxisTool(s, atTop);
 				if (!r.Success)
 				{
 					string err = r.Error ?? r.Content ?? "";

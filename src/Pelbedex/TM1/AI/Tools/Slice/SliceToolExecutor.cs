@@ -34,18 +34,29 @@ namespace Pelbedex.TM1.AI.Tools.Slice
         /// </summary>
         public SliceToolExecutor()
         {
-            FormulaTools.Register(this);
-            ActiveFormTools.Register(this);
-            CatalogTools.Register(this);
-            RefreshTools.Register(this);
-            DrillThroughTools.Register(this);
-            CrossDrillTools.Register(this);
-            ActiveFormStructureTools.Register(this);
-            AfAddDescendantsTool.Register(this);
-            AfAddSectionTool.Register(this);
-            ResolveElementTool.Register(this);
-            ConditionalFormatTool.Register(this);
-            FormToolHandlers.RegisterSliceTools(this);
+            Family(FormulaTools.Register);
+            Family(ActiveFormTools.Register);
+            Family(CatalogTools.Register);
+            Family(RefreshTools.Register);
+            Family(DrillThroughTools.Register);
+            Family(CrossDrillTools.Register);
+            Family(ActiveFormStructureTools.Register);
+            Family(AfAddDescendantsTool.Register);
+            Family(AfAddSectionTool.Register);
+            Family(ResolveElementTool.Register);
+            Family(ConditionalFormatTool.Register);
+            Family(FormToolHandlers.RegisterSliceTools);
+            Family(AfAxisEditor.Register);
+            Family(AfSetTitleTool.Register);
+            Family(AfSetSubsetTool.Register);
+            Family(AfPivotTool.Register);
+        }
+
+        /// <summary>Runs one family's registration; a family that stops (a tool name or schema that is a hidden text) is logged and the others still register.</summary>
+        private void Family(System.Action<SliceToolExecutor> register)
+        {
+            try { register(this); }
+            catch (System.Exception ex) { AddIn.Error(ex, "Tool family {0} did not register", register.Method.DeclaringType.Name); }
         }
 
         internal void RegisterTool(ToolDefinition definition, Func<ToolCall, Task<ToolResult>> handler)
