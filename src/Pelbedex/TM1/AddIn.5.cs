@@ -70,6 +70,10 @@ namespace Pelbedex.TM1
             Start("TM1 REST tools", () => AI.Assistant.Tools.Register(new AI.Tools.Arc.ArcToolExecutor()));
             Start("Excel tools", () => AI.Assistant.Tools.Register(new AI.Tools.Excel.ExcelToolExecutor()));
             Start("MCP tools", () => AI.Assistant.Tools.Register(new AI.Tools.Mcp.McpToolExecutor(() => Settings.UrlInUse, () => null)));
+            // The window that hosts the Server Explorer page (IApp) belongs to the host application and is not part of the add-in: the explorer tools find none and say so.
+            Start("TM1 explorer tools", () => AI.Assistant.Tools.Register(new AI.Tools.Explorer.ExplorerToolExecutor(new AI.Tools.Explorer.ServerExplorerPage(() => null))));
+            Start("Slice tools", () => AI.Assistant.Tools.Register(new AI.Tools.Slice.SliceToolExecutor()));
+            Start("MDX form tools", () => AI.Assistant.Tools.Register(new AI.Tools.MdxForm.MdxFormToolExecutor()));
             Info("Add-in started");
         }
 

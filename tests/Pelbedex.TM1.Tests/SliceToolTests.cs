@@ -1,0 +1,80 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ExcelHost;
+using Newtonsoft.Json.Linq;
+using Pelbedex.TM1.AI;
+using Pelbedex.TM1.AI.Tools;
+using Pelbedex.TM1.AI.Tools.Slice;
+using Pelbedex.TM1.API;
+using Xunit;
+
+namespace Pelbedex.TM1.Tests
+{
+    [Collection("TM1 server")]
+    public class SliceToolTests
+    {
+        // A tool's handler may queue its Excel work as a macro: the host runs the queue while the call waits.
+        private static ToolResult Call(string name, string arguments)
+        {
+            var call = Assistant.Tools.ExecuteAsync(new ToolCall { Id = "t", Name = name, Arguments = JObject.Parse(arguments) });
+            while (!call.Wait(10)) ExcelDna.Integration.ExcelAsyncUtil.RunQueuedMacros();
+            return call.Result;
+        }
+
+        [Fact]
+        public void TheCatalogToolsOfTheStartListTheServersCubesViewsDimensionsAndElements()
+        {
+            var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
+            Assert.Contains("Sales", Call("list_cubes", "{instance:'Sample'}").Content);
+            Assert.Contains("Overview", Call("list_views", "{instance:'Sample', cube:'sales'}").Content);
+            string dimensions = Call("get_cube_dimensions", "{instance:'Sample', cube:'Sales'}").Content;
+            Assert.True(dimensions.IndexOf("Region") < dimensions.IndexOf("Month") && dimensions.IndexOf("Month") < dimensions.IndexOf("Measure"));
+            string elements = Call("get_hierarchy_elements", "{instance:'Sample', dimension:'Region', filter:'EUR'}").Content;
+            Assert.Contains("France", elements);
+            Assert.DoesNotContain("USA", elements);
+            Assert.False(Call("list_views", "{instance:'Sample', cube:'Nothing'}").Success);
+            host.Run("quit");
+        }
+
+        [Fact]
+        public void TheFormEditsRefuseWhenNoFormIsAtTheSelection()
+        {
+            var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
+            host.Run("new");
+            host.Run("select B2");
+            Assert.Contains("dimensionName", Call("af_set_subset", "{elements:['France'], action:'add'}").Error);
+            Assert.Contains("no active form", Call("af_set_subset", "{dimensionName:'Region', elements:['France'], action:'add'}").Error);
+            Assert.False(Call("cross_drill_report", "{title:'Region:Region:World'}").Success);
+            Assert.False(Call("list_drillthroughs", "{}").Success);
+            host.Run("quit");
+        }
+
+        [Fact]
+        public void AnElementIsResolvedFromItsNameOrAliasAndOnlyAClearWinnerIsPicked()
+        {
+            var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
+            Instance sample = Instances.Current["Sample"];
+            var region = new[] { new ResolveElementTool.ResolveTarget("Region", "Region", new List<string>()) };
+            Assert.Equal("Germany", ResolveElementTool.RunStrategies(sample, region, "germany").Result.AutoPick);
+            Assert.Equal("Germany", ResolveElementTool.RunStrategies(sample, region, "DE").Result.AutoPick);
+            var vague = ResolveElementTool.RunStrategies(sample, region, "an").Result;
+            Assert.Null(vague.AutoPick);
+            Assert.Contains(vague.Ranked, c => c.Element == "France");
+            host.Run("quit");
+        }
+
+        [Fact]
+        public void AConditionalFormatNeedsItsValuesAndAFormatAndKnowsItsColoursAndOperators()
+        {
+            var plan = ConditionalFormat.Parse(JObject.Parse("{rules:[{operator:'between', value1:1, value2:5, format:{fillColor:'#FF0000', bold:true}}], else:{fontColor:'grey'}}"));
+            Assert.Equal(1, plan.Rules.Single().Operator);
+            Assert.Equal(0x0000FF, plan.Rules[0].Format.FillColor);
+            Assert.Equal(ConditionalFormat.ResolveColor("gray"), plan.Else.FontColor);
+            Assert.Throws<ConditionalFormat.CfParseException>(() => ConditionalFormat.Parse(JObject.Parse("{rules:[{operator:'between', value1:1, format:{bold:true}}]}")));
+            Assert.Throws<ConditionalFormat.CfParseException>(() => ConditionalFormat.Parse(JObject.Parse("{rules:[{operator:'>', value1:1, format:{}}]}")));
+            Assert.Throws<ConditionalFormat.CfParseException>(() => ConditionalFormat.Parse(JObject.Parse("{rules:[{operator:'>', value1:1, format:{fillColor:'mauve'}}]}")));
+            Assert.Throws<ConditionalFormat.CfParseException>(() => ConditionalFormat.Parse(JObject.Parse("{else:{}}")));
+        }
+    }
+}
