@@ -718,12 +718,12 @@ namespace App.ButtonMigration
             SheetData activeRange = writtenRanges[0];
             // Layout uses the range written above. If it returns false, that range is passed to
             // the other WorksheetHelper.A overload with true, and the tool fails.
-            bool laidOut = await AfColumnHelper.OnMacro<bool>(() => WorksheetHelper.A(ExcelApp, current.CubeName, current.ViewName, current.RowAxis, axisOneCardinality, columnCount, activeRange));
+            bool laidOut = await AfColumnHelper.OnMacro<bool>(() => WorksheetHelper.VerifyForm(ExcelApp, current.CubeName, current.ViewName, current.RowAxis, axisOneCardinality, columnCount, activeRange));
             if (!laidOut)
             {
                 await AfColumnHelper.OnMacro<bool>(() =>
                 {
-                    WorksheetHelper.A(ExcelApp, writtenRanges[0], true);
+                    WorksheetHelper.RestoreState(ExcelApp, writtenRanges[0], true);
                     return true;
                 });
                 return ToolResult.Fail(Messages.aNR());
@@ -849,7 +849,7 @@ namespace App.ButtonMigration
 
             SheetData range = labels[labels.Count - 1].Request;
             // Layout is called with zero row and column counts and the last label's range.
-            bool laidOut = await AfColumnHelper.OnMacro<bool>(() => WorksheetHelper.A(ExcelApp, spec.CubeName, spec.ViewName, spec.RowAxis, 0L, 0L, range));
+            bool laidOut = await AfColumnHelper.OnMacro<bool>(() => WorksheetHelper.VerifyForm(ExcelApp, spec.CubeName, spec.ViewName, spec.RowAxis, 0L, 0L, range));
             // Only the first line of each entry's formula is shown, joined by Messages.anW().
             string labelText = string.Join(Messages.anW(), labels.Select(entry => FirstLine(entry.Formula)));
             string message = Messages.anw() + labels.Count.ToString() + Messages.anX() + (labels.Count > 1 ? Messages.anx() : Messages.Z()) + Messages.anY() + spec.RowAxis + Messages.any() + labelText;
@@ -881,7 +881,7 @@ namespace App.ButtonMigration
         {
             // The URL is null when AddIn.B() returns null, and that null is passed on to
             // LoadPairsAsync.
-            string url = Pelbedex.TM1.AddIn.B() != null ? Pelbedex.TM1.AddIn.B().Url : null;
+            string url = Pelbedex.TM1.AddIn.B() != null ? Pelbedex.TM1.AddIn.B().UrlInUse : null;
             List<KeyValuePair<string, string>> pairs = await ExcelStyler.LoadPairsAsync(url);
             if (pairs == null)
             {
@@ -1171,7 +1171,7 @@ namespace App.ButtonMigration
                 }
 
                 query = built.Query;
-                aliasLines.AddRange(built.A());
+                aliasLines.AddRange(built.Aliases());
                 source = Messages.anN();
             }
 
@@ -1405,7 +1405,7 @@ namespace App.ButtonMigration
             // The column count follows the same rule as in WriteQueryAsync: axis 0 cardinality in
             // direct mode, the tuple count otherwise.
             long columnCount = directMode ? check.Axis(0).Cardinality : crossProductRows.Count;
-            bool laidOut = await AfColumnHelper.OnMacro<bool>(() => WorksheetHelper.A(ExcelApp, workbookName, sheetName, spec.RowAxis, check.Axis(1).Cardinality, columnCount, (SheetData)null));
+            bool laidOut = await AfColumnHelper.OnMacro<bool>(() => WorksheetHelper.VerifyForm(ExcelApp, workbookName, sheetName, spec.RowAxis, check.Axis(1).Cardinality, columnCount, (SheetData)null));
             // A failed layout undoes the creation the same way as the error path above, then fails
             // the tool.
             if (!laidOut)

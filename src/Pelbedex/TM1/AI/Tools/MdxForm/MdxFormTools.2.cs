@@ -227,7 +227,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
 
                 try
                 {
-                    Member member = await Connection.GetDefaultHierarchyMember(dimension, dimension);
+                    API.Member member = await Connection.GetDefaultHierarchyMember(dimension, dimension);
                     // A member with an empty name is treated the same as no default member, and
                     // the key is left out.
                     if ((object)member != null && !string.IsNullOrEmpty(member.Name))

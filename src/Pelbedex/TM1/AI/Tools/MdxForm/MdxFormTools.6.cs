@@ -41,7 +41,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
             if (run.Selection.FormRef.Kind == MdxSourceKind.OtherFormula)
                 return ToolResult.Fail(Messages.P4CheckMdxNeedsMdx());
 
-            var check = await MdxTm1.CheckAsync(run.Selection.Server, run.Text);
+            var check = await MdxTm1.CheckAsync(run.Selection.Instance, run.Text);
             // Any non-null message from ShapeError stops here, so nothing is written for MDX the
             // server rejects.
             var checkError = MdxTm1.ShapeError(check);
@@ -62,7 +62,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
 
             // A non-block form needs the MDX split into cube, axes and headers. When the parser
             // yields no query, its raw reason goes into the failure text.
-            var parsed = await MdxParser.ParseAsync(run.Selection.Server, run.Text);
+            var parsed = await MdxParser.ParseAsync(run.Selection.Instance, run.Text);
             if (parsed.Query == null)
                 return ToolResult.Fail(Messages.P4CheckMdxParse() + parsed.RawReason + Messages.Period());
             return await WriteQueryAsync(run.Selection, parsed.Query, Messages.P4MdxRelayAdvice());
@@ -211,7 +211,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
             // was undone.
             var rendered = await AfColumnHelper.OnMacro<bool>(undo.CheckRendered);
 
-            var scope = string.Join(Messages.CommaSpace(), undo.Entries.Select(u => u.Scope));
+            var scope = string.Join(Messages.CommaSpace(), undo.Entries.Select(u => u.Summary));
             // The plural suffix is added only when more than one entry was undone.
             var summary = Messages.P4UndoUndid() + undo.Entries.Count + Messages.P4UndoStep() +
                           (undo.Entries.Count > 1 ? Messages.P4UndoPlural() : Messages.Empty()) +

@@ -91,7 +91,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm {
 				else if (axisResult.Error != null && error == null) error = StripPrefix(axisResult.Error);
 			}
 			if (resolvedList.Count > 1) {
-				result.Result = ToolResult.Ok(BuildSetPayload(memberName, resolvedList.Select(ah => Tuple.Create(ah.Item1.Dimension, ah.Item2.Target)), locale).ToString(Newtonsoft.Json.Formatting.None));
+				result.Result = ToolResult.Ok(BuildSetPayload(memberName, resolvedList.Select(ah => Tuple.Create(ah.Item1.Dimension, PickAxisElement(ah.Item2.Target))), locale).ToString(Newtonsoft.Json.Formatting.None));
 				return result;
 			}
 			if (resolvedList.Count == 0) {

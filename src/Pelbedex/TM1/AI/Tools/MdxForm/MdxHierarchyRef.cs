@@ -4,7 +4,7 @@
 namespace Pelbedex.TM1.AI.Tools.MdxForm
 {
     //   a dimension and the hierarchy that plays it
-    public sealed class MdxHierarchyRef
+    public sealed partial class MdxHierarchyRef
     {
         public string Dimension { get; set; }
         public string Hierarchy { get; set; }

@@ -32,7 +32,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
 	/// A member on the WHERE axis. Either a single explicit element (Element held as an element
 	/// name, no brackets) or an opaque MDX member/set/tuple expression under Clause.
 	/// </summary>
-	public sealed class MdxHeader
+	public sealed partial class MdxHeader
 	{
 		public string Dimension { get; set; }
 		public string Hierarchy { get; set; }
