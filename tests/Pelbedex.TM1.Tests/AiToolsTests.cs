@@ -29,6 +29,16 @@ namespace Pelbedex.TM1.Tests
         }
 
         [Fact]
+        public void TheServerExplorerToolResolvesTheNamesAndSaysWhenNoExplorerWindowHostsThePage()
+        {
+            var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
+            Assert.Contains("not initialised", Call("open_in_server_explorer", "{instance:'Sample', target:'view', cube:'sales', view:'overview'}").Error);
+            Assert.Contains("Nothing", Call("open_in_server_explorer", "{instance:'Sample', target:'view', cube:'Sales', view:'Nothing'}").Error);
+            Assert.False(Call("open_in_server_explorer", "{instance:'Sample', target:'widget'}").Success);
+            host.Run("quit");
+        }
+
+        [Fact]
         public void AnAddressSplitsIntoItsSheetWithoutQuotesAndTheLocalPart()
         {
             WriteTools.SplitSheetAndLocal("'Q1 Data'!B2", out string sheet, out string local);

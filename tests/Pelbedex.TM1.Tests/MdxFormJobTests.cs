@@ -22,9 +22,43 @@ namespace Pelbedex.TM1.Tests
             Assert.Equal("F1", forms[0].Id);
             Assert.False(forms[0].WriteBack);
             Assert.False(MdxFormLocator.SheetHasActiveForms(sheet));
-            sheet.Names.Add(MdxFormLocator.NameSlice + "F1", sheet.Range["A25:C26"]);
+            ActiveFormV2.ActiveForm.ActiveForms[Addin.ActiveFormMdxBuilder.SheetFullPath(sheet)] = new System.Collections.Concurrent.ConcurrentDictionary<string, ActiveFormV2.ActiveForm> { ["S1"] = new ActiveFormV2.ActiveForm() };
             Assert.True(MdxFormLocator.SheetHasActiveForms(sheet));
+            ActiveFormV2.ActiveForm.ActiveForms.Clear();
             host.Run("quit");
+        }
+
+        [Fact]
+        public void StylingAFormWaitsForTheLicenceAndThenFormatsItsFormatBlock()
+        {
+            var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
+            host.Run("new");
+            host.Run("type A20 =MDXFORM(\"F2\",\"Sample\",\"SELECT {[Month].[Jan]} ON 0 FROM [Sales]\",0,,B30:C36)");
+            Worksheet sheet = (Worksheet)host.Excel.ActiveSheet;
+            sheet.Names.Add("MDXFORM.F2", sheet.Range["A20:C23"]);
+            // The names the render gives a drawn form (the render itself stops on a hidden text here).
+            sheet.Names.Add(MdxFormLocator.NameSlice + "F2", sheet.Range["A21:C23"]);
+            sheet.Names.Add(MdxFormLocator.NameSlicer + "F2", sheet.Range["B20:C20"]);
+            sheet.Names.Add(MdxFormLocator.NameSlicerLabel + "F2", sheet.Range["A19:B19"]);
+            MdxFormLocator.Invalidate();
+            host.Run("select A21");
+            Assert.False(SliceToolTests.Call("tm1_mdxform_style", "{values:{bold:true}}").Success);
+            License saved = AddIn.License;
+            AddIn.License = new License { IsValid = true };
+            try
+            {
+                var styled = SliceToolTests.Call("tm1_mdxform_style", "{values:{bold:true}}");
+                Assert.True(styled.Success, styled.Error);
+                // The block's value cells (second column, rows 2 to 7) take the values style; the column header does not.
+                Assert.Equal(true, sheet.Range["C31"].Font.Bold);
+                Assert.Equal(true, sheet.Range["C36"].Font.Bold);
+                Assert.NotEqual(true, sheet.Range["C30"].Font.Bold);
+            }
+            finally
+            {
+                AddIn.License = saved;
+                host.Run("quit");
+            }
         }
     }
 }

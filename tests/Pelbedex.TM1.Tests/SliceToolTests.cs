@@ -15,7 +15,7 @@ namespace Pelbedex.TM1.Tests
     public class SliceToolTests
     {
         // A tool's handler may queue its Excel work as a macro: the host runs the queue while the call waits.
-        private static ToolResult Call(string name, string arguments)
+        internal static ToolResult Call(string name, string arguments)
         {
             var call = Assistant.Tools.ExecuteAsync(new ToolCall { Id = "t", Name = name, Arguments = JObject.Parse(arguments) });
             while (!call.Wait(10)) ExcelDna.Integration.ExcelAsyncUtil.RunQueuedMacros();
@@ -38,6 +38,32 @@ namespace Pelbedex.TM1.Tests
         }
 
         [Fact]
+        public void TheInsertToolResolvesTheViewFromALooseNameAndRefusesAViewTheCubeLacks()
+        {
+            var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
+            host.Run("new");
+            host.Run("select B2");
+            JObject inserted = JObject.Parse(Call("slice-insert-form", "{instanceName:'Sample', cube:'Sales', viewName:'overview', chartLocationType:'none'}").Content);
+            Assert.Equal(("Sales", "Overview"), ((string)inserted["cube"], (string)inserted["viewName"]));
+            Assert.False(Call("slice-insert-form", "{instanceName:'Sample', cube:'Sales', viewName:'Nothing', chartLocationType:'none'}").Success);
+            host.Run("quit");
+        }
+
+        [Fact]
+        public void TheRebuildToolRedrawsTheSheetsReports()
+        {
+            var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
+            host.Run("new");
+            host.Run("type A20 =MDXFORM(\"R1\",\"Sample\",\"SELECT {[Month].[Jan]} ON 0, {[Region].[France]} ON 1 FROM [Sales]\")");
+            host.Run("type B22 old");
+            var sheet = (Microsoft.Office.Interop.Excel.Worksheet)host.Excel.ActiveSheet;
+            sheet.Names.Add("TM1REFRESH_R1", sheet.Range["A20:C23"]);
+            Assert.True(Call("rebuild_active_sheet", "{}").Success);
+            Assert.Null(sheet.Range["B22"].Value2);
+            host.Run("quit");
+        }
+
+        [Fact]
         public void TheFormEditsRefuseWhenNoFormIsAtTheSelection()
         {
             var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
@@ -51,16 +77,15 @@ namespace Pelbedex.TM1.Tests
         }
 
         [Fact]
-        public void AnElementIsResolvedFromItsNameOrAliasAndOnlyAClearWinnerIsPicked()
+        public void AnElementMatchesByItsWholeNameThenItsStartThenAWordInside()
         {
             var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
-            Instance sample = Instances.Current["Sample"];
-            var region = new[] { new ResolveElementTool.ResolveTarget("Region", "Region", new List<string>()) };
-            Assert.Equal("Germany", ResolveElementTool.RunStrategies(sample, region, "germany").Result.AutoPick);
-            Assert.Equal("Germany", ResolveElementTool.RunStrategies(sample, region, "DE").Result.AutoPick);
-            var vague = ResolveElementTool.RunStrategies(sample, region, "an").Result;
-            Assert.Null(vague.AutoPick);
-            Assert.Contains(vague.Ranked, c => c.Element == "France");
+            var strategy = new DirectMatchStrategy();
+            Dictionary<string, double> Scores(string text) => strategy.FindCandidates(Instances.Current["Sample"], "Month", "Month", text, new List<string>()).Result.ToDictionary(c => c.Element, c => c.Score);
+            Assert.Equal(new Dictionary<string, double> { ["Q1"] = 1.0 }, Scores(" q1 "));
+            Assert.Equal(new Dictionary<string, double> { ["Mar"] = 0.85 }, Scores("ma"));
+            Assert.Equal(new Dictionary<string, double> { ["Jan"] = 0.6, ["Year"] = 0.6, ["Mar"] = 0.6 }, Scores("a"));
+            Assert.Empty(Scores(""));
             host.Run("quit");
         }
 

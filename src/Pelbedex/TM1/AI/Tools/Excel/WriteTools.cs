@@ -54,7 +54,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
                     Parameters = JObject.Parse(@"{
 ""type"":""object"",""properties"":{
 ""address"":{""type"":""string"",""description"":""Top-left A1 reference, e.g. 'Sheet1!A1'.""},
-""data"":{""type"":""array"",""description"":""Array of rows; each row array of cell strings, e.g. [[""Region"",""Total""],[""US"",""100""],[""EU"",""80""]]. Values starting with '=' are formulas.""}
+""data"":{""type"":""array"",""description"":""Array of rows; each row array of cell strings, e.g. [[\""Region\"",\""Total\""],[\""US\"",\""100\""],[\""EU\"",\""80\""]]. Values starting with '=' are formulas.""}
 },""required"":[""address"",""data""]}"),
                     RequiresConfirmation = true,
                     Category = "ExcelWrite",

@@ -198,7 +198,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
         {
             // Counts any name prefixed MDXFORM., part names included, without checking the anchor
             // formula, so it can be true where Find returns no block.
-            return SheetNames(sheet).Keys.Any(n => n.StartsWith(NameSlice, StringComparison.OrdinalIgnoreCase));
+            return ActiveFormV2.ActiveForm.ActiveForms.TryGetValue(Addin.ActiveFormMdxBuilder.SheetFullPath(sheet), out var slices) && slices.Count > 0;
         }
 
         public static Dictionary<string, Range> SheetNames(Worksheet sheet)

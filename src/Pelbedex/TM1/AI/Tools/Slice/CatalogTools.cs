@@ -230,7 +230,8 @@ namespace Pelbedex.TM1.AI.Tools.Slice
             }
             catch (System.Exception ex) { return ToolResult.Fail("KILL FAILED, WHY YOU DO DAT?... " + ex.Message); }
 
-            lst = FilterNames(dims, filter);
+            // The cube's own order is the axis order the description promises; FilterNames would sort it.
+            lst = dims.Where(d => string.IsNullOrEmpty(filter) || (d != null && d.IndexOf(filter, System.StringComparison.OrdinalIgnoreCase) >= 0)).Take(MaxItems).ToList();
             return ToolResult.Ok(new JObject
             {
                 ["instance"] = inst.Name,
