@@ -101,7 +101,7 @@ namespace Pelbedex.TM1.AI.Tools.Slice
 
                     // PickAxes decides which axis counts as rows and which as columns; an axis it
                     // leaves null just omits its key from the result.
-                    AfColumnHelper.PickAxes(af, out Axis rowAxis, out Axis colAxis);
+                    AfColumnHelper.PickAxes(af, out Axis colAxis, out Axis rowAxis);
                     if (rowAxis != null)
                     {
                         result[TmToolParameters.RowAxis] = AxisSummaryJson(rowAxis);

@@ -171,10 +171,10 @@ namespace Pelbedex.TM1.AI.Tools.Slice
 			}
 			else
 			{
-				// Outside "remove", the new set is just the resolved requests in the order they
-				// were given, with case-insensitive duplicates dropped. The current members are
-				// not carried over.
-				members = resolved.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+				// "replace" makes the set just the resolved requests in the order they were given;
+				// "add" appends them to the current members (as the schema says). Case-insensitive
+				// duplicates are dropped.
+				members = (action == "add" ? current.Select(canonical).Concat(resolved) : resolved).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 			}
 			// Only "remove" can reach an empty set here, since other actions need at least one
 			// resolved element.
@@ -268,10 +268,10 @@ namespace Pelbedex.TM1.AI.Tools.Slice
 			else
 			{
 				HashSet<int> presentIdx = new HashSet<int>(currentIdx.Values.Where(i => i >= 0));
-				// Outside "remove", every current column whose element is not among the resolved
+				// For "replace", every current column whose element is not among the resolved
 				// requests is removed, including columns whose member does not resolve to an index
-				// (-1).
-				toRemove = current.Where(s => currentIdx[s] < 0 || !wantedIdx.Contains(currentIdx[s])).ToList();
+				// (-1); "add" keeps them.
+				toRemove = action == "add" ? new List<string>() : current.Where(s => currentIdx[s] < 0 || !wantedIdx.Contains(currentIdx[s])).ToList();
 				// Presence is tested by element index rather than by text, so a column shown under
 				// an alias is not added a second time under its element name.
 				toAdd = resolved.Where(s => !presentIdx.Contains(indexOf(s))).ToList();
