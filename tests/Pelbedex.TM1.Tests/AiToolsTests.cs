@@ -29,6 +29,22 @@ namespace Pelbedex.TM1.Tests
         }
 
         [Fact]
+        public void TheFormatToolsFormatTheCellsTheyAreGivenAndRefuseAMissingRange()
+        {
+            var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
+            host.Run("new");
+            var sheet = (Microsoft.Office.Interop.Excel.Worksheet)host.Excel.ActiveSheet;
+            Assert.True(SliceToolTests.Call("format_cells", "{address:'Sheet1!B2', bold:true, fill:'#FFFF00'}").Success);
+            Assert.Equal(true, sheet.Range["B2"].Font.Bold);
+            Assert.Equal(0x00FFFF, System.Convert.ToInt32(sheet.Range["B2"].Interior.Color));
+            Assert.False(SliceToolTests.Call("format_cells", "{bold:true}").Success);
+            Assert.True(SliceToolTests.Call("kairon_add_conditional_format", "{range:'Sheet1!A1:A3', rules:[{op:'gt', value:5, fillColor:'#FF0000'}]}").Success);
+            Assert.Equal(1, sheet.Range["A1:A3"].FormatConditions.Count);
+            Assert.False(SliceToolTests.Call("kairon_add_conditional_format", "{rules:[{op:'gt', value:5}]}").Success);
+            host.Run("quit");
+        }
+
+        [Fact]
         public void TheServerExplorerToolResolvesTheNamesAndSaysWhenNoExplorerWindowHostsThePage()
         {
             var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());

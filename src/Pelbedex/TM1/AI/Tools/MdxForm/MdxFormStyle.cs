@@ -44,7 +44,8 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
         /// </summary>
         public static void Register(MdxFormToolExecutor exec)
         {
-            const string StyleSchema = @"{
+            // The properties of one style group; Parse reads them under each group key below.
+            const string CellSchema = @"{
             ""type"":""object"",
             ""properties"":{
                 ""fill"":{""type"":""string"",""description"":""Background: a colour name (dark blue, light green, grey...), #RRGGBB, or 'none'.""},
@@ -57,6 +58,8 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
                 ""number_format"":{""type"":""string"",""description"":""Values only (Slice sets the headers' own), US-style code: '#,##0' (thousands separators, no decimals), '#,##0.00', '0.0%'.""}
             }
         }";
+            const string StyleSchema = @"{""type"":""object"",""properties"":{""column_headers"":" + CellSchema + @",""row_headers"":" + CellSchema + @",""values"":" + CellSchema + @",""total_rows"":" + CellSchema + @",""leaf_rows"":" + CellSchema
+                + @",""highlight"":{""type"":""array"",""items"":{""type"":""object""},""description"":""Conditional rules: operator, value1, value2, format.""},""clear_highlight"":{""type"":""boolean""},""reset"":{""type"":""boolean""}}}";
 
             exec.RegisterTool(new ToolDefinition
             {
