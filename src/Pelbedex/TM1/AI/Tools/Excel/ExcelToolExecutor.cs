@@ -22,22 +22,15 @@ namespace Pelbedex.TM1.AI.Tools.Excel
 
         public ExcelToolExecutor()
         {
-            Family(ReadTools.Register);
-            Family(ExploreTools.Register);
-            Family(WriteTools.Register);
-            Family(FormatTools.Register);
-            Family(ConditionalFormatTools.Register);
-            Family(AuditTools.Register);
-            Family(SheetTools.Register);
-            Family(ChartTools.Register);
-            Family(PdfExportTools.Register);
-        }
-
-        /// <summary>Runs one family's registration; a family that stops (a tool name or schema that is a hidden text) is logged and the others still register.</summary>
-        private void Family(System.Action<ExcelToolExecutor> register)
-        {
-            try { register(this); }
-            catch (System.Exception ex) { AddIn.Error(ex, "Tool family {0} did not register", register.Method.DeclaringType.Name); }
+            ToolFamily.Register(this, ReadTools.Register);
+            ToolFamily.Register(this, ExploreTools.Register);
+            ToolFamily.Register(this, WriteTools.Register);
+            ToolFamily.Register(this, FormatTools.Register);
+            ToolFamily.Register(this, ConditionalFormatTools.Register);
+            ToolFamily.Register(this, AuditTools.Register);
+            ToolFamily.Register(this, SheetTools.Register);
+            ToolFamily.Register(this, ChartTools.Register);
+            ToolFamily.Register(this, PdfExportTools.Register);
         }
 
         internal void AddTool(ToolDefinition def, System.Func<ToolCall, Task<ToolResult>> handler)

@@ -34,15 +34,8 @@ namespace Pelbedex.TM1.AI.Tools.Explorer
             _page = page;
 
             // Register all built-in tool groups
-            Family(ExplorerTools.Register);
-            Family(Tm1ObjectTools.Register);
-        }
-
-        /// <summary>Runs one group's registration; a group that stops (a tool name or schema that is a hidden text) is logged and the others still register.</summary>
-        private void Family(Action<ExplorerToolExecutor> register)
-        {
-            try { register(this); }
-            catch (Exception ex) { AddIn.Error(ex, "Tool family {0} did not register", register.Method.DeclaringType.Name); }
+            ToolFamily.Register(this, ExplorerTools.Register);
+            ToolFamily.Register(this, Tm1ObjectTools.Register);
         }
 
         internal void RegisterTool(ToolDefinition definition, Func<ToolCall, Task<ToolResult>> handler)

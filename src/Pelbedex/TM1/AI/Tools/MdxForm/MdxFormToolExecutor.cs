@@ -28,15 +28,8 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
         {
             // Form tools register before style tools, so a style tool with the same name replaces
             // the earlier handler.
-            Family(MdxFormTools.Register);
-            Family(MdxFormStyle.Register);
-        }
-
-        /// <summary>Runs one part's registration; a part that stops (a tool name or schema that is a hidden text) is logged and the other still registers.</summary>
-        void Family(Action<MdxFormToolExecutor> register)
-        {
-            try { register(this); }
-            catch (Exception ex) { AddIn.Error(ex, "Tool family {0} did not register", register.Method.DeclaringType.Name); }
+            ToolFamily.Register(this, MdxFormTools.Register);
+            ToolFamily.Register(this, MdxFormStyle.Register);
         }
 
         // Registration collects definitions here. Last registration wins on name collision.

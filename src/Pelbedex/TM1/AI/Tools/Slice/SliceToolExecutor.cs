@@ -34,29 +34,22 @@ namespace Pelbedex.TM1.AI.Tools.Slice
         /// </summary>
         public SliceToolExecutor()
         {
-            Family(FormulaTools.Register);
-            Family(ActiveFormTools.Register);
-            Family(CatalogTools.Register);
-            Family(RefreshTools.Register);
-            Family(DrillThroughTools.Register);
-            Family(CrossDrillTools.Register);
-            Family(ActiveFormStructureTools.Register);
-            Family(AfAddDescendantsTool.Register);
-            Family(AfAddSectionTool.Register);
-            Family(ResolveElementTool.Register);
-            Family(ConditionalFormatTool.Register);
-            Family(FormToolHandlers.RegisterSliceTools);
-            Family(AfAxisEditor.Register);
-            Family(AfSetTitleTool.Register);
-            Family(AfSetSubsetTool.Register);
-            Family(AfPivotTool.Register);
-        }
-
-        /// <summary>Runs one family's registration; a family that stops (a tool name or schema that is a hidden text) is logged and the others still register.</summary>
-        private void Family(System.Action<SliceToolExecutor> register)
-        {
-            try { register(this); }
-            catch (System.Exception ex) { AddIn.Error(ex, "Tool family {0} did not register", register.Method.DeclaringType.Name); }
+            ToolFamily.Register(this, FormulaTools.Register);
+            ToolFamily.Register(this, ActiveFormTools.Register);
+            ToolFamily.Register(this, CatalogTools.Register);
+            ToolFamily.Register(this, RefreshTools.Register);
+            ToolFamily.Register(this, DrillThroughTools.Register);
+            ToolFamily.Register(this, CrossDrillTools.Register);
+            ToolFamily.Register(this, ActiveFormStructureTools.Register);
+            ToolFamily.Register(this, AfAddDescendantsTool.Register);
+            ToolFamily.Register(this, AfAddSectionTool.Register);
+            ToolFamily.Register(this, ResolveElementTool.Register);
+            ToolFamily.Register(this, ConditionalFormatTool.Register);
+            ToolFamily.Register(this, FormToolHandlers.RegisterSliceTools);
+            ToolFamily.Register(this, AfAxisEditor.Register);
+            ToolFamily.Register(this, AfSetTitleTool.Register);
+            ToolFamily.Register(this, AfSetSubsetTool.Register);
+            ToolFamily.Register(this, AfPivotTool.Register);
         }
 
         internal void RegisterTool(ToolDefinition definition, Func<ToolCall, Task<ToolResult>> handler)
