@@ -1,6 +1,9 @@
 // Stand-in for Excel's object model (Microsoft.Office.Interop.Excel), written from the add-in's calls: Application and its events.
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("ExcelHost")]
 
 namespace Microsoft.Office.Interop.Excel
 {
@@ -48,6 +51,8 @@ namespace Microsoft.Office.Interop.Excel
         public XlMousePointer Cursor { get; set; } = XlMousePointer.xlDefault;
         public string Version => "16.0";
         public Indexer<Range> Range => new Indexer<Range>((a, b, c, d, e) => Sheet.get_Range(a, b));
+        // The cell whose worksheet function is computing; the host sets it while it calls the function.
+        public dynamic Caller { get; internal set; }
 
         public Range Union(Range Arg1, Range Arg2, params object[] Args) =>
             new Range(Arg1.Sheet, new[] { Arg1, Arg2 }.Concat(Args.OfType<Range>()).SelectMany(r => r.Areas));

@@ -28,30 +28,23 @@ namespace ExcelDna.Integration.CustomUI
         public string Tag { get; }
     }
 
-    public enum CustomTaskPaneDockPosition
-    {
-        Left,
-        Top,
-        Right,
-        Bottom,
-        Floating
-    }
-
+    // Excel's task pane around the control made from the add-in's type; the host shows nothing of it.
     public class CustomTaskPane
     {
-        public object ContentControl { get; internal set; }
-        public string Title { get; set; }
+        internal CustomTaskPane(object control, string title)
+        {
+            ContentControl = control;
+            Title = title;
+        }
+
+        public object ContentControl { get; }
+        public string Title { get; }
         public bool Visible { get; set; }
-        public int Width { get; set; }
-        public CustomTaskPaneDockPosition DockPosition { get; set; }
     }
 
     public static class CustomTaskPaneFactory
     {
         public static CustomTaskPane CreateCustomTaskPane(Type userControlType, string title) =>
-            CreateCustomTaskPane(Activator.CreateInstance(userControlType), title);
-
-        public static CustomTaskPane CreateCustomTaskPane(object control, string title) =>
-            new CustomTaskPane { ContentControl = control, Title = title };
+            new CustomTaskPane(Activator.CreateInstance(userControlType), title);
     }
 }

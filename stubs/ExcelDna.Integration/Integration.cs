@@ -16,9 +16,6 @@ namespace ExcelDna.Integration
         public static object Application { get; set; }
 
         public static bool IsInFunctionWizard() => false;
-
-        // Host hook: the host sets this to the calling cell (its Range) while it calls a worksheet function.
-        public static object Caller { get; set; }
     }
 
     public delegate void ExcelAction();

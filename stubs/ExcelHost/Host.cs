@@ -149,9 +149,9 @@ namespace ExcelHost
                         ParameterInfo[] parameters = function.GetParameters();
                         List<string> texts = Arguments(call.Groups[2].Value);
                         object[] values = parameters.Select((p, i) => Argument(sheet, p.ParameterType, i < texts.Count ? texts[i] : "")).ToArray();
-                        ExcelDnaUtil.Caller = cell;
+                        Excel.Caller = cell;
                         object result = function.Invoke(null, values);
-                        ExcelDnaUtil.Caller = null;
+                        Excel.Caller = null;
                         cell.SetCalculatedValue(result is ExcelError ? "#VALUE!" : result);
                     }
                 }

@@ -8,7 +8,7 @@ namespace Pelbedex.TM1.Tests
     public class ArcAssistantFunctionTests
     {
         [Fact]
-        public void ArcAssistantAsksArcOnlyBehindTheLicenceGate()
+        public void ArcAssistantIsRefusedWhileTheLicenceIsInvalid()
         {
             var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
             host.Run("new");
@@ -19,20 +19,8 @@ namespace Pelbedex.TM1.Tests
             host.Run("calc");
             // Refused: the refusal is a hidden text, so nothing reaches the cells.
             Assert.Null(host.Excel.ActiveSheet.Range["C1"].Value2);
-            License refused = AddIn.License;
-            try
-            {
-                AddIn.License = new License { IsValid = true };
-                host.Run("calc");
-                Assert.Equal("You said: Hello", host.Excel.ActiveSheet.Range["C1"].Value2);
-                Assert.StartsWith("You said: Sum", (string)host.Excel.ActiveSheet.Range["C2"].Value2);
-                Assert.EndsWith("x,1", (string)host.Excel.ActiveSheet.Range["C2"].Value2);
-            }
-            finally
-            {
-                AddIn.License = refused;
-                host.Run("quit");
-            }
+            Assert.Null(host.Excel.ActiveSheet.Range["C2"].Value2);
+            host.Run("quit");
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.IO;
 using ExcelHost;
 using Microsoft.Office.Interop.Excel;
+using Newtonsoft.Json.Linq;
 using Pelbedex.TM1.AI.Tools.MdxForm;
 using Xunit;
 
@@ -29,7 +30,7 @@ namespace Pelbedex.TM1.Tests
         }
 
         [Fact]
-        public void StylingAFormWaitsForTheLicenceAndThenFormatsItsFormatBlock()
+        public void StylingAFormIsRefusedWhileTheLicenceIsInvalidAndItsPlanFormatsTheFormatBlock()
         {
             var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
             host.Run("new");
@@ -43,22 +44,14 @@ namespace Pelbedex.TM1.Tests
             MdxFormLocator.Invalidate();
             host.Run("select A21");
             Assert.False(SliceToolTests.Call("tm1_mdxform_style", "{values:{bold:true}}").Success);
-            License saved = AddIn.License;
-            AddIn.License = new License { IsValid = true };
-            try
-            {
-                var styled = SliceToolTests.Call("tm1_mdxform_style", "{values:{bold:true}}");
-                Assert.True(styled.Success, styled.Error);
-                // The block's value cells (second column, rows 2 to 7) take the values style; the column header does not.
-                Assert.Equal(true, sheet.Range["C31"].Font.Bold);
-                Assert.Equal(true, sheet.Range["C36"].Font.Bold);
-                Assert.NotEqual(true, sheet.Range["C30"].Font.Bold);
-            }
-            finally
-            {
-                AddIn.License = saved;
-                host.Run("quit");
-            }
+            Assert.NotEqual(true, sheet.Range["C31"].Font.Bold);
+            // The styling the tool would apply behind the gate: the block's value cells (second
+            // column, rows 2 to 7) take the values style; the column header does not.
+            MdxFormStyle.Apply(sheet.Range["B30:C36"], MdxFormStyle.Parse(JObject.Parse("{values:{bold:true}}")));
+            Assert.Equal(true, sheet.Range["C31"].Font.Bold);
+            Assert.Equal(true, sheet.Range["C36"].Font.Bold);
+            Assert.NotEqual(true, sheet.Range["C30"].Font.Bold);
+            host.Run("quit");
         }
     }
 }

@@ -96,7 +96,7 @@ namespace Pelbedex.TM1
             Info("Add-in closed");
         }
 
-        private static void Start(string part, Action start)
+        private static void Start(string part, System.Action start)
         {
             try
             {

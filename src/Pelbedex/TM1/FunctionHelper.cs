@@ -25,7 +25,7 @@ namespace Pelbedex.TM1
         /// <summary>The cell whose worksheet function is computing.</summary>
         public static ExcelCell CallingCell()
         {
-            Range cell = (Range)ExcelDnaUtil.Caller;
+            Range cell = (Range)((Application)ExcelDnaUtil.Application).Caller;
             return new ExcelCell { WorksheetName = cell.Worksheet.Name, Address = cell.Address[false, false], Row = cell.Row, Column = cell.Column };
         }
 

@@ -1,7 +1,8 @@
 /*
  * The assistant's start: the tool registry that the start fills with the tool executors, the chat
  * orchestrator over the Arc client of the settings' Arc URL, and the chat pane that the ribbon
- * opens in a task pane (one pane, made on first use, with the model's name asked from Arc).
+ * opens in a task pane (one pane, made on first use from its Windows Forms host, with the model's
+ * name asked from Arc).
  */
 using ExcelDna.Integration.CustomUI;
 using Pelbedex.TM1.AI.Chat;
@@ -28,7 +29,8 @@ namespace Pelbedex.TM1.AI
             {
                 var viewModel = new ChatViewModel { Orchestrator = CreateOrchestrator(), UiDispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher };
                 ArcModelInfo.GetModelNameAsync(AddIn.Settings.UrlInUse).ContinueWith(t => viewModel.ModelName = t.Result);
-                chatPane = CustomTaskPaneFactory.CreateCustomTaskPane(new ChatPane { ViewModel = viewModel }, "Arc Assistant");
+                chatPane = CustomTaskPaneFactory.CreateCustomTaskPane(typeof(ChatPaneHost), "Arc Assistant");
+                ((ChatPaneHost)chatPane.ContentControl).Pane.ViewModel = viewModel;
             }
             chatPane.Visible = true;
         }

@@ -20,6 +20,7 @@ using Pelbedex.TM1.AI.Tools;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json.Linq;
+using Action = System.Action;
 using Range = Microsoft.Office.Interop.Excel.Range;
 using Messages = Localization.Messages;
 
