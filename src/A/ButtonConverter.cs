@@ -126,10 +126,18 @@ namespace A
 							AddIn.Error(ex, abo.aic.QP(), new object[] { file });
 						}
 					}
-					// Alerts are turned off so the close runs without a prompt, and they are never
-					// turned back on here.
+					// Alerts are turned off so the close runs without a prompt, and their previous
+					// setting is restored afterwards.
+					bool displayAlerts = app.DisplayAlerts;
 					app.DisplayAlerts = false;
-					((Excel._Workbook)workbook).Close(false, Type.Missing, Type.Missing);
+					try
+					{
+						((Excel._Workbook)workbook).Close(false, Type.Missing, Type.Missing);
+					}
+					finally
+					{
+						app.DisplayAlerts = displayAlerts;
+					}
 				}
 			}
 		}
@@ -231,7 +239,7 @@ namespace A
 				Excel.OLEObjects oleObjects = ((Excel._Worksheet)sheet).OLEObjects(Type.Missing) as Excel.OLEObjects;
 				if (oleObjects != null)
 				{
-					foreach (Excel.OLEObject oleObject in oleObjects)
+					foreach (Excel.OLEObject oleObject in oleObjects.Cast<Excel.OLEObject>().ToList())
 					{
 						string progId;
 						try
@@ -454,12 +462,21 @@ namespace A
 					int handle = ((stdole.IPictureDisp)(dynamic)picture).Handle;
 					if (handle != 0)
 					{
-						System.Drawing.Bitmap bitmap = System.Drawing.Image.FromHbitmap(new IntPtr(handle));
-						// Every picture is written to the same fixed temp file name, so each
-						// conversion overwrites the file left by the one before.
-						string imagePath = Path.Combine(Path.GetTempPath(), abo.aic.qy());
-						bitmap.Save(imagePath);
-						shape.Fill.UserPicture(imagePath);
+						using (System.Drawing.Bitmap bitmap = System.Drawing.Image.FromHbitmap(new IntPtr(handle)))
+						{
+							// Every picture is written to the same fixed temp file name, which is
+							// removed once the picture is loaded.
+							string imagePath = Path.Combine(Path.GetTempPath(), abo.aic.qy());
+							try
+							{
+								bitmap.Save(imagePath);
+								shape.Fill.UserPicture(imagePath);
+							}
+							finally
+							{
+								File.Delete(imagePath);
+							}
+						}
 					}
 				}
 				catch (Exception ex)
