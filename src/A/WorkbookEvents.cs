@@ -88,10 +88,15 @@ namespace A
                         abo.aic.KK(), wb.Name);
 
                     // Only a save through the save-as dialog records the current name, so the
-                    // after-save handler can detect a rename.
+                    // after-save handler can detect a rename; any other save clears a leftover name.
                     if (saveAsUi)
                     {
                         g.B().b(wb.Name);
+                    }
+                    else
+                    {
+                        g.B().b(
+                            abo.aic.y());
                     }
                 }
             }
@@ -131,6 +136,13 @@ namespace A
 
                         // The recorded name is reset so the next ordinary save is not taken for a
                         // rename.
+                        g.B().b(
+                            abo.aic.y());
+                    }
+                    else
+                    {
+                        // Same name as recorded: a plain save, and the recorded name is reset.
+                        l.a(wb.Name);
                         g.B().b(
                             abo.aic.y());
                     }
