@@ -34,6 +34,10 @@ namespace Addin
         {
             try
             {
+                if (DBBatch.Count == 0)
+                {
+                    return;
+                }
                 var response = await Instances.Current[DBBatch[0].Instance].BatchUpdateCubeCells<ResponseBody>(DBBatch);
 
                 // A RefreshOnWriteback of 1 recalculates only the sheet and 2 runs the broader
