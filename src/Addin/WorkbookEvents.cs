@@ -84,10 +84,14 @@ namespace Addin
                     AddIn.Debug("Before save event for {0}", workbook.Name);
                     // Only a Save As passes the current, pre-save name to AddInConfig;
                     // SyncActiveWorkbook later reads it through g() and clears it with
-                    // b(string.Empty).
+                    // b(string.Empty). Any other save clears a leftover name first.
                     if (saveAsUi)
                     {
                         AddInConfig.B().b(workbook.Name);
+                    }
+                    else
+                    {
+                        AddInConfig.B().b(string.Empty);
                     }
                 }
             }
@@ -118,15 +122,19 @@ namespace Addin
                         // Example: a Save As from Book1.xlsx to Plan.xlsx. g() returns
                         // "Book1.xlsx" while workbook.Name is "Plan.xlsx", so the old name is
                         // marked closed, the workbook is registered again and the stored name is
-                        // cleared. When the names match, nothing changes and the stored value
-                        // stays.
+                        // cleared. When the names match, the save is logged as a plain save and
+                        // the stored name is still cleared.
                         if (!AddInConfig.B().g().Equals(workbook.Name))
                         {
                             AddIn.Debug("New workbook {0} from old {1}", AddInConfig.B().g(), workbook.Name);
                             WorkbookRegistry.MarkWorkbookClosed(AddInConfig.B().g());
                             WorkbookRegistry.RegisterWorkbook(workbook);
-                            AddInConfig.B().b(string.Empty);
                         }
+                        else
+                        {
+                            WorkbookRegistry.ReleaseWorkbook(workbook.Name);
+                        }
+                        AddInConfig.B().b(string.Empty);
                     }
                 }
             }

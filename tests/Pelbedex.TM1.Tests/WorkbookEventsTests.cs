@@ -42,5 +42,20 @@ namespace Pelbedex.TM1.Tests
             Assert.Contains(log.Logs, l => l.Contains("Updating Workbook Old.xlsx"));
             Assert.Contains(log.Logs, l => l.Contains("Storing activities for workbook \"New.xlsx\""));
         }
+
+        [Fact]
+        public void ASaveAsUnderTheSameNameIsLoggedAsASaveAndLeavesNoNameForTheNextWorkbooksSave()
+        {
+            var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
+            host.Run("open Old.xlsx");
+            MemoryTarget log = CaptureLog();
+            host.Run("save Old.xlsx");
+            Assert.Contains(log.Logs, l => l.Contains("Storing activities workbook Old.xlsx"));
+            host.Run("open Other.xlsx");
+            host.Run("save");
+            host.Run("quit");
+            Assert.DoesNotContain(log.Logs, l => l.Contains("Updating Workbook Old.xlsx"));
+            Assert.Contains(log.Logs, l => l.Contains("Storing activities workbook Other.xlsx"));
+        }
     }
 }
