@@ -333,7 +333,7 @@ namespace Addin
                 }
                 else
                 {
-                    if (!record.Source.Contains(entry))
+                    if (!record.Source.Split(new[] { Localization.Messages.ListSeparator() }, StringSplitOptions.None).Contains(entry))
                     {
                         record.Source = record.Source + Localization.Messages.ListSeparator() + entry;
                     }
@@ -470,7 +470,7 @@ namespace Addin
 
                 if (AddInConfig.Instance().IsCalculateOnOpenEnabled())
                 {
-                    (workbook.Sheets.Item[1] as Microsoft.Office.Interop.Excel.Worksheet).Calculate();
+                    (workbook.Sheets.Item[1] as Microsoft.Office.Interop.Excel.Worksheet)?.Calculate();
                 }
 
                 SheetInfo sheetInfo = null;
