@@ -80,9 +80,9 @@ namespace App.ButtonMigration
                 if (sFormulaParameters.Count() > 4)
                 {
                     bFormulaUseVirtualConsolidation = true;
-                    // TrimStart removes every leading character found in the prefix string, not
-                    // the prefix as a whole word.
-                    VirtualConsolidation oVirtualConsolidation = FunctionHelper.SplitConsolidation(sFormulaParameters[4].TrimStart(AddIn.VirtualConsolidationPrefix.ToCharArray()));
+                    // The prefix is removed once as a whole word when the parameter starts with
+                    // it.
+                    VirtualConsolidation oVirtualConsolidation = FunctionHelper.SplitConsolidation(sFormulaParameters[4].StartsWith(AddIn.VirtualConsolidationPrefix, StringComparison.Ordinal) ? sFormulaParameters[4].Substring(AddIn.VirtualConsolidationPrefix.Length) : sFormulaParameters[4]);
                     for (int iVC = 0; iVC < oVirtualConsolidation.Members.Count(); iVC++)
                     {
                         // Each entry must split into exactly three parts on ':'. The first two are
@@ -570,7 +570,7 @@ namespace App.ButtonMigration
                 oTitleFormulaBuilder.Remove(oTitleFormulaBuilder.Length - 1, 1);
                 oTitleFormulaBuilder.Append(Resources.CloseBracket);
 
-                sw.Restart();
+                sw.Stop();
                 AddIn.Debug(Resources.NavigationExecuteActiveFormDebug7, sFormulaInstance, sw.ElapsedMilliseconds);
 
                 // Write the formulas
