@@ -37,7 +37,7 @@ namespace App.ButtonMigration
 
                 if (pendingKeys.Count > 0)
                 {
-                    AddIn.Warn("Some drillthrough reports could not be refreshed because TM1 reported the following errors:\r\n{0}",
+                    AddIn.Warn("Some drillthrough reports could not be refreshed because TM1 reported the following errors:\r\n{2}",
                         inputAddressReference, worksheet.Name, string.Join("\r\n", aliasMap.Select(kv => kv.Value)));
                 }
 
@@ -353,7 +353,7 @@ namespace App.ButtonMigration
 
                 if (pendingKeys.Count > 0)
                 {
-                    AddIn.Warn("Some drillthrough reports could not be refreshed because TM1 reported the following errors:\r\n{0}", inputAddressReference, worksheet.Name, string.Join("\r\n", aliasMap.Select(kv => kv.Value)));
+                    AddIn.Warn("Some drillthrough reports could not be refreshed because TM1 reported the following errors:\r\n{2}", inputAddressReference, worksheet.Name, string.Join("\r\n", aliasMap.Select(kv => kv.Value)));
                 }
             }
             catch (Exception exc)
