@@ -81,7 +81,7 @@ namespace App.ButtonMigration
                 Range rngCopy = styledRange[style.Key];
                 rngCopy = rngCopy.Resize[rngCopy.Rows.Count, (startColumnToAppend - rngCopy.Column)];
 
-                Trace("ApplyStyle - Copy {0}");
+                Trace("ApplyStyle - Copy {0}", styledRange[style.Key].Address);
                 styledRange[style.Key].Copy();
                 Trace("ApplyStyle - PasteSpecial {0}", style.Value.Address);
 
