@@ -117,13 +117,15 @@ namespace App.ButtonMigration
             // retry can restore that set before rendering again.
             string previousRowSet = Localization.Messages.Empty();
             int drillIndex = 0;
+            string previousColumnSet = null;
+            int columnDrillIndex = -1;
             List<int> rowColumns = new List<int>();
             Range range = null;
             try
             {
-                // Asking Excel for a name that is not defined throws. The catch below then leaves
-                // columnAsRpt false, so a report without a column range builds its columns from DB
-                // formula tuples instead.
+                // Asking Excel for a name that is not defined throws, as does a failure after it.
+                // The catch below then leaves columnAsRpt false, so the report builds its columns
+                // from DB formula tuples instead.
                 string columnRangeName = Localization.Messages.ColumnRangePrefix() + reportName;
                 range = worksheet.Range[columnRangeName];
                 columnAsRpt = true;
@@ -148,6 +150,7 @@ namespace App.ButtonMigration
             }
             catch
             {
+                columnAsRpt = false;
             }
             // Any failure finding the view, its instance or the cube's dimensions is logged and
             // ends the render, because every later step needs the instance and the cube name.
@@ -364,7 +367,7 @@ namespace App.ButtonMigration
             // therefore taken back out so they form the column tuples. For example, formulas over
             // one row hierarchy plus three single-member hierarchies give three where hierarchies,
             // and the last returns to the columns.
-            if (!columnAsRpt && hierarchyMembers.Count == rowHierarchies.Count + whereHierarchies.Count)
+            if (!columnAsRpt && whereHierarchies.Count > 0 && hierarchyMembers.Count == rowHierarchies.Count + whereHierarchies.Count)
             {
                 Pelbedex.TM1.AddIn.Debug(Localization.Messages.LogDropLastWhereHierarchy(), new object[]
                 {
@@ -421,6 +424,8 @@ namespace App.ButtonMigration
                                 if (selectedElement.RptRowID == range.Row + index)
                                 {
                                     string columnQualifier = columns[index].Exabove ? Localization.Messages.ExpandAbove() : Localization.Messages.ExpandBelow();
+                                    previousColumnSet = columnLabelsByView[reportName][index];
+                                    columnDrillIndex = index;
                                     columnSet = string.Format(Localization.Messages.DrillSetFormat(), columnLabelsByView[reportName][index], selectedElement.Member.UniqueName, columnQualifier);
                                 }
                                 else
@@ -638,7 +643,7 @@ namespace App.ButtonMigration
                     // sheet column from tupleColumns.
                     int cellRow = rewriter.FormatIndex;
                     int cellIndex = 0;
-                    if (columnAsRpt)
+                    if (columnAsRpt && !rowsOnly)
                     {
                         // With column definitions, one sheet column per column tuple is appended,
                         // starting at the column range's column.
@@ -706,7 +711,14 @@ namespace App.ButtonMigration
                     {
                         retryAttempts++;
                         Pelbedex.TM1.AddIn.Debug(Localization.Messages.LogRetryWithoutMember(), new object[]{reportName, worksheet.Name, match.Groups[1].Value});
-                        rowLabelsByView[reportName][drillIndex] = previousRowSet;
+                        if (!string.IsNullOrEmpty(previousRowSet))
+                        {
+                            rowLabelsByView[reportName][drillIndex] = previousRowSet;
+                        }
+                        if (columnDrillIndex >= 0)
+                        {
+                            columnLabelsByView[reportName][columnDrillIndex] = previousColumnSet;
+                        }
                         RenderActiveForm(worksheet, name, selectedElement, useAttributes);
                     }
                 }
@@ -743,7 +755,7 @@ namespace App.ButtonMigration
             {
                 Pelbedex.TM1.AddIn.Error(rowException, Localization.Messages.RowElementsError(), new object[]{reportName});
             }
-            if (columnAsRpt && cellset != null)
+            if (columnAsRpt && cellset != null && !rowsOnly)
             {
                 Range targetRange;
                 for (int index = 0; index < columns.Count; index++)
