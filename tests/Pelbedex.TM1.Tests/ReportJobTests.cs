@@ -30,6 +30,7 @@ namespace Pelbedex.TM1.Tests
             Assert.Null(Cell(host, "A21").Value2);
             Assert.Null(Cell(host, "B23").Value2);
             Assert.StartsWith("=MDXFORM(", (string)Cell(host, "A20").Formula);
+            Assert.Equal(XlMousePointer.xlDefault, host.Excel.Cursor);
             host.Run("quit");
         }
 

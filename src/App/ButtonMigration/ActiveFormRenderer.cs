@@ -219,6 +219,10 @@ namespace App.ButtonMigration
                         RenderActiveForm(h, item3, false, (Pelbedex.TM1.AF.ActiveFormElement)null, false, 0);
                     }
                 }
+                if (list.Count == 0 && list2.Count > 0)
+                {
+                    val.Cursor = Microsoft.Office.Interop.Excel.XlMousePointer.xlDefault;
+                }
             }
             catch (Exception h2)
             {
