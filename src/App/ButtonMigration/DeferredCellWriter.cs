@@ -51,9 +51,11 @@ namespace App.ButtonMigration
 
         private void OnTimerElapsed(object sender, ElapsedEventArgs e)
         {
+            Dictionary<string, C5.HashSet<DBFormula>> toSend;
             lock (Sync)
             {
                 this.CancelDebounce();
+                toSend = new Dictionary<string, C5.HashSet<DBFormula>>(this.pending);
                 // Set before sending, so that Enqueue calls made during the send route new
                 // formulas to deferred rather than into the hash sets being sent.
                 isSending = true;
@@ -61,11 +63,17 @@ namespace App.ButtonMigration
 
             try
             {
-                this.SendPending(this.pending);
+                this.SendPending(toSend);
             }
             catch (Exception ex)
             {
                 AddIn.Error(ex, Localization.Messages.aBH());
+                foreach (var dbFormula in toSend.Values.SelectMany(s => s))
+                {
+                    dbFormula.TCS.TrySetResult(ExcelError.ExcelErrorValue);
+                }
+
+                this.OnBatchesCompleted(null);
             }
         }
 
