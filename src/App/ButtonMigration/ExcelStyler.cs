@@ -189,7 +189,7 @@ namespace App.ButtonMigration
 				var colon = entry.IndexOf(':');
 				if (colon < 0) continue;
 				var side = entry.Substring(0, colon).Trim().ToLowerInvariant();
-				var parts = entry.Substring(colon + 1).Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+				var parts = entry.Substring(colon + 1).Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
 				// An empty side, fewer than two tokens, or a style equal to Messages.UN() skips
 				// the entry and leaves any earlier border for that side in place.
 				if (side == Messages.Z() || parts.Length < 2 || parts[1] == Messages.UN()) continue;
