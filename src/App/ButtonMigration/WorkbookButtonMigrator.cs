@@ -196,8 +196,16 @@ namespace App.ButtonMigration
                     // Alerts are switched off so that closing without saving cannot raise a prompt
                     // that would stall the batch. Close(false) discards any unsaved state, because
                     // the successful path has already been written by SaveAs.
+                    bool displayAlerts = application.DisplayAlerts;
                     application.DisplayAlerts = false;
-                    workbook.Close(false, Type.Missing, Type.Missing);
+                    try
+                    {
+                        workbook.Close(false, Type.Missing, Type.Missing);
+                    }
+                    finally
+                    {
+                        application.DisplayAlerts = displayAlerts;
+                    }
                 }
             }
         }
@@ -440,7 +448,7 @@ namespace App.ButtonMigration
                 OLEObjects oleObjects = worksheet.OLEObjects(Type.Missing) as OLEObjects;
                 if (oleObjects != null)
                 {
-                    foreach (OLEObject item in oleObjects)
+                    foreach (OLEObject item in oleObjects.Cast<OLEObject>().ToList())
                     {
                         string itemProgID;
                         try
@@ -809,10 +817,19 @@ namespace App.ButtonMigration
                     int handle = ((IPictureDisp)(dynamic)picture).Handle;
                     if (handle != 0)
                     {
-                        Bitmap bitmap = Bitmap.FromHbitmap(new IntPtr(handle));
-                        string text7 = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Messages.aDA());
-                        bitmap.Save(text7);
-                        shape.Fill.UserPicture(text7);
+                        using (Bitmap bitmap = Bitmap.FromHbitmap(new IntPtr(handle)))
+                        {
+                            string text7 = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Messages.aDA());
+                            try
+                            {
+                                bitmap.Save(text7);
+                                shape.Fill.UserPicture(text7);
+                            }
+                            finally
+                            {
+                                File.Delete(text7);
+                            }
+                        }
                     }
                 }
                 catch (Exception ex)
