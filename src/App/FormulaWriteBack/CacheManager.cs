@@ -277,6 +277,7 @@ namespace App.FormulaWriteBack
 
 			// A passed-in entry is updated in place, so the instance already held in the book's
 			// list is kept.
+			Boolean riIsNew = existing == null;
 			if (existing == null)
 			{
 				existing = new SheetInfo();
@@ -325,8 +326,11 @@ namespace App.FormulaWriteBack
 			}
 
 			existing.c(riHelper.A());
-			existing.A(0);
-			existing.a(0);
+			if (riIsNew)
+			{
+				existing.A(0);
+				existing.a(0);
+			}
 
 			String riTestString = Localization.Messages.y();
 
@@ -446,7 +450,11 @@ namespace App.FormulaWriteBack
 				// analysed.
 				if (AddInContext.B().E())
 				{
-					(wb.Sheets.get__Default(1) as Worksheet).Calculate();
+					Worksheet riFirstSheet = wb.Sheets.get__Default(1) as Worksheet;
+					if (riFirstSheet != null)
+					{
+						riFirstSheet.Calculate();
+					}
 				}
 
 				SheetInfo rj = null;
