@@ -8,7 +8,7 @@ using Core = Microsoft.Office.Core;
 
 namespace Microsoft.Office.Interop.Excel
 {
-    public class Workbooks
+    public class Workbooks : IEnumerable
     {
         readonly Application app;
         internal readonly List<Workbook> Items = new List<Workbook>();

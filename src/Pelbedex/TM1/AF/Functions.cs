@@ -69,10 +69,12 @@ namespace Pelbedex.TM1.AF
                     {
                         int exclamIndex = sheetName.IndexOf(Localization.Messages.Exclamation());
                         string bookName = sheetName.Substring(1, exclamIndex - 1);
+                        activeWorkbook = (ExcelDnaUtil.Application as Microsoft.Office.Interop.Excel.Application).Workbooks.Cast<Workbook>()
+                            .FirstOrDefault(w => string.Equals(w.Name, bookName, StringComparison.OrdinalIgnoreCase)) ?? activeWorkbook;
                         sheetName = sheetName.Substring(exclamIndex + 1).Trim();
                     }
 
-                    // The sheet is looked up in the active workbook. If it is not found there, the
+                    // The sheet is looked up in the named workbook, or the active one when no book name is given or matched. If it is not found there, the
                     // error is logged and no name is added.
                     activeWorksheet = activeWorkbook.Worksheets[sheetName];
                 }
