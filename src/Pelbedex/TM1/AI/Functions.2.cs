@@ -41,7 +41,7 @@ namespace Pelbedex.TM1.AI
         {
             if (!AddIn.ali.IsValid) return Localization.Messages.Lm();
             if (ExcelDnaUtil.IsInFunctionWizard()) return Localization.Messages.y();
-            var prompt = data is System.Array ? message + Localization.Messages.Fk() + FunctionHelper.ConvertExcelArrayToCSV(data, 0) : data?.ToString() ?? Localization.Messages.y();
+            var prompt = message + Localization.Messages.Fk() + (data is System.Array ? FunctionHelper.ConvertExcelArrayToCSV(data, 0) : data?.ToString() ?? Localization.Messages.y());
             return CreateRequest(Localization.Messages.LO(), prompt, maxTokens, temperature);
         }
 
