@@ -32,7 +32,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
                     var app = ExcelToolExecutor.App;
                     var wb = app.ActiveWorkbook;
                     if (wb == null) { tcs.SetResult(ToolResult.Fail(Loc.ToolErrorNoActiveWorkbook)); return; }
-                    var ws = app.ActiveSheet as Excel.Worksheet;
+                    var ws = app.ActiveSheet as global::Microsoft.Office.Interop.Excel.Worksheet;
                     if (ws == null) { tcs.SetResult(ToolResult.Fail(Loc.ToolErrorActiveSheetNotWorksheet)); return; }
 
                     // The audit workbook is fetched before the user's workbook is re-activated, so
@@ -110,7 +110,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
                 {
                     FunctionHelper.ClearArgumentEvaluationCache();
                     var app = ExcelToolExecutor.App;
-                    var ws = app.ActiveSheet as Excel.Worksheet;
+                    var ws = app.ActiveSheet as global::Microsoft.Office.Interop.Excel.Worksheet;
                     if (ws == null)
                     {
                         tcs.SetResult(ToolResult.Fail(Loc.ToolErrorActiveSheetNotWorksheet));
