@@ -164,7 +164,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
                         : "No seed tables found in the selection on '" + sheet.Name + "'.";
                     // The rule set's Summary is appended only when it is non-empty. Each Details
                     // entry is then added after a single space, in order.
-                    if (!string.IsNullOrEmpty(rules.Summary)) msg += " " + rules.Summary + ").";
+                    if (!string.IsNullOrEmpty(rules.Summary)) msg += " (" + rules.Summary + ").";
                     foreach (string d in rules.Details) msg += " " + d;
                     tcs.SetResult(ToolResult.Ok(msg));
                 }
