@@ -2,11 +2,12 @@ using System;
 using System.Globalization;
 using System.Threading.Tasks;
 using ExcelDna.Integration;
-using Excel = Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json.Linq;
 
 namespace Pelbedex.TM1.AI.Tools.Excel
 {
+    using Excel = Microsoft.Office.Interop.Excel;
+
     /// <summary>Worksheet tool for adding Excel Conditional Formatting (cell-value
     /// rules — color cells yellow when below a threshold, etc.) to a range on a
     /// user-worksheet.</summary>
@@ -171,6 +172,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
         {
             var tok = args[key];
             if (tok == null || tok.Type == JTokenType.Null) return null;
+            if (tok.Type == JTokenType.Float || tok.Type == JTokenType.Integer) return (double)tok;
             // NumberStyles.Any with invariant culture accepts forms such as "1,000" and "$5"; text
             // that cannot be parsed gives null and the rule is skipped.
             if (!double.TryParse(tok.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var v)) return null;
