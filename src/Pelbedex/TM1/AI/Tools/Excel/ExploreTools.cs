@@ -52,8 +52,8 @@ namespace Pelbedex.TM1.AI.Tools.Excel
         }
 
         /// <summary>
-        /// Lists every cell in the range, including empty ones, up to MaxCells. The "Non-empty"
-        /// header does not filter anything here.
+        /// Lists every non-empty cell in the range, up to MaxCells. Empty cells are skipped and do
+        /// not count toward the cap.
         /// </summary>
         static ToolResult Inspect(string address)
         {
@@ -62,7 +62,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
             var sheet = range.Worksheet;
             int rows = range.Rows.Count, cols = range.Columns.Count;
             // rows * cols is the full cell count of the range. Once MaxCells cells have been
-            // listed, it gives the number of cells left over. Example: 30 x 20 = 600 cells, so 400
+            // listed, it gives an upper bound on the cells left over. Example: 30 x 20 = 600 cells, so 400
             // are listed and 200 reported as not shown.
             int total = rows * cols;
             var sb = new StringBuilder();
@@ -72,8 +72,13 @@ namespace Pelbedex.TM1.AI.Tools.Excel
             sb.AppendLine("Non-empty cells (address = value, [formula if any]):");
 
             int shown = 0;
-            foreach (ExcelInterop.Range cell in range.Cells)
+            // Only the part of the range within the sheet's used range is walked, so whole
+            // columns or sheets do not walk millions of empty cells.
+            var used = range.Application.Intersect(range, sheet.UsedRange);
+            if (used != null)
+            foreach (ExcelInterop.Range cell in used.Cells)
             {
+                if (cell.Value2 == null) continue;
                 // The check runs before each cell is written, so exactly MaxCells lines are
                 // emitted before the remainder note.
                 if (shown >= MaxCells) { sb.Append("  ... (").Append(total - shown).AppendLine(" more cells not shown)"); break; }
