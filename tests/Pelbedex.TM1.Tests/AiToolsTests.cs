@@ -38,6 +38,9 @@ namespace Pelbedex.TM1.Tests
             Assert.Equal(true, sheet.Range["B2"].Font.Bold);
             Assert.Equal(0x00FFFF, System.Convert.ToInt32(sheet.Range["B2"].Interior.Color));
             Assert.False(SliceToolTests.Call("format_cells", "{bold:true}").Success);
+            Assert.True(SliceToolTests.Call("format_cells", "{address:'Sheet1!B2', alignment:'right'}").Success);
+            Assert.True(SliceToolTests.Call("format_cells", "{address:'Sheet1!B2', alignment:'general'}").Success);
+            Assert.Equal((int)Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignGeneral, sheet.Range["B2"].HorizontalAlignment);
             Assert.True(SliceToolTests.Call("kairon_add_conditional_format", "{range:'Sheet1!A1:A3', rules:[{op:'gt', value:5, fillColor:'#FF0000'}]}").Success);
             Assert.Equal(1, sheet.Range["A1:A3"].FormatConditions.Count);
             Assert.False(SliceToolTests.Call("kairon_add_conditional_format", "{rules:[{op:'gt', value:5}]}").Success);

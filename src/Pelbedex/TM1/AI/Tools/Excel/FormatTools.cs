@@ -63,9 +63,8 @@ namespace Pelbedex.TM1.AI.Tools.Excel
                 string numfmt = (string)args["numberFormat"];
                 if (!string.IsNullOrEmpty(numfmt)) { range.NumberFormat = numfmt; changed.Add("number format"); }
 
-                // Trimmed and lower-cased so "Center" and " left " are accepted. "general" is
-                // declared in the schema but TryParseAlign rejects it, so it leaves alignment
-                // unchanged.
+                // Trimmed and lower-cased so "Center" and " left " are accepted. "general"
+                // resets the alignment to Excel's default.
                 string align = ((string)args["alignment"])?.Trim().ToLowerInvariant();
                 if (TryParseAlign(align, out ExcelInterop.XlHAlign ha))
                 { range.HorizontalAlignment = ha; changed.Add("alignment"); }
@@ -119,6 +118,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
                 case "left": ha = ExcelInterop.XlHAlign.xlHAlignLeft; return true;
                 case "center": ha = ExcelInterop.XlHAlign.xlHAlignCenter; return true;
                 case "right": ha = ExcelInterop.XlHAlign.xlHAlignRight; return true;
+                case "general": ha = ExcelInterop.XlHAlign.xlHAlignGeneral; return true;
                 default: ha = ExcelInterop.XlHAlign.xlHAlignGeneral; return false;
             }
         }
@@ -204,6 +204,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
         {
             var v = o[k];
             if (v == null || v.Type == JTokenType.Null) return null;
+            if (v.Type == JTokenType.Float || v.Type == JTokenType.Integer) return (double)v;
             return double.TryParse(v.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out double d) ? d : (double?)null;
         }
 
