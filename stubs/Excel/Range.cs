@@ -24,6 +24,7 @@ namespace Microsoft.Office.Interop.Excel
         long Size => Areas.Sum(a => mode == 'r' ? a.Rows : mode == 'l' ? a.Cols : (long)a.Rows * a.Cols);
 
         public Worksheet Worksheet => Sheet;
+        public Application Application => Sheet.Application;
         public int Row => A.R1;
         public int Column => A.C1;
         public int Count => (int)Size;

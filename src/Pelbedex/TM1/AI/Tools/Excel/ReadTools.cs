@@ -59,9 +59,11 @@ namespace Pelbedex.TM1.AI.Tools.Excel
               .Append(abo.aic.oH()).AppendLine(range.Columns.Count.ToString());
             sb.AppendLine(abo.aic.oh());
 
-            // Enumerates every cell, so a large selection produces one line per cell and a long
-            // result.
-            foreach (Microsoft.Office.Interop.Excel.Range cell in range.Cells)
+            // Enumerates every cell of the selection that lies within the sheet's used range, so
+            // whole columns or sheets do not walk millions of empty cells.
+            var cells = range.Application.Intersect(range, range.Worksheet.UsedRange);
+            if (cells != null)
+            foreach (Microsoft.Office.Interop.Excel.Range cell in cells.Cells)
             {
                 sb.Append(abo.aic.oj()).Append(cell.get_Address(false, false, XlReferenceStyle.xlA1)).Append(abo.aic.NB());
                 // Empty cells have a null Value2 and get a placeholder so each line still has a
