@@ -56,7 +56,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
             string range = (string)args[abo.aic.Pj()];
             // ToString on the token lets numbers and booleans arrive as text; they are coerced
             // back in SetValueOrFormula.
-            string value = args[abo.aic.nv()]?.ToString();
+            string value = TokenText(args[abo.aic.nv()]);
             if (string.IsNullOrEmpty(range)) return Task.FromResult(ToolResult.Fail(abo.aic.PK()));
             if (value == null) return Task.FromResult(ToolResult.Fail(abo.aic.Pk()));
 
@@ -207,6 +207,12 @@ namespace Pelbedex.TM1.AI.Tools.Excel
             return raw;
         }
 
+        private static string TokenText(JToken t)
+        {
+            if (t is JValue v) return v.ToString(CultureInfo.InvariantCulture);
+            return t?.ToString();
+        }
+
         /// <summary>
         /// builds a 2D block for Range.Value2 assignment.
         /// jagged rows are padded with empty values; formula cells are kept as formulas.
@@ -228,7 +234,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
                 {
                     // Short rows and non-array rows fill missing columns with null, which leaves
                     // those cells empty.
-                    string raw = row != null && j < row.Count ? row[j]?.ToString() : null;
+                    string raw = row != null && j < row.Count ? TokenText(row[j]) : null;
                     block[i, j] = (raw != null && raw.StartsWith(abo.aic.Fr())) ? raw : CoerceScalar(raw);
                 }
             }
