@@ -48,6 +48,46 @@ namespace Pelbedex.TM1.Tests
         }
 
         [Fact]
+        public void TheToolsReadTheNumbersTheyAreGivenWhateverTheUsersCulture()
+        {
+            var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
+            host.Run("new");
+            var sheet = (Microsoft.Office.Interop.Excel.Worksheet)host.Excel.ActiveSheet;
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.True(SliceToolTests.Call("write_cell_data", "{address:'Sheet1!A1', value:1.5}").Success);
+                Assert.True(SliceToolTests.Call("write_grid_data", "{address:'Sheet1!A2', data:[[2.5]]}").Success);
+                Assert.True(SliceToolTests.Call("format_cells", "{address:'Sheet1!A1', fontSize:10.5}").Success);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Equal(1.5d, sheet.Range["A1"].Value2);
+            Assert.Equal(2.5d, sheet.Range["A2"].Value2);
+            Assert.Equal(10.5d, sheet.Range["A1"].Font.Size);
+            host.Run("quit");
+        }
+
+        [Fact]
+        public void TheClearingToolRefusesAnUnknownOperationAndTheInspectionListsOnlyTheCellsThatHoldSomething()
+        {
+            var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
+            host.Run("new");
+            host.Run("type A1 5");
+            host.Run("type A450 x");
+            var sheet = (Microsoft.Office.Interop.Excel.Worksheet)host.Excel.ActiveSheet;
+            Assert.False(SliceToolTests.Call("write_format_data", "{address:'Sheet1!A1', operation:'bogus'}").Success);
+            Assert.Equal(5d, sheet.Range["A1"].Value2);
+            string listed = SliceToolTests.Call("inspect_range", "{address:'Sheet1!A1:A450'}").Content;
+            Assert.Contains("A450 = x", listed);
+            Assert.DoesNotContain("A2 = ", listed);
+            host.Run("quit");
+        }
+
+        [Fact]
         public void TheServerExplorerToolResolvesTheNamesAndSaysWhenNoExplorerWindowHostsThePage()
         {
             var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());

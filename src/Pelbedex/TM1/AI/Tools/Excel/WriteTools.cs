@@ -82,9 +82,9 @@ namespace Pelbedex.TM1.AI.Tools.Excel
         private static Task<ToolResult> WriteCellData(JObject d)
         {
             var address = (string)d["address"];
-            // ToString keeps non-string JSON values usable: a numeric 42 arrives as "42", and
-            // Apply later coerces it back to a number.
-            var value = d["value"]?.ToString();
+            // ToString keeps non-string JSON values usable: a numeric 42 arrives as "42" (in the
+            // invariant culture), and Apply later coerces it back to a number.
+            var value = d["value"] is JValue v ? v.ToString(CultureInfo.InvariantCulture) : d["value"]?.ToString();
             if (string.IsNullOrEmpty(address))
                 return Task.FromResult(ToolResult.Fail("'address' is required."));
             // A missing 'value' key is rejected here; every other string goes on to Apply.
@@ -149,8 +149,9 @@ namespace Pelbedex.TM1.AI.Tools.Excel
                 {
                     case "clear_format": target.ClearFormats(); break;
                     case "clear_value_and_format": target.Clear(); break;
-                    // Every other operation string, an empty one included, clears contents only.
-                    default: target.ClearContents(); break;
+                    case "clear_value": target.ClearContents(); break;
+                    // Every other operation string, an empty one included, is rejected.
+                    default: return ToolResult.Fail("'operation' must be clear_format, clear_value or clear_value_and_format");
                 }
                 return ToolResult.Ok($"Applied {operation} on {AddressOf(target)}");
             });
@@ -223,7 +224,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
                 for (int j = 0; j < colCount; j++)
                 {
                     // Short rows are padded with null, which leaves those cells empty.
-                    string s = row != null && j < row.Count ? row[j]?.ToString() : null;
+                    string s = row != null && j < row.Count ? (row[j] as JValue)?.ToString(CultureInfo.InvariantCulture) ?? row[j]?.ToString() : null;
                     // Formulas are passed through unchanged.
                     rect[i, j] = s != null && s.StartsWith("=")
                         ? s
