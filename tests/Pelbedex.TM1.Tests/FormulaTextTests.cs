@@ -36,6 +36,13 @@ namespace Pelbedex.TM1.Tests
         }
 
         [Fact]
+        public void ATitlesSubnmCallNamesTheFunctionAndKeepsItsInstanceWhenItsDimensionChanges()
+        {
+            Assert.Contains("SUBNM(\"Sample:Region\", \"East\")", ArcComposed.SubnmFormula("Sample", "Region", "Region", "East"));
+            Assert.Contains("SUBNM(\"s:Product\", \"P1\")", ArcComposed.NewSubnmFormula("=SUBNM(\"s:Region\", \"East\")", "Region", "Product", null, "P1"));
+        }
+
+        [Fact]
         public void AfFormulaReplacesTheSubnmElementAndAppendsAMissingAlias()
         {
             Assert.Equal("=SUBNM(\"srv:Region\",\"\",\"West\",\"Name\")", AfFormula.ReplaceSubnmElement("=SUBNM(\"srv:Region\",\"\",\"East\")", "West", "Name"));

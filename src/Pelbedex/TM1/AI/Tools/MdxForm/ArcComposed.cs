@@ -65,13 +65,13 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
             string select = formulaOf(parts[0]) ?? string.Empty;
 
             // The select formula is checked for a leading brace without trimming. It then counts
-            // only when it begins, ignoring case, with ASELECT( or MDX(.
-            if (select.StartsWith("{"))
+            // only when, after the brace, it begins, ignoring case, with ASELECT( or MDX(.
+            if (!select.StartsWith("{"))
             {
                 return null;
             }
 
-            string selectUpper = select.TrimStart().ToUpperInvariant();
+            string selectUpper = select.Substring(1).TrimStart().ToUpperInvariant();
 
             if (!selectUpper.StartsWith("ASELECT(") && !selectUpper.StartsWith("MDX("))
             {
@@ -184,7 +184,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
                 subset = subset + ":" + hierarchy;
             }
 
-            return "{" + FormulaParts.Quote(instance + ":" + subset) + "("
+            return "{SUBNM(" + FormulaParts.Quote(instance + ":" + subset) + ", "
                 + FormulaParts.Quote(element) + ")}";
         }
 
@@ -235,7 +235,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
                 subset = subset + ":" + hierarchy;
             }
 
-            return "{" + args[0].Substring(0, cut) + ":" + subset + ", "
+            return "{SUBNM(" + args[0].Substring(0, cut) + ":" + subset + "\", "
                 + FormulaParts.Quote(element) + ")}";
         }
 
