@@ -21,6 +21,8 @@ namespace Pelbedex.TM1.Tests
             var forms = MdxFormLocator.Find(sheet);
             Assert.Single(forms);
             Assert.Equal("F1", forms[0].Id);
+            host.Excel.ActiveWorkbook.Names.Add("MDXFORMWB7", sheet.Range["A1"]);
+            Assert.Equal(new[] { "F1", "7" }, MdxFormLocator.WorkbookIds(host.Excel.ActiveWorkbook));
             Assert.False(forms[0].WriteBack);
             Assert.False(MdxFormLocator.SheetHasActiveForms(sheet));
             ActiveFormV2.ActiveForm.ActiveForms[Addin.ActiveFormMdxBuilder.SheetFullPath(sheet)] = new System.Collections.Concurrent.ConcurrentDictionary<string, ActiveFormV2.ActiveForm> { ["S1"] = new ActiveFormV2.ActiveForm() };

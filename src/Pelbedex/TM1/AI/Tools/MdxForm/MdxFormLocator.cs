@@ -51,7 +51,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
                 // Sheet-qualified and workbook-scope names are compared on their unqualified part
                 // with no de-duplication, so an id registered at both scopes is listed twice.
                 var local = LocalName(n.Name);
-                if (local.StartsWith("MDXFORMWB", StringComparison.OrdinalIgnoreCase)) ids.Add(local.Substring(13));
+                if (local.StartsWith("MDXFORMWB", StringComparison.OrdinalIgnoreCase)) ids.Add(local.Substring("MDXFORMWB".Length));
                 else if (local.StartsWith(Prefix + ".", StringComparison.OrdinalIgnoreCase) && !IsSubName(local)) ids.Add(local.Substring((Prefix + ".").Length));
             }
             return ids;
