@@ -315,7 +315,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
             {
                 WorkbookName = form.WorkbookName,
                 SheetName = form.SheetName,
-                MdxSheetName = form.MdxSheetName ?? form.SheetName,
+                MdxSheetName = !string.IsNullOrEmpty(form.MdxSheetName) ? form.MdxSheetName : form.SheetName,
                 Id = form.Id
             };
             // A failure to read the active cell only leaves ActiveCell unset.
