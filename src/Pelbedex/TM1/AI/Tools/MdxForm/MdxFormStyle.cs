@@ -722,7 +722,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
         private static string Clean(string message)
         {
             string m = (message ?? "").Trim();
-            return m.StartsWith("Formatting failed:", StringComparison.OrdinalIgnoreCase) ? m.Substring(6).Trim() : m;
+            return m.StartsWith("Formatting failed:", StringComparison.OrdinalIgnoreCase) ? m.Substring("Formatting failed:".Length).Trim() : m;
         }
 #endregion
     }
