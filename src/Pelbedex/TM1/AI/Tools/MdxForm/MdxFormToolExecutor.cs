@@ -35,6 +35,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
         // Registration collects definitions here. Last registration wins on name collision.
         internal void RegisterTool(ToolDefinition definition, Func<ToolCall, Task<ToolResult>> handler)
         {
+            definitions.RemoveAll(d => d.Name == definition.Name);
             definitions.Add(definition);
             handlers[definition.Name] = handler;
         }
