@@ -84,6 +84,7 @@ namespace Pelbedex.TM1.Tests
             Assert.Equal("Mar: not found in columns, Period.", MdxEdits.RemoveElements(query, "Period", new[] { "Jan", "Mar" }).Error);
             Assert.Contains("would empty Period", MdxEdits.RemoveElements(query, "Period", new[] { "Jan", "Feb" }).Error);
             Assert.Equal("{[Period].[Period].[Feb]}", MdxEdits.RemoveElements(query, "Period", new[] { "jan" }).Query.Columns[0].Set);
+            Assert.Equal("{[Period].[Period].[Jan]}", MdxSetEditor.AddMembers(null, "Period", "Period", new[] { "Jan" }, null));
         }
 
         [Fact]

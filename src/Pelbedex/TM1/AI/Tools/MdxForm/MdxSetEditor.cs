@@ -60,7 +60,7 @@ namespace Pelbedex.TM1.AI.Tools.MdxForm
 			string inner = MdxText.InsideBraces(set);
 			bool braced = inner != null && ParseSetCall(set) == null;
 			if (!braced)
-				return "{" + set + ", " + string.Join(", ", newMembers.Select(e => MdxText.Member(dimension, hierarchy, e))) + "}";
+				return "{" + (set.Length == 0 ? string.Empty : set + ", ") + string.Join(", ", newMembers.Select(e => MdxText.Member(dimension, hierarchy, e))) + "}";
 
 			List<string> parts = MdxText.SplitTopLevel(inner, ',');
 			// The order is used only when every existing part is a plain member path; otherwise
