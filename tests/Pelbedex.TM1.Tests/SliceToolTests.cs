@@ -45,6 +45,7 @@ namespace Pelbedex.TM1.Tests
             host.Run("select B2");
             JObject inserted = JObject.Parse(Call("slice-insert-form", "{instanceName:'Sample', cube:'Sales', viewName:'overview', chartLocationType:'none'}").Content);
             Assert.Equal(("Sales", "Overview"), ((string)inserted["cube"], (string)inserted["viewName"]));
+            Assert.Equal("AF7", (string)JObject.Parse(Call("slice-insert-form", "{instanceName:'Sample', cube:'Sales', viewName:'overview', chartLocationType:'none', activeFormId:'AF7'}").Content)["activeFormId"]);
             Assert.False(Call("slice-insert-form", "{instanceName:'Sample', cube:'Sales', viewName:'Nothing', chartLocationType:'none'}").Success);
             host.Run("quit");
         }

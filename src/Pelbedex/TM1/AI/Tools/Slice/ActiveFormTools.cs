@@ -149,7 +149,7 @@ namespace Pelbedex.TM1.AI.Tools.Slice
                     if (activeCell.Row >= r.Row && activeCell.Row <= r.Row + r.Rows.Count - 1)
                     {
                         // Look up the registered ActiveForm and use its cube name.
-                        dynamic workbookKey = "[" + ((dynamic)ws.Parent).ActiveForms + "]" + ws.Name;
+                        dynamic workbookKey = "[" + ((dynamic)ws.Parent).Name + "]" + ws.Name;
                         ConcurrentDictionary<string, ConcurrentDictionary<string, ActiveForm>> forms = ActiveForm.ActiveForms;
                         ConcurrentDictionary<string, ActiveForm> wbForms = null;
                         if (forms != null) forms.TryGetValue(workbookKey, out wbForms);
@@ -177,10 +177,9 @@ namespace Pelbedex.TM1.AI.Tools.Slice
                             RegexOptions.IgnoreCase);
                         if (match.Success)
                         {
-                            // Only group 2, the unquoted cube argument, is read. When the cube is
-                            // quoted, group 1 holds the name and group 2 is empty, so no hint is
-                            // taken.
-                            active = match.Groups[2].Value;
+                            // When the cube is quoted, group 1 holds the name; otherwise group 2,
+                            // the unquoted cube argument, is read.
+                            active = match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value;
                         }
                     }
                 }
@@ -416,7 +415,8 @@ namespace Pelbedex.TM1.AI.Tools.Slice
                     }
 
                     // Step 3 — Determine the AF# id.
-                    string afId = GenerateNextAfId(ctx.ExistingAfIds);
+                    string userAfId = (string)call.Arguments["activeFormId"];
+                    string afId = !string.IsNullOrEmpty(userAfId) ? userAfId : GenerateNextAfId(ctx.ExistingAfIds);
 
                     // Refuse Private views: they cannot be referenced as a formula source.
                     string viewTypeStr = resolution.ResolvedView != null ? resolution.ResolvedView.Type : null;
