@@ -265,13 +265,13 @@ namespace Pelbedex.TM1.AI.Tools.Slice
             else
             {
                 // Both fit. When exactly one axis already holds a member at the
-                // target order, the row axis is chosen if that axis is the
-                // column axis; otherwise the flag decides.
+                // target order, an insert picks the other axis and a delete picks
+                // that axis; otherwise the flag decides.
                 bool namedColLooksLike = HasTargetOrder(col.Columns.Select(c => c.Member), colTarget.Target);
                 bool namedRowLooksLike = HasTargetOrder(row.Rows.Select(r => r.Member), rowTarget.Target);
                 // Worked case: if a column member already sits at the target order and no row
                 // member does, namedColLooksLike is true and namedRowLooksLike false, so isRow
-                // becomes true. If both or neither match, the subset flag decides, with true
+                // becomes true for an insert and false for a delete. If both or neither match, the subset flag decides, with true
                 // meaning the row axis.
                 if (namedColLooksLike == namedRowLooksLike)
                 {
@@ -279,7 +279,8 @@ namespace Pelbedex.TM1.AI.Tools.Slice
                 }
                 else
                 {
-                    isRow = namedColLooksLike;
+                    bool isDelete = entryPoint == GLOBAL.toolDeleteName || entryPoint == GLOBAL.toolDeleteSubsetName;
+                    isRow = isDelete ? namedRowLooksLike : namedColLooksLike;
                 }
             }
 
