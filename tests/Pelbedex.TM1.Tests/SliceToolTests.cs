@@ -87,6 +87,8 @@ namespace Pelbedex.TM1.Tests
             Assert.Equal(new Dictionary<string, double> { ["Mar"] = 0.85 }, Scores("ma"));
             Assert.Equal(new Dictionary<string, double> { ["Jan"] = 0.6, ["Year"] = 0.6, ["Mar"] = 0.6 }, Scores("a"));
             Assert.Empty(Scores(""));
+            // The element placed on an axis is the dimension's own name, not the text as typed.
+            Assert.Equal("France", AfColumnHelper.ResolveAxisTargetAsync(Instances.Current["Sample"], "Region", "Region", new List<string>(), "france", "t").Result.Target.Element);
             host.Run("quit");
         }
 

@@ -954,7 +954,7 @@ namespace Pelbedex.TM1.AI.Tools.Slice
             {
                 Ordered = order,
                 OrderOf = orderOf,
-                Element = element,
+                Element = order[newOrder] != null && !string.IsNullOrEmpty(order[newOrder].Name) ? order[newOrder].Name : element,
                 DisplayLabel = openingDescAccount,
                 NewOrder = newOrder
             };
