@@ -65,7 +65,7 @@ namespace Pelbedex.TM1.Tests
             Assert.Equal("=TM1RPTROW(\"s:c:1\",\"s:Region\",\"Top\",'',\"Name\",0)", AfFormula.SetRowColSubsetName(row, "Top"));
             Assert.Equal("=TM1RPTROW(\"s:c:1\",\"s:Region\",'',Names3,\"Name\",0)", AfFormula.SetRowColElementsRange(row, "Names3"));
             Assert.Equal("=TM1RPTROW(\"s:c:1\",\"s:Region\",0,'',\"Name\",'',$A$1)", AfFormula.SetRowColMdxRef("=TM1RPTROW(\"s:c:1\",\"s:Region\",\"All\",\"\",\"Name\")", "$A$1"));
-            Assert.Equal("=TM1RPTROW(\"s:c:1\",\"s:Region\",0,'',\"Name\",0,\"{[R].[R].[''a'']}\")", AfFormula.SetRowColInlineMdx(row, "{[R].[R].[\"a\"]}"));
+            Assert.Equal("=TM1RPTROW(\"s:c:1\",\"s:Region\",0,'',\"Name\",0,\"{[R].[R].[\"\"a\"\"]}\")", AfFormula.SetRowColInlineMdx(row, "{[R].[R].[\"a\"]}"));
             Assert.Equal("=TM1RPTROW(1,2,3)", AfFormula.SetRowColSubsetName("=TM1RPTROW(1,2,3)", "Top"));
         }
 

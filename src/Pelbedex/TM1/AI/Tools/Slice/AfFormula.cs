@@ -228,9 +228,9 @@ namespace Pelbedex.TM1.AI.Tools.Slice
             int expected = ExpectedRptArgs(rptFormula);
             while (args.Count > expected) args.RemoveAt(args.Count - 1);
             while (args.Count < expected) args.Add("''");
-            // Embedded double quotes become paired single quotes so the literal cannot end early
+            // Embedded double quotes are doubled so the literal cannot end early
             // and shift the top-level split; null gives an empty quoted string.
-            args.Add("\"" + (mdxInner ?? "").Replace("\"", "''") + "\"");
+            args.Add("\"" + (mdxInner ?? "").Replace("\"", "\"\"") + "\"");
             return Rebuild(rptFormula, args);
         }
 
