@@ -145,13 +145,13 @@ namespace Pelbedex.TM1.AI.Tools.Slice
             }
 
             // Rebuild both formulas and write each into the other's cell.
-            string newRowFormula = Transform(rowMatch.formula, true);
-            // The row-side formula becomes a Rows(...) call and the column-side formula becomes a
-            // Titles(...) call, each keeping its arguments.
-            string newColFormula = Transform(colMatch.formula, false);
+            string newRowFormula = Transform(rowMatch.formula, false);
+            // The row-side formula becomes a Titles(...) call and the column-side formula becomes a
+            // Rows(...) call, each keeping its arguments.
+            string newColFormula = Transform(colMatch.formula, true);
 
-            // The targets are crossed: the rebuilt Rows formula goes to the column match's cell,
-            // and the rebuilt Titles formula goes to the row match's cell. Coordinates and
+            // The targets are crossed: the rebuilt Titles formula goes to the column match's cell,
+            // and the rebuilt Rows formula goes to the row match's cell. Coordinates and
             // dimension names are copied into locals before the write callback captures them.
             int rowRow = colMatch.row;
             int rowMatchCol = colMatch.column;
