@@ -103,6 +103,7 @@ namespace Pelbedex.TM1.Tests
             Assert.Throws<ConditionalFormat.CfParseException>(() => ConditionalFormat.Parse(JObject.Parse("{rules:[{operator:'>', value1:1, format:{}}]}")));
             Assert.Throws<ConditionalFormat.CfParseException>(() => ConditionalFormat.Parse(JObject.Parse("{rules:[{operator:'>', value1:1, format:{fillColor:'mauve'}}]}")));
             Assert.Throws<ConditionalFormat.CfParseException>(() => ConditionalFormat.Parse(JObject.Parse("{else:{}}")));
+            Assert.Throws<ConditionalFormat.CfParseException>(() => ConditionalFormat.Parse(JObject.Parse("{rules:[{operator:'>', value1:1, format:{bold:null}}]}")));
         }
     }
 }

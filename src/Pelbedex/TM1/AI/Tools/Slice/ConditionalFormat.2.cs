@@ -204,8 +204,8 @@ namespace Pelbedex.TM1.AI.Tools.Slice
                 if (c == null) throw new CfParseException("unknown font color '" + font + "' in " + context);
                 f.FontColor = c;
             }
-            if (fmt["bold"] != null) f.Bold = (bool)fmt["bold"];
-            if (fmt["italic"] != null) f.Italic = (bool)fmt["italic"];
+            if (fmt["bold"] != null) f.Bold = (bool?)fmt["bold"];
+            if (fmt["italic"] != null) f.Italic = (bool?)fmt["italic"];
 
             return f;
         }
