@@ -314,11 +314,13 @@ namespace Pelbedex.TM1.AI.Tools.Slice
             // false rather than leaving Bold unset.
             if (f["fontBold"] != null)
             {
-                fmt.Bold = (bool)f["fontBold"];
+                try { fmt.Bold = (bool)f["fontBold"]; }
+                catch (Exception) { throw new CfParseException("CF function: fontBold must be true or false in " + context); }
             }
             if (f["fontItalic"] != null)
             {
-                fmt.Italic = (bool)f["fontItalic"];
+                try { fmt.Italic = (bool)f["fontItalic"]; }
+                catch (Exception) { throw new CfParseException("CF function: fontItalic must be true or false in " + context); }
             }
             return fmt;
         }
