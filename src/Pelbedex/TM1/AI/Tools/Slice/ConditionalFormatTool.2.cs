@@ -82,6 +82,13 @@ namespace Pelbedex.TM1.AI.Tools.Slice
                 try { range = ResolveRange(app, target); }
                 catch (Exception ex) { return ToolResult.Fail("Invalid conditional formatting arguments: " + ex.Message); }
                 if (range == null) { return ToolResult.Fail("No usable target range found - paste a data form first."); }
+                var columns = args["columns"] as JArray;
+                if (columns != null && columns.Count > 0)
+                {
+                    try { range = FilterColumns(app, range, columns); }
+                    catch (Exception ex) { return ToolResult.Fail("Invalid conditional formatting arguments: " + ex.Message); }
+                    if (range == null) { return ToolResult.Fail("None of the named columns were found in the target range."); }
+                }
 
                 // The current event and screen-updating settings are captured so the finally block
                 // can restore them even if Apply throws; each access is guarded because reading
@@ -162,6 +169,28 @@ namespace Pelbedex.TM1.AI.Tools.Slice
             catch { }
 
             try { return active.TM1RptDataRange; } catch { return null; }
+        }
+
+        /// <summary>Narrows the range to the columns whose header caption, above the range, matches a name.</summary>
+        private static Range FilterColumns(Microsoft.Office.Interop.Excel.Application app, Range range, JArray columns)
+        {
+            if (range.Row <= 1) { return null; }
+            var ws = range.Worksheet;
+            var lastCol = range.Column + range.Columns.Count - 1;
+            var headers = ws.Range[ws.Cells[1, range.Column], ws.Cells[range.Row - 1, lastCol]];
+            Range result = null;
+            foreach (var c in columns)
+            {
+                var caption = ((string)c ?? "").Trim();
+                if (caption.Length == 0) { continue; }
+                var hit = headers.Find(caption, Type.Missing, XlFindLookIn.xlValues, XlLookAt.xlWhole,
+                                       XlSearchOrder.xlByRows, XlSearchDirection.xlNext, false, Type.Missing, Type.Missing);
+                if (hit == null) { continue; }
+                var cells = app.Intersect(range, (Range)ws.Columns[hit.Column]);
+                if (cells == null) { continue; }
+                result = result == null ? cells : app.Union(result, cells);
+            }
+            return result;
         }
 
         private static Worksheet FindSheet(Microsoft.Office.Interop.Excel.Application app, string sheetName)
