@@ -103,7 +103,7 @@ namespace Pelbedex.TM1.ActiveFormV2
                     }
                     else
                     {
-                        AddIn.Debug("Sheet: {0}, {1}, {2} {3}, Got {4}, {5} RelRef: {6} from {7}", ID, xlfcStructure.StartRel, xlfcStructure.Priority, xlfcStructure.RelativeDestinationAddress, rootPriority, rootRange.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing]);
+                        AddIn.Debug("Sheet: {0}, {1}, {2} {3}, Got {4}, {5} RelRef: {6} from {7}", ID, xlfcStructure.StartRel, xlfcStructure.Priority, xlfcStructure.RelativeDestinationAddress, rootPriority, rootRange.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing], xlfcStructure.RelativeDestinationAddressSubs, xlfcStructure.RelativeDestinationAddress);
                     }
                 }
                 catch (Exception ex)
@@ -145,7 +145,7 @@ namespace Pelbedex.TM1.ActiveFormV2
                         }
                         else
                         {                       
-                            AddIn.Warn("Sheet: {0}, {1}, {2} {3}, Got {4}, {5} Set {5} RelRef: {7}", ID, cfStructure.StartRel, cfStructure.Priority, cfStructure.RelativeDestinationAddressSubs, rootPriority, rootRange.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing], cfStructure.RelativeDestinationAddress);
+                            AddIn.Warn("Sheet: {0}, {1}, {2} {3}, Got {4}, {5} Set {5} RelRef: {6}", ID, cfStructure.StartRel, cfStructure.Priority, cfStructure.RelativeDestinationAddressSubs, rootPriority, rootRange.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing], cfStructure.RelativeDestinationAddress);
                         }
                      }
                     catch (Exception ex)
