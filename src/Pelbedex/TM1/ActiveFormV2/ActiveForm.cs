@@ -155,7 +155,7 @@ namespace Pelbedex.TM1.ActiveFormV2
 
                 // Set values on header
                 AddIn.Debug(Messages.DoFormattingTitlesSetValuesWithId(), ID);
-                rangeTitle.NumberFormat = Cellset.Axes[0].BuildExpandedMatrix2(GetTitleIncludeDimension(), true, GetTitleIncludeAttributes());
+                rangeTitle.Value2 = Cellset.Axes[0].BuildExpandedMatrix2(GetTitleIncludeDimension(), true, GetTitleIncludeAttributes());
 
                 #region colors
                 AddIn.Debug(Messages.DoFormattingTitlesColorChangedWithId(), ID);
