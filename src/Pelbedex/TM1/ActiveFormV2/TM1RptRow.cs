@@ -108,7 +108,7 @@ namespace Pelbedex.TM1.ActiveFormV2
             }
             else
             {
-                expression.AppendFormat("{{TM1SubsetAll({0}.{1})}}", Dimension, Hierarchy);
+                expression.AppendFormat("{{TM1SubsetAll([{0}].[{1}])}}", Dimension, Hierarchy);
             }
 
             Expression = expression.ToString();
