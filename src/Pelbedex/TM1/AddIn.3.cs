@@ -197,6 +197,9 @@ namespace Pelbedex.TM1
                         catch (Exception e)
                         {
                             Error(e, "Failed to write the value in : {address}", new object[] { cell.Address });
+
+                            // Reset Formula
+                            cell.Formula = formula;
                         }
                         finally
                         {
