@@ -193,6 +193,8 @@ namespace Pelbedex.TM1
 
                 #region Query and aliases
 
+                try
+                {
                 int startRow = target.Row;
                 int column = target.Column;
                 int row = startRow;
@@ -341,6 +343,12 @@ namespace Pelbedex.TM1
                 }
 
                 #endregion
+                }
+                catch
+                {
+                    Helper.EnableExcelEvents(app);
+                    throw;
+                }
 
                 Helper.EnableExcelEvents(app);
                 // Runs only after events are back on, and only when every earlier step has
@@ -371,7 +379,7 @@ namespace Pelbedex.TM1
             private static void SetInteriorColor(object cell, Color color)
             {
                 object interior = GetProperty(cell, Localization.Messages.agg());
-                SetProperty(interior, Localization.Messages.agG(), color);
+                SetProperty(interior, Localization.Messages.agG(), ColorTranslator.ToOle(color));
             }
         }
     }
