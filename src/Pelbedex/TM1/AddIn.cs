@@ -120,9 +120,9 @@ namespace Pelbedex.TM1
 
                     var mainWindow = new MainWindow(tempWindow);
 
-                    // This is read again on the window thread; MDX at index 8 requires at least
-                    // nine parameters.
-                    if (CellAuditQuery.IsOfType(_selectedCell.Formula))
+                    // This uses the formula captured on the calling thread; MDX at index 8 requires
+                    // at least nine parameters.
+                    if (CellAuditQuery.IsOfType(formula) && cellAudittParameters.Count > 8)
 
                     {
 
