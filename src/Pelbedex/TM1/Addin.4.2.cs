@@ -18,6 +18,7 @@ namespace Pelbedex.TM1
 
     using Application = Microsoft.Office.Interop.Excel.Application;
     using Color = System.Drawing.Color;
+    using ColorTranslator = System.Drawing.ColorTranslator;
     using Range = Microsoft.Office.Interop.Excel.Range;
 
     public partial class AddIn : IExcelAddIn
@@ -205,6 +206,8 @@ namespace Pelbedex.TM1
                     return;
                 }
 
+                try
+                {
                 int row1 = target.Row;
                 int column1 = target.Column;
 
@@ -266,19 +269,19 @@ namespace Pelbedex.TM1
                 headerRange[6, 2].Value = 123456.78;
                 headerRange[7, 2].Value = 123456.78;
 
-                headerRange[2, 1].Interior.Color = Color.FromArgb(252, 201, 30);
-                headerRange[3, 1].Interior.Color = Color.FromArgb(252, 206, 58);
-                headerRange[4, 1].Interior.Color = Color.FromArgb(253, 214, 89);
-                headerRange[5, 1].Interior.Color = Color.FromArgb(253, 225, 135);
-                headerRange[6, 1].Interior.Color = Color.FromArgb(254, 234, 172);
-                headerRange[7, 1].Interior.Color = Color.FromArgb(254, 243, 206);
-                headerRange[1, 2].Interior.Color = Color.FromArgb(252, 201, 30);
-                headerRange[2, 2].Interior.Color = Color.FromArgb(242, 242, 242);
-                headerRange[3, 2].Interior.Color = Color.FromArgb(242, 242, 242);
-                headerRange[4, 2].Interior.Color = Color.FromArgb(242, 242, 242);
-                headerRange[5, 2].Interior.Color = Color.FromArgb(242, 242, 242);
-                headerRange[6, 2].Interior.Color = Color.FromArgb(242, 242, 242);
-                headerRange[7, 2].Interior.Color = Color.FromArgb(242, 242, 242);
+                headerRange[2, 1].Interior.Color = ColorTranslator.ToOle(Color.FromArgb(252, 201, 30));
+                headerRange[3, 1].Interior.Color = ColorTranslator.ToOle(Color.FromArgb(252, 206, 58));
+                headerRange[4, 1].Interior.Color = ColorTranslator.ToOle(Color.FromArgb(253, 214, 89));
+                headerRange[5, 1].Interior.Color = ColorTranslator.ToOle(Color.FromArgb(253, 225, 135));
+                headerRange[6, 1].Interior.Color = ColorTranslator.ToOle(Color.FromArgb(254, 234, 172));
+                headerRange[7, 1].Interior.Color = ColorTranslator.ToOle(Color.FromArgb(254, 243, 206));
+                headerRange[1, 2].Interior.Color = ColorTranslator.ToOle(Color.FromArgb(252, 201, 30));
+                headerRange[2, 2].Interior.Color = ColorTranslator.ToOle(Color.FromArgb(242, 242, 242));
+                headerRange[3, 2].Interior.Color = ColorTranslator.ToOle(Color.FromArgb(242, 242, 242));
+                headerRange[4, 2].Interior.Color = ColorTranslator.ToOle(Color.FromArgb(242, 242, 242));
+                headerRange[5, 2].Interior.Color = ColorTranslator.ToOle(Color.FromArgb(242, 242, 242));
+                headerRange[6, 2].Interior.Color = ColorTranslator.ToOle(Color.FromArgb(242, 242, 242));
+                headerRange[7, 2].Interior.Color = ColorTranslator.ToOle(Color.FromArgb(242, 242, 242));
 
                 headerRange[2, 2].NumberFormat = Localization.Messages.FormatNumber();
                 headerRange[3, 2].NumberFormat = Localization.Messages.FormatNumber();
@@ -333,6 +336,13 @@ namespace Pelbedex.TM1
                     AddIn.Error(ex, Localization.Messages.AddReferenceError(), referenceName);
                     Helper.EnableExcelEvents(application);
                     return;
+                }
+
+                }
+                catch
+                {
+                    Helper.EnableExcelEvents(application);
+                    throw;
                 }
 
                 Helper.EnableExcelEvents(application);
