@@ -79,9 +79,9 @@ namespace Pelbedex.TM1.BestPractices
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
-        /// Matches A1-style references with an optional sheet prefix. The quoted sheet form keeps
-        /// its quotes, so 'My Sheet'!A1 is keyed with quotes and does not match the bare sheet
-        /// name.
+        /// Matches A1-style references with an optional sheet prefix. The quoted sheet form is
+        /// captured with its quotes, which are removed before keying, so 'My Sheet'!A1 matches
+        /// the bare sheet name.
         /// </summary>
         private static readonly Regex DbBangRegex = new Regex(
             @"(?:(?<qsheet>'[^']*'|[A-Za-z0-9_.]+)!)?" +
@@ -410,7 +410,7 @@ namespace Pelbedex.TM1.BestPractices
                 {
                     // References without a sheet prefix belong to the sheet of the formula
                     // containing them.
-                    var sheet = m.Groups["qsheet"].Success ? m.Groups["qsheet"].Value : cell.Sheet;
+                    var sheet = m.Groups["qsheet"].Success ? m.Groups["qsheet"].Value.Trim('\'') : cell.Sheet;
                     var address = m.Groups["col"].Value + m.Groups["row"].Value;
                     var key = NormalizeCellRef(sheet, address);
                     HashSet<string> set;
