@@ -25,7 +25,7 @@ namespace Pelbedex.TM1.BestPractices
                 return formula;
             }
 
-            return DbrFunction.Replace(formula, match => match.Groups[1].Value + "DBRW");
+            return DbrFunction.Replace(formula, match => "DBRW" + match.Groups[1].Value);
         }
     }
 }
