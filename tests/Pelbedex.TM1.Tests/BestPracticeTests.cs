@@ -38,6 +38,10 @@ namespace Pelbedex.TM1.Tests
             Assert.Equal(65535d, sheet.Range["C3"].Interior.Color);
             session.RestoreAll();
             Assert.Equal((int)XlColorIndex.xlColorIndexNone, sheet.Range["C3"].Interior.ColorIndex);
+            // A cell highlighted twice gets back the colour it had before the first.
+            session.MoveTo(sheet, new[] { "B2", "B2" });
+            session.RestoreAll();
+            Assert.Equal(255d, sheet.Range["B2"].Interior.Color);
             host.Run("quit");
         }
 

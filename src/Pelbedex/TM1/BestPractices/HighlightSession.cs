@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using Microsoft.Office.Interop.Excel;
 
 namespace Pelbedex.TM1.BestPractices
@@ -87,7 +88,8 @@ namespace Pelbedex.TM1.BestPractices
         /// <summary>Restores the fill and font colour of every cell this session has highlighted.</summary>
         public void RestoreAll()
         {
-            foreach (var savedCell in savedCells)
+            // Replayed newest first, so a cell saved more than once ends with its earliest colours.
+            foreach (var savedCell in Enumerable.Reverse(savedCells))
             {
                 try
                 {
