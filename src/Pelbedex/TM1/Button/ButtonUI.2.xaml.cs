@@ -177,6 +177,7 @@ namespace Pelbedex.TM1.Button
 
             // "Formula" is always the first process entry. Choosing it means the process is taken
             // from a formula rather than a literal name.
+            processName.Clear();
             processName.Add(EvaluationType.Formula.ToString());
 
             if (!string.IsNullOrEmpty(tm1ActionOriginal.Value.TiAction.ProcessName))
@@ -292,8 +293,15 @@ namespace Pelbedex.TM1.Button
                 {
                     this.instance = Instances.Current[(string)serverComboBox.SelectedItem];
                 }
+                else
+                {
+                    this.instance = new Instance();
+                }
             }
-            catch  {}
+            catch
+            {
+                this.instance = new Instance();
+            }
         }
 
         /// <summary>
@@ -321,7 +329,12 @@ namespace Pelbedex.TM1.Button
             try
             {
                 //Get the actual TI
-                var t = await this.instance.GetProcess(this.processActionCache);
+                string requestedProcess = this.processActionCache;
+                var t = await this.instance.GetProcess(requestedProcess);
+                if (requestedProcess != this.processActionCache)
+                {
+                    return;
+                }
                 //Update Params based on actual TI
                 this.processParams.Clear();
                 foreach (var item in t.Parameters)
@@ -549,7 +562,7 @@ namespace Pelbedex.TM1.Button
         {
             if (!this.IsEvent)
             {
-                tm1ActionOriginal.Value.NavigationAction.TargetWorksheetName = worksheetComboBox.Text;
+                tm1ActionOriginal.Value.NavigationAction.TargetWorksheetName = worksheetComboBox.SelectedItem as string ?? worksheetComboBox.Text;
             }            
         }
 
