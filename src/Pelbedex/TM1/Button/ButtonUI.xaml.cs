@@ -205,6 +205,7 @@ namespace Pelbedex.TM1.Button
             // instance.
             LoadProcessInfoFromModel(this.tm1action.Value.TiAction.ServerName);
 
+            this.sheets.Clear();
             this.sheets.Add(Utils.GetDefault());
 
             //Get process
@@ -356,15 +357,20 @@ namespace Pelbedex.TM1.Button
 
             try
             {                
-                // An unknown server leaves instance unchanged, and the empty catch does the same
+                // An unknown server gives a fresh Instance, and the catch does the same
                 // if the lookup throws.
                 if (Instances.Current.ContainsKey((string)serverComboBox.SelectedItem))
                 {
                     this.instance = Instances.Current[(string)serverComboBox.SelectedItem];
                 }
+                else
+                {
+                    this.instance = new Instance();
+                }
             }
             catch
             {
+                this.instance = new Instance();
             }
         }
 
@@ -402,7 +408,12 @@ namespace Pelbedex.TM1.Button
             {
                 // Awaiting here returns control to the UI, and the parameter rows are replaced
                 // only after the server answers.
-                TIProcess tiProcess = await instance.GetProcess(this.selectedProcess);
+                string requestedProcess = this.selectedProcess;
+                TIProcess tiProcess = await instance.GetProcess(requestedProcess);
+                if (requestedProcess != this.selectedProcess)
+                {
+                    return;
+                }
 
                 this.Parameters.Clear();
                 foreach (Parameter prameter in tiProcess.Parameters)
@@ -621,7 +632,7 @@ namespace Pelbedex.TM1.Button
             }
 
             // Only runs after setup; the typed text is handled by the LostFocus handler below.
-            tm1action.Value.NavigationAction.TargetWorksheetName = worksheetComboBox.Text;
+            tm1action.Value.NavigationAction.TargetWorksheetName = worksheetComboBox.SelectedItem as string ?? worksheetComboBox.Text;
         }
 
         /// <summary>
