@@ -305,9 +305,9 @@ namespace Pelbedex.TM1.DB
 			entry.ServerName = (String.IsNullOrEmpty(serverName) || serverName == "*") ? "*" : serverName;
 			entry.CalcMun = calcMun;
 			entry.Expression = expression;
-			// Key is the escaped three part name in lower case, so a later define of the same
-			// member replaces the earlier one even if it names the server or cube differently.
-			string key = entry.NormalizedMun.ToLower();
+			// Key is the server, cube and escaped three part name in lower case, so a later define
+			// of the same member replaces the earlier one only for the same server and cube.
+			string key = (entry.ServerName + "\u0000" + entry.Datasource + "\u0000" + entry.NormalizedMun).ToLower();
 			DefineCalcRegistry.definitions[key] = entry;
 		}
 		public static void Clear()
