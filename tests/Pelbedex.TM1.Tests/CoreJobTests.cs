@@ -153,6 +153,7 @@ namespace Pelbedex.TM1.Tests
             Assert.Equal(new[] { "Region", "Region", "Nordics" }, new[] { two.Dimension, two.Hierarchy, two.MemberName });
             Assert.Equal("Zones", DefineCalcRegistry.ParseMun("[Region].[Zones].[Nordics]").Hierarchy);
             Assert.Null(DefineCalcRegistry.ParseMun("Region.Nordics"));
+            Assert.Equal("A]B", DefineCalcRegistry.ParseMun("[Region].[A]]B]").MemberName);
             var entry = new DefineCalcEntry { Dimension = "Region", Hierarchy = "Region", MemberName = "N", Expression = "[Region].[Region].[France]+[Region].[Region].[Germany]" };
             Assert.Equal("[Region].[Zones].[France]+[Region].[Zones].[Germany]", entry.RemapExpression("Region", "Zones"));
         }

@@ -104,11 +104,11 @@ namespace Pelbedex.TM1.DB
         private static long _calcCounter = 0;
 
         /// <summary>
-        /// Bracketed parts may not contain ], and the pattern is not anchored, so any text around
+        /// Bracketed parts may contain ] only when escaped as ]], and the pattern is not anchored, so any text around
         /// the first bracketed match is ignored.
         /// </summary>
-        private static readonly Regex ThreePartMunRegex = new Regex(@"\[([^\]]+)\]\.\[([^\]]+)\]\.\[([^\]]+)\]", RegexOptions.Compiled);
-        private static readonly Regex TwoPartMunRegex = new Regex(@"\[([^\]]+)\]\.\[([^\]]+)\]", RegexOptions.Compiled);
+        private static readonly Regex ThreePartMunRegex = new Regex(@"\[((?:[^\]]|\]\])+)\]\.\[((?:[^\]]|\]\])+)\]\.\[((?:[^\]]|\]\])+)\]", RegexOptions.Compiled);
+        private static readonly Regex TwoPartMunRegex = new Regex(@"\[((?:[^\]]|\]\])+)\]\.\[((?:[^\]]|\]\])+)\]", RegexOptions.Compiled);
 
         /// <summary>
         /// Parses a CalcMUN string into dimension, hierarchy, and member.
