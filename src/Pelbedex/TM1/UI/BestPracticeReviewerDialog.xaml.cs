@@ -94,6 +94,8 @@ namespace Pelbedex.TM1.UI
                 dialog.Topmost = true;
                 // ShowDialog blocks this thread and pumps its messages until the window is closed.
                 dialog.ShowDialog();
+                System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvokeShutdown(
+                    System.Windows.Threading.DispatcherPriority.Background);
                 System.Windows.Threading.Dispatcher.Run();
             });
             thread.SetApartmentState(ApartmentState.STA);
