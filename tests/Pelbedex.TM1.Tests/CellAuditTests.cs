@@ -34,6 +34,10 @@ namespace Pelbedex.TM1.Tests
                 new[] { "5", "\"Sample:Sales\"", "A1", "B1", "C1" }, new[] { "5", "Sample:Sales", "North", "Bikes", "Jan" }, SalesDimensions);
             Assert.Equal("Sales", dbs.InstanceCube.Name);
             Assert.Equal("Region/Region/North@A1 Product/Product/Bikes@B1 Month/Month/Jan@C1", Members(dbs));
+
+            CellAuditParseResult dbr = Parse("=DBR(\"Sample:Sales\",A1,B1,C1)",
+                new[] { "\"Sample:Sales\"", "A1", "B1", "C1" }, new[] { "Sample:Sales", "North", "Bikes", "Jan" }, SalesDimensions);
+            Assert.Equal("Region/Region/North@A1 Product/Product/Bikes@B1 Month/Month/Jan@C1", Members(dbr));
         }
 
         [Fact]

@@ -402,7 +402,7 @@ namespace Pelbedex.TM1.UI
 
             result.InstanceCube = InstanceName.Split(parametersEvaluated[cubeIndex]);
 
-            if (result.FunctionType == FunctionType.NONE
+            if (result.FunctionType == FunctionType.DBR
                 || result.FunctionType == FunctionType.DBRW
                 || result.FunctionType == FunctionType.DBS
                 || result.FunctionType == FunctionType.DBSW
