@@ -76,6 +76,7 @@ namespace Pelbedex.TM1.UI
             this.DataContext = this;
 
             instance = API.Instances.Current[db.Instance];
+            dbFormula = db;
 
             PopulateCubes();
 
@@ -255,7 +256,7 @@ namespace Pelbedex.TM1.UI
                 }
 
                 //update te direction before building the command
-                if (SelectedOption.Direction != null && !SelectedOption.Direction.NoDirection)
+                if (SelectedOption.Direction != null && directionPanel.Visibility == Visibility.Visible)
                 {
                     // AllLeaf having a value selects the single "All Leaves" mode instead of the
                     // four separate directions.
@@ -276,6 +277,10 @@ namespace Pelbedex.TM1.UI
                         {
                             // With NoDirection set, the command below gets no direction letters.
                             SelectedOption.Direction.NoDirection = true;
+                        }
+                        else
+                        {
+                            SelectedOption.Direction.NoDirection = false;
                         }
                     }
                 }
@@ -358,7 +363,7 @@ namespace Pelbedex.TM1.UI
                     }
                 }
 
-                if (!SelectedOption.Direction.NoDirection)
+                if (SelectedOption.Direction != null && !SelectedOption.Direction.NoDirection)
                 {
                     if (SelectedOption.Direction.AllLeaf.HasValue)
                     {
@@ -598,10 +603,10 @@ namespace Pelbedex.TM1.UI
                     string key = $"{dimension}:{hierarchy}";
                     if (!hierarchyElements.ContainsKey(key))
                     {
-                        // The empty list is stored before the server read. Later calls for the
-                        // same key skip the read, and a read that fails stays cached as an empty
-                        // list.
-                        hierarchyElements[key] = new List<string>();
+                        // The list is stored only after the server read has finished. A call made
+                        // while a read is awaiting reads the server as well, and a read that fails
+                        // is tried again by a later call.
+                        List<string> elementNames = new List<string>();
 
                         // Get cube information
                         string cube = cubeComboBox.SelectedValue?.ToString();
@@ -621,8 +626,9 @@ namespace Pelbedex.TM1.UI
                                         // Add element names to the cache
                                         foreach (var element in elements)
                                         {
-                                            hierarchyElements[key].Add(element.Name);
+                                            elementNames.Add(element.Name);
                                         }
+                                        hierarchyElements[key] = elementNames;
                                     }
                                     catch (Exception ex)
                                     {
@@ -676,7 +682,7 @@ namespace Pelbedex.TM1.UI
                 return;
 
             // Cell and the ListView items are in the same order through the ItemsSource binding.
-            // Index advances only for rows that have a container.
+            // Index advances for every row, so it stays on the item's position.
             int index = 0;
             foreach (var item in cellsListView.Items)
             {
@@ -696,9 +702,9 @@ namespace Pelbedex.TM1.UI
                         // Update the corresponding Member object in the collection
                         SelectedOption.Reference.Cell[index].UpdateElementName(selectedHierarchy, selectedElement);
                     }
-
-                    index++;
                 }
+
+                index++;
             }
         }
 
