@@ -123,6 +123,7 @@ namespace Pelbedex.TM1.UI
             // SelectedOption.Reference resolve against this window.
             DataContext = this;
             this.instance = Instances.Current[db.Instance];
+            this.cell = db;
             FillReferenceCubeList();
             var options = DataSpreadOptions.GetOptions();
             if (cellValue != null)
@@ -142,7 +143,6 @@ namespace Pelbedex.TM1.UI
             this.SelectedOption = this.optionCombo.SelectedItem as DataSpreadOption;
             this.optionCombo.SelectionChanged += new SelectionChangedEventHandler(cbOptions_SelectionChanged);
             this.cubeCombo.SelectionChanged += new SelectionChangedEventHandler(cbReferenceCube_SelectionChanged);
-            this.cell = db;
         }
 
         /// <summary>
@@ -291,7 +291,7 @@ namespace Pelbedex.TM1.UI
 
                 // Options with an AllLeaf flag use the single checkbox; the others take the four
                 // arrow checkboxes.
-                if (this.SelectedOption.Direction != null && !this.SelectedOption.Direction.NoDirection)
+                if (this.SelectedOption.Direction != null && this.directionGrid.Visibility == System.Windows.Visibility.Visible)
                 {
                     if (this.SelectedOption.Direction.AllLeaf != null)
                     {
@@ -312,6 +312,10 @@ namespace Pelbedex.TM1.UI
                             && this.SelectedOption.Direction.Down == false) 
                         {
                             this.SelectedOption.Direction.NoDirection = true;
+                        }
+                        else
+                        {
+                            this.SelectedOption.Direction.NoDirection = false;
                         }
                     }
                 }
@@ -637,10 +641,10 @@ namespace Pelbedex.TM1.UI
                         return;
                     }
 
-                    // The empty list is stored before any await, so a second request for the same
-                    // key returns at once; if the cube, dimension or hierarchy lookups below fail,
-                    // the key stays empty for the rest of the dialog.
-                    this.dcHierarchyElements[newKey] = new List<string>();
+                    // The list is stored only after the server read has finished, so a request
+                    // made while a read is awaiting reads the server as well, and a failed read is
+                    // tried again by a later request.
+                    var elementNames = new List<string>();
 
                     var cubeName = this.cubeCombo.SelectedValue?.ToString();
                     if (string.IsNullOrEmpty(cubeName) || !this.instance.Cubes.ContainsKey(cubeName))
@@ -666,8 +670,9 @@ namespace Pelbedex.TM1.UI
                         // ComboBoxes already use it as ItemsSource.
                         foreach (var hierarchyElement in await this.instance.GetHierarchyElements(dimension.Name, hierarchy.Name))
                         {
-                            this.dcHierarchyElements[newKey].Add(hierarchyElement.Name);
+                            elementNames.Add(hierarchyElement.Name);
                         }
+                        this.dcHierarchyElements[newKey] = elementNames;
                     }
                     catch (Exception e)
                     {
@@ -821,8 +826,8 @@ namespace Pelbedex.TM1.UI
         /// <summary>
         /// Copies each visible row's choices into the Member at the same position in
         /// Reference.Cell, passing the Text of the row's first and second ComboBox, i.e. the
-        /// hierarchy and the element choice. Rows with no generated container are skipped and do
-        /// not advance the index.
+        /// hierarchy and the element choice. Rows with no generated container are skipped but
+        /// still advance the index.
         /// </summary>
         private void UpdateReferenceCell()
         {
@@ -843,9 +848,9 @@ namespace Pelbedex.TM1.UI
 
                         this.SelectedOption.Reference.Cell[index].UpdateElementName(cubeDimension, cubeHierarchy);
                     }
-
-                    index++;
                 }
+
+                index++;
             }
         }
 
