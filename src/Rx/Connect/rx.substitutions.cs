@@ -73,13 +73,15 @@ namespace Rx.Connect {
             var usedColumnHierarchies = new List<string>();
             var view = default(TM1RptView);
             var previousRowSet = "";
-            var changedRowIndex = 0;
+            var changedRowIndex = -1;
+            var previousColumnSet = "";
+            var changedColumnIndex = -1;
             var rowColumns = new List<int>();
             var titleCell = (Microsoft.Office.Interop.Excel.Range)null;
             // If the "RptHTitle" name is missing, the sheet range lookup throws. titleCell then
             // stays null and useColumns stays false, so the report runs with rows only. An error
-            // thrown after useColumns is set leaves it true with columns that may be partly
-            // filled.
+            // thrown after useColumns is set turns it back to false, so the report also runs with
+            // rows only.
             try {
                 var titleName = string.Format("{0}RptHTitle", reportName);
                 titleCell = sheet.Range[titleName];
@@ -95,6 +97,7 @@ namespace Rx.Connect {
                     }
                 }
             } catch {
+                useColumns = false;
             }
             // The view supplies the server instance, cube, filter and zero suppression. Without it
             // nothing can be queried, so the render ends here.
@@ -220,9 +223,9 @@ namespace Rx.Connect {
                 }
             }
             // With no column axis, if every formula hierarchy is already a row or slicer
-            // hierarchy, the last slicer member is dropped. This RemoveAt throws when
+            // hierarchy, the last slicer member is dropped. Nothing is removed when
             // whereHierarchies is empty, which happens when the formulas only use row hierarchies.
-            if (!useColumns && (membersByHierarchy.Count == (rowHierarchies.Count + whereHierarchies.Count))) {
+            if (!useColumns && (whereHierarchies.Count > 0) && (membersByHierarchy.Count == (rowHierarchies.Count + whereHierarchies.Count))) {
                 AddIn.Debug("Remove the last column because it will be the an attribute column from SNAP");
                 whereHierarchies.RemoveAt(whereHierarchies.Count - 1);
                 whereMembers.RemoveAt(whereMembers.Count - 1);
@@ -257,6 +260,8 @@ namespace Rx.Connect {
                                 // taken to sit at titleCell.Row + c.
                                 if (activeElement.RptRowID == (titleCell.Row + c)) {
                                     var columnOp = ((columns[c].Exabove == true) ? "EXCEPT" : "+");
+                                    changedColumnIndex = c;
+                                    previousColumnSet = columnSubsets[reportName][c];
                                     columnExpression = string.Format("{{ {0} {2} {{{1}}} }}", columnSubsets[reportName][c], activeElement.Member.UniqueName, columnOp);
                                 } else {
                                     columnExpression = columnSubsets[reportName][c];
@@ -398,7 +403,7 @@ namespace Rx.Connect {
                 if (retryCount < maxRetries) {
                     var cellRow = startRow;
                     var cellIndex = 0;
-                    if (useColumns) {
+                    if (useColumns && !emptyRows) {
                         // In column mode the data columns run from the title column across as many
                         // columns as the column axis has tuples. For example, a title at column 4
                         // with cardinality 3 gives columns 4, 5 and 6.
@@ -452,7 +457,12 @@ namespace Rx.Connect {
                     if ((retryCount < maxRetries) & found) {
                         retryCount++;
                         AddIn.Info("{0} {1} Dimension {2} is already defined and was removed from MDX", reportName, sheet.Name, match.Groups[1].Value);
-                        rowSubsets[reportName][changedRowIndex] = previousRowSet;
+                        if (changedRowIndex >= 0) {
+                            rowSubsets[reportName][changedRowIndex] = previousRowSet;
+                        }
+                        if (changedColumnIndex >= 0) {
+                            columnSubsets[reportName][changedColumnIndex] = previousColumnSet;
+                        }
                         RenderReport(sheet, reference, activeElement, refresh);
                     }
                 }
@@ -478,7 +488,7 @@ namespace Rx.Connect {
             } catch (Exception fillError) {
                 AddIn.Error(fillError, "Not possible to fill RowData object");
             }
-            if (useColumns && (cellset != null)) {
+            if (useColumns && (cellset != null) && !emptyRows) {
                 for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++) {
                     if (cellset.Axes[0].Tuples[0].Members[columnIndex].Attributes.ContainsKey(columnAliases[columnIndex])) {
                         columns[columnIndex].Value = cellset.Axes[0].Tuples[0].Members[columnIndex].Attributes[columnAliases[columnIndex]];
