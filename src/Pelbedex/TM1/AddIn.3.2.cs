@@ -178,6 +178,7 @@ namespace Pelbedex.TM1
                         catch (Exception error)
                         {
                             Error(error, $"Error creating TM1 Cube Cells", targetChange.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing));
+                            targetChange.Formula = formula;
                         }
                         finally
                         {
