@@ -66,7 +66,8 @@ namespace Pelbedex.TM1.BestPractices
 
         public void RestoreAll()
         {
-            foreach (var s in _saved)
+            // Replayed newest first, so a cell saved more than once ends with its earliest colours.
+            foreach (var s in System.Linq.Enumerable.Reverse(_saved))
             {
                 try
                 {
