@@ -68,6 +68,8 @@ namespace Pelbedex.TM1.UI
                 };
                 dialog.Topmost = true;
                 dialog.ShowDialog();
+                System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvokeShutdown(
+                    System.Windows.Threading.DispatcherPriority.Background);
                 System.Windows.Threading.Dispatcher.Run();
             });
 
