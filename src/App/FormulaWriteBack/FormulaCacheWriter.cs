@@ -34,14 +34,20 @@ namespace App.FormulaWriteBack
 
 		void OnTimerElapsed(object sender, ElapsedEventArgs e)
 		{
-			lock (SyncRoot) { StopTimer(); isProcessing = true; }   //stop the timer to avoid a new invocation
+			Dictionary<string, C5.HashSet<DBFormula>> toSend;
+			lock (SyncRoot) { StopTimer(); isProcessing = true; toSend = new Dictionary<string, C5.HashSet<DBFormula>>(pendingByCube); }   //stop the timer to avoid a new invocation
 			try
 			{
-				SplitIntoBatches(pendingByCube);
+				SplitIntoBatches(toSend);
 			}
 			catch (Exception ex)
 			{
 				AddIn.Error(ex, Localization.Messages.Pp());
+				foreach (var formula in toSend.Values.SelectMany(s => s))
+				{
+					formula.TCS.TrySetResult(ExcelError.ExcelErrorValue);
+				}
+				OnBatchesCompleted(null);
 			}
 		}
 
