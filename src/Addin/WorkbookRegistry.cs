@@ -409,9 +409,7 @@ namespace Addin
                         sheetInfo.Owner = System.Environment.GetEnvironmentVariable(Labels.Text08);
                         sheetInfo.LastActivated = System.DateTime.Now;
 
-                        SheetInfo info = sheetInfo;
-                        int count = info.Status;
-                        info.Status = (count + 1);
+                        sheetInfo.Status++;
                     }
                 }
             }
@@ -439,9 +437,7 @@ namespace Addin
                             sheetInfo.LastUser = Environment.GetEnvironmentVariable(Labels.Text08);
                             sheetInfo.LastRefreshed = DateTime.Now;
 
-                            SheetInfo info = sheetInfo;
-                            int count = info.ChangeCount;
-                            info.ChangeCount = (count + 1);
+                            sheetInfo.ChangeCount++;
 
                             Pelbedex.TM1.AddIn.Debug("VBA-821: a() Sheet \"{0}\" Selection # {1}", worksheet.Name, sheetInfo.ChangeCount);
                         }
