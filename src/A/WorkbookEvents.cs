@@ -17,7 +17,7 @@ namespace A
             {
                 // Add-in workbooks are skipped, and a null settings object counts as logging
                 // disabled.
-                if (!wb.IsAddin && AddIn.B()?.EnablePulseLogging == true)
+                if (!wb.IsAddin && AddIn.Settings?.EnablePulseLogging == true)
                 {
                     l.a(wb);
                 }
@@ -36,7 +36,7 @@ namespace A
         {
             try
             {
-                if (!wb.IsAddin && AddIn.B()?.EnablePulseLogging == true)
+                if (!wb.IsAddin && AddIn.Settings?.EnablePulseLogging == true)
                 {
 
                     AddIn.Debug(abo.aic.KI(), wb.Name);
@@ -57,7 +57,7 @@ namespace A
         {
             try
             {
-                if (!wb.IsAddin && AddIn.B()?.EnablePulseLogging == true)
+                if (!wb.IsAddin && AddIn.Settings?.EnablePulseLogging == true)
                 {
                     AddIn.Debug(
                         abo.aic.KJ(), wb.Name);
@@ -82,7 +82,7 @@ namespace A
         {
             try
             {
-                if (!wb.IsAddin && AddIn.B()?.EnablePulseLogging == true)
+                if (!wb.IsAddin && AddIn.Settings?.EnablePulseLogging == true)
                 {
                     AddIn.Debug(
                         abo.aic.KK(), wb.Name);
@@ -115,7 +115,7 @@ namespace A
         {
             try
             {
-                if (!wb.IsAddin && AddIn.B()?.EnablePulseLogging == true)
+                if (!wb.IsAddin && AddIn.Settings?.EnablePulseLogging == true)
                 {
                     AddIn.Debug(
                         abo.aic.KL(), wb.Name);
@@ -163,7 +163,7 @@ namespace A
             try
             {
                 // Sheet activation needs both pulse logging and its own switch enabled.
-                if (AddIn.B()?.EnablePulseLogging == true && AddIn.B()?.EnableSheetActivateEvent == true)
+                if (AddIn.Settings?.EnablePulseLogging == true && AddIn.Settings?.EnableSheetActivateEvent == true)
                 {
                     AddIn.Debug(
                         abo.aic.Km());
@@ -194,7 +194,7 @@ namespace A
             try
             {
                 // Recalculation can fire often, so it has its own switch besides pulse logging.
-                if (AddIn.B()?.EnablePulseLogging == true && AddIn.B()?.EnableSheetCalculateEvent == true)
+                if (AddIn.Settings?.EnablePulseLogging == true && AddIn.Settings?.EnableSheetCalculateEvent == true)
                 {
                     AddIn.Debug(
                         abo.aic.Kn());

@@ -7,8 +7,6 @@ namespace Addin
     /// </summary>
     static class AddInConfig
     {
-        public static Settings B() => AddIn.Settings;
-
         public static Settings Instance() => AddIn.Settings;
     }
 }

@@ -1,8 +1,8 @@
 /*
  * Configures NLog from code with a single file target. It creates the log folder under APPDATA
- * when missing and sets the minimum level from AddInConfig.B().G(). It assigns a fresh
+ * when missing and sets the minimum level from AddInConfig.Instance().DebugLogging. It assigns a fresh
  * configuration to LogManager, so any earlier targets and rules are dropped. It must run after
- * AddInConfig.B() is usable.
+ * AddInConfig.Instance() is usable.
  */
 using NLog;
 using NLog.Config;
@@ -35,7 +35,7 @@ namespace Addin
             LoggingRule rule = null;
             // When G() is true, entries from Debug upward are written; otherwise the minimum is
             // Info and Debug calls, such as those in WorkbookEvents, are discarded.
-            if (AddInConfig.B().G())
+            if (AddInConfig.Instance().DebugLogging)
             {
                 fileTarget.Layout = "${longdate}:source=${callsite}:thread=${threadid}:${level}:message=${message}${newline}${exception:format=tostring,Data}";
                 rule = new LoggingRule("*", LogLevel.Debug, fileTarget);

@@ -1,6 +1,6 @@
 /*
  * Reacts to Excel workbook and worksheet events to feed WorkbookRegistry with usage data. Every
- * handler does work only when AddIn.B() reports EnablePulseLogging and the workbook is not an
+ * handler does work only when AddIn.Settings reports EnablePulseLogging and the workbook is not an
  * add-in. Every handler catches its own exceptions and passes them to AddIn.Error, so a failure
  * never reaches Excel. Saving is tracked in two steps. ApplyWorkbookFlag hands the pre-save name
  * to AddInConfig through b(). SyncActiveWorkbook then compares g() with the post-save name and
@@ -27,9 +27,9 @@ namespace Addin
         {
             try
             {
-                // The null-conditional with `== true` treats a null AddIn.B() as logging switched
+                // The null-conditional with `== true` treats a null AddIn.Settings as logging switched
                 // off instead of throwing.
-                if (!workbook.IsAddin && AddIn.B()?.EnablePulseLogging == true)
+                if (!workbook.IsAddin && AddIn.Settings?.EnablePulseLogging == true)
                 {
                     WorkbookRegistry.RegisterWorkbook(workbook);
                 }
@@ -44,7 +44,7 @@ namespace Addin
         {
             try
             {
-                if (!workbook.IsAddin && AddIn.B()?.EnablePulseLogging == true)
+                if (!workbook.IsAddin && AddIn.Settings?.EnablePulseLogging == true)
                 {
                     // Only writes a debug line; the registry is not touched.
                     AddIn.Debug("Deactivating workbook {0}", workbook.Name);
@@ -63,7 +63,7 @@ namespace Addin
         {
             try
             {
-                if (!workbook.IsAddin && AddIn.B()?.EnablePulseLogging == true)
+                if (!workbook.IsAddin && AddIn.Settings?.EnablePulseLogging == true)
                 {
                     AddIn.Debug("Before close for {0}", workbook.Name);
                     WorkbookRegistry.CloseWorkbook(workbook);
@@ -79,7 +79,7 @@ namespace Addin
         {
             try
             {
-                if (!workbook.IsAddin && AddIn.B()?.EnablePulseLogging == true)
+                if (!workbook.IsAddin && AddIn.Settings?.EnablePulseLogging == true)
                 {
                     AddIn.Debug("Before save event for {0}", workbook.Name);
                     // Only a Save As passes the current, pre-save name to AddInConfig;
@@ -87,11 +87,11 @@ namespace Addin
                     // b(string.Empty). Any other save clears a leftover name first.
                     if (saveAsUi)
                     {
-                        AddInConfig.B().b(workbook.Name);
+                        AddInConfig.Instance().SetSaveAsName(workbook.Name);
                     }
                     else
                     {
-                        AddInConfig.B().b(string.Empty);
+                        AddInConfig.Instance().SetSaveAsName(string.Empty);
                     }
                 }
             }
@@ -108,12 +108,12 @@ namespace Addin
         {
             try
             {
-                if (!workbook.IsAddin && AddIn.B()?.EnablePulseLogging == true)
+                if (!workbook.IsAddin && AddIn.Settings?.EnablePulseLogging == true)
                 {
                     AddIn.Debug("Check workbook after save for {0}", workbook.Name);
                     // An empty g() means no Save As name was handed over, so the workbook is
                     // released under its current name.
-                    if (string.IsNullOrEmpty(AddInConfig.B().g()))
+                    if (string.IsNullOrEmpty(AddInConfig.Instance().SaveAsName()))
                     {
                         WorkbookRegistry.ReleaseWorkbook(workbook.Name);
                     }
@@ -124,17 +124,17 @@ namespace Addin
                         // marked closed, the workbook is registered again and the stored name is
                         // cleared. When the names match, the save is logged as a plain save and
                         // the stored name is still cleared.
-                        if (!AddInConfig.B().g().Equals(workbook.Name))
+                        if (!AddInConfig.Instance().SaveAsName().Equals(workbook.Name))
                         {
-                            AddIn.Debug("New workbook {0} from old {1}", AddInConfig.B().g(), workbook.Name);
-                            WorkbookRegistry.MarkWorkbookClosed(AddInConfig.B().g());
+                            AddIn.Debug("New workbook {0} from old {1}", AddInConfig.Instance().SaveAsName(), workbook.Name);
+                            WorkbookRegistry.MarkWorkbookClosed(AddInConfig.Instance().SaveAsName());
                             WorkbookRegistry.RegisterWorkbook(workbook);
                         }
                         else
                         {
                             WorkbookRegistry.ReleaseWorkbook(workbook.Name);
                         }
-                        AddInConfig.B().b(string.Empty);
+                        AddInConfig.Instance().SetSaveAsName(string.Empty);
                     }
                 }
             }
@@ -152,7 +152,7 @@ namespace Addin
             {
                 // Needs both the pulse switch and the sheet-activate switch; the add-in check
                 // comes after the cast, on the sheet's parent workbook.
-                if (AddIn.B()?.EnablePulseLogging == true && AddIn.B()?.EnableSheetActivateEvent == true)
+                if (AddIn.Settings?.EnablePulseLogging == true && AddIn.Settings?.EnableSheetActivateEvent == true)
                 {
                     // A sheet that is not a Worksheet, such as a chart sheet, fails this cast and
                     // is only logged by the catch below.
@@ -176,7 +176,7 @@ namespace Addin
             {
                 // Gated like OnSheetActivate, but on the sheet-calculate switch, and it calls
                 // RecordSheetOpen instead.
-                if (AddIn.B()?.EnablePulseLogging == true && AddIn.B()?.EnableSheetCalculateEvent == true)
+                if (AddIn.Settings?.EnablePulseLogging == true && AddIn.Settings?.EnableSheetCalculateEvent == true)
                 {
                     Microsoft.Office.Interop.Excel.Worksheet worksheet = (Microsoft.Office.Interop.Excel.Worksheet)sheet;
                     AddIn.Debug("Calculate event for sheet {0}", worksheet.Name);

@@ -287,9 +287,9 @@ namespace Addin
             {
                 string list = response.Substring(response.IndexOf(Localization.Messages.NU()) + 1);
                 list = list.Substring(0, list.Length - 2);
-                // AddInConfig.B().C() picks which of two scheme prefixes every address from this
+                // AddInConfig.Instance().LogServerLookupHttps picks which of two scheme prefixes every address from this
                 // response gets.
-                string scheme = AddInConfig.B().C() ? Localization.Messages.NV() : Localization.Messages.Nu();
+                string scheme = AddInConfig.Instance().LogServerLookupHttps ? Localization.Messages.NV() : Localization.Messages.Nu();
                 foreach (string entry in list.Split(new[] { Localization.Messages.Nv() }, StringSplitOptions.None))
                 {
                     string suffix = urlSuffix == null ? Localization.Messages.Z() : Localization.Messages.DJ() + urlSuffix;
@@ -315,14 +315,14 @@ namespace Addin
         {
             serverUrl = defaultServerUrl;
 
-            // A mapped address is used only when AddInConfig.B().a() is true and
-            // AddInConfig.B().B() is non-empty, and only when the workbook's record has a Caption
+            // A mapped address is used only when AddInConfig.Instance().LogServerLookup is true and
+            // AddInConfig.Instance().LogServerLookupKey is non-empty, and only when the workbook's record has a Caption
             // already present in serverUrls; otherwise the default address stays.
-            if (AddInConfig.B()
-                .a() &&
+            if (AddInConfig.Instance()
+                .LogServerLookup &&
                 !string.IsNullOrEmpty(
-                    AddInConfig.B()
-                        .B()))
+                    AddInConfig.Instance()
+                        .LogServerLookupKey))
             {
                 TransferRecord record =
                     WorkbookRegistry.FindWorkbookInfo(workbookName);
@@ -374,18 +374,18 @@ namespace Addin
         }
 
         /// <summary>
-        /// Common path for opening, activation and closing. When AddInConfig.B().a() is false or
-        /// B() is empty, it goes straight to RequestState with the default address. Otherwise it
+        /// Common path for opening, activation and closing. When AddInConfig.Instance().LogServerLookup is false or
+        /// LogServerLookupKey is empty, it goes straight to RequestState with the default address. Otherwise it
         /// needs the workbook's TransferRecord, and a workbook with no record is not reported at
         /// all.
         /// </summary>
         private static void LogWorkbook(string workbookName, Labels.PulseToggle action)
         {
-            if (AddInConfig.B()
-                .a() &&
+            if (AddInConfig.Instance()
+                .LogServerLookup &&
                 !string.IsNullOrEmpty(
-                    AddInConfig.B()
-                        .B()))
+                    AddInConfig.Instance()
+                        .LogServerLookupKey))
             {
                 Pelbedex.TM1.AddIn.Debug(Localization.Messages.Ny(),
                     workbookName);
@@ -402,7 +402,7 @@ namespace Addin
                 Pelbedex.TM1.AddIn.Debug(Localization.Messages.Nz(), workbookName,
                     record.Caption());
                 // If the record's Caption is already mapped, the lookup lists are not fetched
-                // again. Otherwise every URL in AddInConfig.B().b() is downloaded so
+                // again. Otherwise every URL in AddInConfig.Instance().LogServerLookupUrls is downloaded so
                 // ParseServerList can fill serverUrls before the state request is made.
                 if (!string.IsNullOrEmpty(record
                         .Caption()) &&
@@ -426,8 +426,8 @@ namespace Addin
                     // URLs the third successful response triggers it.
                     int completedCount = 1;
                     foreach (var url in
-                        AddInConfig.B()
-                            .b())
+                        AddInConfig.Instance()
+                            .LogServerLookupUrls)
                     {
                         Pelbedex.TM1.AddIn.Trace(Localization.Messages.nA(),
                             url);
@@ -469,7 +469,7 @@ namespace Addin
                                         Pelbedex.TM1.AddIn.Debug(Localization.Messages.ajT(),
                                             serverUrls
                                                 .Count);
-                                        int serverCount = AddInConfig.B().b().Count;
+                                        int serverCount = AddInConfig.Instance().LogServerLookupUrls.Count;
                                         if (serverCount.Equals(completedCount))
                                             RequestState(workbookName, action);
                                         completedCount++;
@@ -815,13 +815,13 @@ namespace Addin
         }
 
         /// <summary>
-        /// Reads the base address from AddInConfig.B().A(). An empty setting is warned about and
+        /// Reads the base address from AddInConfig.Instance().UrlInUse. An empty setting is warned about and
         /// returns early, which leaves serverUrl empty so WorkbookOpened and LogClosure skip
         /// reporting. defaultServerUrl and urlSuffix keep whatever they held before.
         /// </summary>
         private static void LoadSettings()
         {
-            serverUrl = AddInConfig.B().A();
+            serverUrl = AddInConfig.Instance().UrlInUse;
 
             if (string.IsNullOrEmpty(serverUrl))
             {
@@ -1004,15 +1004,15 @@ namespace Addin
         }
 
         /// <summary>
-        /// Scans cells row by row from A1 up to AddInConfig.B().F() rows and f() columns, and stops
+        /// Scans cells row by row from A1 up to AddInConfig.Instance().InspectRows rows and f() columns, and stops
         /// once both a server formula and a type are found; with limits of 50 and 20, at most 1000
         /// cells are read. It then applies the named-range and marker overrides, takes the
         /// used-range and pivot-table counts, and looks up the user logged in to the found server.
         /// </summary>
         private void Inspect()
         {
-            int maxRows = AddInConfig.B().F();
-            int maxColumns = AddInConfig.B().f();
+            int maxRows = AddInConfig.Instance().InspectRows;
+            int maxColumns = AddInConfig.Instance().InspectColumns;
             string value = Localization.Messages.Z();
             bool serverFound = false;
 

@@ -155,11 +155,11 @@ namespace Pelbedex.TM1
 
                         // Refresh scope follows the setting: sheet, whole application, or else
                         // only the active worksheet.
-                        if (B().RefreshOnWriteback == ((int)RefreshChoice.Sheet))
+                        if (Settings.RefreshOnWriteback == ((int)RefreshChoice.Sheet))
                         {
                             Commands.CalculateSheet();
                         }
-                        else if (B().RefreshOnWriteback == ((int)RefreshChoice.Application))
+                        else if (Settings.RefreshOnWriteback == ((int)RefreshChoice.Application))
                         {
                             Commands.Calculate();
                         }
@@ -222,11 +222,11 @@ namespace Pelbedex.TM1
             // tupleConsolidation.
             if (activeCell.Status == CellTypes.Rule)
             {
-                URL = $"{B().UrlInUse}?instance={EscapeURLName(instance.Name)}&cube={EscapeURLName(dbFormula.Cube)}&tuple={memberFormated}";
+                URL = $"{Settings.UrlInUse}?instance={EscapeURLName(instance.Name)}&cube={EscapeURLName(dbFormula.Cube)}&tuple={memberFormated}";
             }
             else
             {
-                URL = $"{B().UrlInUse}?instance={EscapeURLName(instance.Name)}&cube={EscapeURLName(dbFormula.Cube)}&tupleConsolidation={memberFormated}";
+                URL = $"{Settings.UrlInUse}?instance={EscapeURLName(instance.Name)}&cube={EscapeURLName(dbFormula.Cube)}&tupleConsolidation={memberFormated}";
             }
 
             Web().ShowBrowser("Trace Rules", URL);

@@ -15,8 +15,6 @@ namespace Pelbedex.TM1
 
         private static Application application;
 
-        public static Settings B() => Settings;
-
         public static Settings AddinOptions => Settings;
 
         public static Settings TM1() => Settings;

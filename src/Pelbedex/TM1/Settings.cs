@@ -6,7 +6,7 @@ namespace Pelbedex.TM1
 {
     /// <summary>
     /// The add-in's settings, read at AutoOpen from the JSON file beside the add-in. The code reaches
-    /// them as AddIn.B() and under the other names that point here.
+    /// them as AddIn.Settings and under the other names that point here.
     /// </summary>
     public class Settings
     {
@@ -18,6 +18,7 @@ namespace Pelbedex.TM1
         /// <summary>The Arc URL (assistant, usage logs, Pulse).</summary>
         public string UrlInUse { get; set; }
 
+        /// <summary>Debug logging: LoggingSetup writes from Debug upward when true.</summary>
         public bool DebugLogging { get; set; }
 
         public bool EnablePulseLogging { get; set; }
@@ -74,32 +75,14 @@ namespace Pelbedex.TM1
         /// <summary>What a write-back recalculates (WriteBackRefreshType): 0 the sheet as the code decides, 1 the active sheet, 2 all sheets.</summary>
         public int RefreshOnWriteback { get; set; }
 
-        /// <summary>Debug logging: LoggingSetup writes from Debug upward when true.</summary>
-        public bool G() => DebugLogging;
-
-        // The names the usage logging reads the settings by (AddInConfig.B()).
-        public string A() => UrlInUse;
-
-        public bool a() => LogServerLookup;
-
-        public string B() => LogServerLookupKey;
-
-        public IList<string> b() => LogServerLookupUrls;
-
-        public bool C() => LogServerLookupHttps;
-
-        public int F() => InspectRows;
-
-        public int f() => InspectColumns;
-
         public bool IsVersionCheckEnabled() => VersionCheck;
 
         public bool IsCalculateOnOpenEnabled() => CalculateOnOpen;
 
         /// <summary>The name of a workbook being saved under another name, kept from before the save to after it.</summary>
-        public void b(string name) => saveAsName = name;
+        public void SetSaveAsName(string name) => saveAsName = name;
 
-        public string g() => saveAsName;
+        public string SaveAsName() => saveAsName;
 
         public static Settings Load(string folder)
         {

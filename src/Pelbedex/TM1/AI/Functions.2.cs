@@ -65,7 +65,7 @@ namespace Pelbedex.TM1.AI
 
                 AddIn.Trace(functionName + Localization.Messages.LP());
 
-                var aiKey = AddIn.B().AIAPIKey;
+                var aiKey = AddIn.Settings.AIAPIKey;
                 // The first entry of Instances.Current is used. If there is none, First throws and
                 // #VALUE! is returned.
                 string response = Instances.Current.First().Value.ArcAssistantRequest(aiKey, prompt, actualMaxTokens, actualTemp);
