@@ -3,7 +3,7 @@
  * of the settings (sending on or off, the server URL, the client description); PulseLogTarget adds
  * the add-in's log lines, SliceLogger the operations it reports, PulseReporter the active workbook
  * and sheet, which are the context of every later event. Events wait in a SliceLogQueue and go out
- * in batches: gzip JSON POSTs every few seconds and on D(); a batch the server does not take is
+ * in batches: gzip JSON POSTs every few seconds and on SendPending(); a batch the server does not take is
  * put back for the next send.
  */
 using System;
@@ -41,7 +41,7 @@ namespace Addin
             timer?.Dispose();
             timer = null;
             if (IsEnabled())
-                timer = new Timer(_ => D(), null, SendIntervalMs, SendIntervalMs);
+                timer = new Timer(_ => SendPending(), null, SendIntervalMs, SendIntervalMs);
             else
                 Queue.Drain();
         }
@@ -52,11 +52,9 @@ namespace Addin
             return current != null && current.IsEnabled && !string.IsNullOrEmpty(current.SourceName);
         }
 
-        /// <summary>Whether operations are reported (SliceLogger): while forwarding is on.</summary>
-        public static bool A() => IsEnabled();
 
         /// <summary>Whether an operation of that event name is running (created and not yet completed).</summary>
-        public static bool A(string eventName) => Running.Keys.Any(r => r.Server == eventName);
+        public static bool IsRunning(string eventName) => Running.Keys.Any(r => r.Server == eventName);
 
         /// <summary>One log line of the add-in.</summary>
         public static void Add(string level, string logger, string message, string exception)
@@ -80,7 +78,7 @@ namespace Addin
         /// and sheet as the context until the report completes; otherwise the report runs in the
         /// active context.
         /// </summary>
-        public static PulseReport A(string eventName, SliceLogEntry entry, bool isNew)
+        public static PulseReport StartReport(string eventName, SliceLogEntry entry, bool isNew)
         {
             PulseContext context = isNew ? Chain.Push(entry.WorkbookName, entry.WorkbookPath, entry.WorksheetName, null) : Chain.GetActive();
             PulseReport report = new PulseReport(context) { Server = eventName, Payload = entry };
@@ -88,16 +86,12 @@ namespace Addin
             return report;
         }
 
-        public static void a(PulseReport report, long timeMs, string message, bool showMsgBox)
-        {
-            A(report, timeMs, message, showMsgBox);
-        }
 
         /// <summary>
         /// A message of the report. With a time (0 or more) it completes the operation: one
         /// operation event with the duration, sent once; with -1 it is a log line of the operation.
         /// </summary>
-        public static void A(PulseReport report, long timeMs, string message, bool showMsgBox)
+        public static void ReportMessage(PulseReport report, long timeMs, string message, bool showMsgBox)
         {
             if (report == null || !IsEnabled()) return;
             if (timeMs < 0)
@@ -121,7 +115,7 @@ namespace Addin
         }
 
         /// <summary>Records the failure on the report (the first one counts) and sends it as an error line; false without a report or while off.</summary>
-        public static bool A(PulseReport report, Exception exception, string message)
+        public static bool ReportFailure(PulseReport report, Exception exception, string message)
         {
             if (report == null || !IsEnabled()) return false;
             report.RecordFailure(exception, message);
@@ -133,7 +127,7 @@ namespace Addin
             return true;
         }
 
-        public static void A(Exception exception)
+        public static void ReportException(Exception exception)
         {
             SliceLogEvent e = NewEvent(SliceLogEvent.KindLog, LogLevel.Error.Name, null);
             e.Message = exception.Message;
@@ -142,7 +136,7 @@ namespace Addin
         }
 
         /// <summary>A failed operation with its details: name, status, TM1 user, form, time and query time.</summary>
-        public static void A(string name, string status, string userName, int viewIdx, long timeMs, long? refreshTimeMs, Exception exception)
+        public static void ReportFailedOperation(string name, string status, string userName, int viewIdx, long timeMs, long? refreshTimeMs, Exception exception)
         {
             SliceLogEvent e = NewEvent(SliceLogEvent.KindOperation, LogLevel.Error.Name, null);
             e.Operation = name;
@@ -157,7 +151,7 @@ namespace Addin
         }
 
         /// <summary>Sends what waits, in batches of BatchSize; stops at the first batch the server does not take and keeps it.</summary>
-        public static void D()
+        public static void SendPending()
         {
             lock (SendLock)
             {

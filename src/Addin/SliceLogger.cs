@@ -1,7 +1,7 @@
 /*
  * Turns workbook and worksheet activity into PulseReport objects and forwards timing, count,
  * status and error messages about them through LogForwarder. Each Create method returns null when
- * LogForwarder.A() is false. Otherwise it goes through the private Create, which fills a
+ * LogForwarder.IsEnabled() is false. Otherwise it goes through the private Create, which fills a
  * SliceLogEntry from the sheet or workbook and passes it on with an event name and a new-event
  * flag. The report is then handed to the Write, Update or Log methods. The Write and Update
  * methods return early on null, so a skipped or failed creation also skips the follow-up calls.
@@ -29,7 +29,7 @@ namespace Addin
         {
             // Every Create method starts with this gate. When it is false the caller gets null,
             // which the later report methods treat as nothing to log.
-            if (!LogForwarder.A())
+            if (!LogForwarder.IsEnabled())
             {
                 return null;
             }
@@ -44,7 +44,7 @@ namespace Addin
         /// </summary>
         public static PulseReport CreateWorksheetLog(Microsoft.Office.Interop.Excel.Worksheet ws)
         {
-            if (!LogForwarder.A())
+            if (!LogForwarder.IsEnabled())
             {
                 return null;
             }
@@ -62,9 +62,9 @@ namespace Addin
                 return;
             }
 
-            // This uses LogForwarder.a, while WriteSliceMessage sends the same arguments to
-            // LogForwarder.A. The text comes from BuildLogMessage for the report's event name.
-            LogForwarder.a(c, timeMs, BuildLogMessage(c, timeMs), showMsgBox);
+            // WriteSliceMessage sends the same arguments. The text comes from BuildLogMessage for
+            // the report's event name.
+            LogForwarder.ReportMessage(c, timeMs, BuildLogMessage(c, timeMs), showMsgBox);
         }
 
         /// <summary>
@@ -72,12 +72,12 @@ namespace Addin
         /// </summary>
         public static void FlushLog()
         {
-            if (!LogForwarder.A())
+            if (!LogForwarder.IsEnabled())
             {
                 return;
             }
 
-            LogForwarder.D();
+            LogForwarder.SendPending();
         }
 
         /// <summary>
@@ -85,14 +85,14 @@ namespace Addin
         /// </summary>
         public static PulseReport CreateWorksheetLogChecked(Microsoft.Office.Interop.Excel.Worksheet ws)
         {
-            if (!LogForwarder.A())
+            if (!LogForwarder.IsEnabled())
             {
                 return null;
             }
 
             // This lookup decides the new-event flag below: when it returns true, the report is
             // created with isNewEvent false.
-            var isInjected = LogForwarder.A(Localization.Messages.Oj());
+            var isInjected = LogForwarder.IsRunning(Localization.Messages.Oj());
             return Create(Localization.Messages.OK(), null, ws, null, Localization.Messages.Ok(), !isInjected);
         }
 
@@ -101,7 +101,7 @@ namespace Addin
         /// </summary>
         public static PulseReport CreateWorkbookLogChecked(Microsoft.Office.Interop.Excel.Workbook wb)
         {
-            if (!LogForwarder.A())
+            if (!LogForwarder.IsEnabled())
             {
                 return null;
             }
@@ -114,7 +114,7 @@ namespace Addin
         /// </summary>
         public static PulseReport CreateNamedSheetLog(Microsoft.Office.Interop.Excel.Worksheet ws, string macroName, string montype)
         {
-            if (!LogForwarder.A())
+            if (!LogForwarder.IsEnabled())
             {
                 return null;
             }
@@ -154,7 +154,7 @@ namespace Addin
                 // last value formats as 0 while FirstIndex stays null.
                 var message = string.Format(Localization.Messages.Ol(), c.Payload.ViewName, c.Elapsed, (timeMs.HasValue ? timeMs.Value : 0));
                 // -1 is passed as the time and false as the message-box flag.
-                LogForwarder.A(c, -1, message, false);
+                LogForwarder.ReportMessage(c, -1, message, false);
             }
             catch (Exception ex)
             {
@@ -168,7 +168,7 @@ namespace Addin
         /// </summary>
         public static PulseReport CreateNamedSheetLogQuiet(Microsoft.Office.Interop.Excel.Worksheet ws, string macroName, string montype)
         {
-            if (!LogForwarder.A())
+            if (!LogForwarder.IsEnabled())
             {
                 return null;
             }
@@ -195,7 +195,7 @@ namespace Addin
                 return;
             }
 
-            LogForwarder.A(c, timeMs, BuildLogMessage(c, timeMs), showMsgBox);
+            LogForwarder.ReportMessage(c, timeMs, BuildLogMessage(c, timeMs), showMsgBox);
         }
 
         /// <summary>
@@ -237,7 +237,7 @@ namespace Addin
             // Unlike the other writers, this reads c.Payload directly and puts the count first,
             // then the workbook name and the elapsed time.
             var message = string.Format(Localization.Messages.Oo(), count, c.Payload.WorkbookName, c.Elapsed);
-            LogForwarder.A(c, -1, message, true);
+            LogForwarder.ReportMessage(c, -1, message, true);
         }
 
         /// <summary>
@@ -246,8 +246,8 @@ namespace Addin
         public static bool TryLogException(PulseReport context, Exception e)
         {
             // The report is passed on as given with a null message, and the bool result of
-            // LogForwarder.A is returned.
-            return LogForwarder.A(context, e, null);
+            // LogForwarder.ReportFailure is returned.
+            return LogForwarder.ReportFailure(context, e, null);
         }
 
         /// <summary>
@@ -257,7 +257,7 @@ namespace Addin
         {
             // This uses the same overload as TryLogException but passes the message instead of an
             // exception; the result is dropped.
-            LogForwarder.A(context, null, message);
+            LogForwarder.ReportFailure(context, null, message);
         }
 
         /// <summary>
@@ -265,12 +265,12 @@ namespace Addin
         /// </summary>
         public static void LogError(Exception ex)
         {
-            if (!LogForwarder.A())
+            if (!LogForwarder.IsEnabled())
             {
                 return;
             }
 
-            LogForwarder.A(ex);
+            LogForwarder.ReportException(ex);
         }
 
         /// <summary>
@@ -278,12 +278,12 @@ namespace Addin
         /// </summary>
         public static void LogDetailedError(string name, string status, string userName, int viewIdx, long timeMs, long? refreshTimeMs, Exception ex)
         {
-            if (!LogForwarder.A())
+            if (!LogForwarder.IsEnabled())
             {
                 return;
             }
 
-            LogForwarder.A(name, status, userName, viewIdx, timeMs, refreshTimeMs, ex);
+            LogForwarder.ReportFailedOperation(name, status, userName, viewIdx, timeMs, refreshTimeMs, ex);
         }
 
         /// <summary>
@@ -317,7 +317,7 @@ namespace Addin
                 }
 
                 // log to SliceLog
-                var context = LogForwarder.A(eventName, fileContext, isNewEvent);
+                var context = LogForwarder.StartReport(eventName, fileContext, isNewEvent);
                 return context;
             }
             catch (Exception ex)

@@ -36,7 +36,7 @@ namespace Pelbedex.TM1.Tests
             LogForwarder.ReportActiveWorkbook("Book1.xlsx", "/data/Book1.xlsx", "Sheet1");
             LogForwarder.Add("Info", "Tests", "first " + mark, null);
             LogForwarder.Add("Warn", "Tests", mark + new string('x', 10000), "boom");
-            LogForwarder.D();
+            LogForwarder.SendPending();
 
             JObject batch = arc.Records("pulse").Select(JObject.Parse).First(b => b.ToString().Contains("first " + mark));
             Assert.Equal(SliceLogBatch.CurrentSchemaVersion, (int)batch["SchemaVersion"]);
@@ -55,10 +55,10 @@ namespace Pelbedex.TM1.Tests
             string mark = Guid.NewGuid().ToString();
             LogForwarder.Configure(Session("pulse/nowhere"));
             LogForwarder.Add("Info", "Tests", "kept " + mark, null);
-            LogForwarder.D();
+            LogForwarder.SendPending();
             Assert.Empty(Received(mark));
             LogForwarder.Configure(Session("pulse/logs"));
-            LogForwarder.D();
+            LogForwarder.SendPending();
             Assert.Single(Received(mark));
         }
 
@@ -69,7 +69,7 @@ namespace Pelbedex.TM1.Tests
             LogForwarder.Configure(Session("pulse/logs", false));
             LogForwarder.Add("Info", "Tests", "off " + mark, null);
             LogForwarder.Configure(Session("pulse/logs"));
-            LogForwarder.D();
+            LogForwarder.SendPending();
             Assert.Empty(Received(mark));
         }
 
@@ -79,15 +79,15 @@ namespace Pelbedex.TM1.Tests
             string mark = Guid.NewGuid().ToString();
             LogForwarder.Configure(Session("pulse/logs"));
             LogForwarder.ReportActiveWorkbook("Active.xlsx", null, "Sheet1");
-            PulseReport report = LogForwarder.A("refresh " + mark, new SliceLogEntry { WorkbookName = "Ops.xlsx", WorksheetName = "Data", CubeName = "Sales" }, true);
-            Assert.True(LogForwarder.A("refresh " + mark));
-            Assert.True(LogForwarder.A(report, new InvalidOperationException("first"), null));
-            LogForwarder.A(report, new InvalidOperationException("second"), "second");
-            LogForwarder.A(report, 42, "done " + mark, false);
-            LogForwarder.A(report, 43, "again " + mark, false);
-            Assert.False(LogForwarder.A("refresh " + mark));
+            PulseReport report = LogForwarder.StartReport("refresh " + mark, new SliceLogEntry { WorkbookName = "Ops.xlsx", WorksheetName = "Data", CubeName = "Sales" }, true);
+            Assert.True(LogForwarder.IsRunning("refresh " + mark));
+            Assert.True(LogForwarder.ReportFailure(report, new InvalidOperationException("first"), null));
+            LogForwarder.ReportFailure(report, new InvalidOperationException("second"), "second");
+            LogForwarder.ReportMessage(report, 42, "done " + mark, false);
+            LogForwarder.ReportMessage(report, 43, "again " + mark, false);
+            Assert.False(LogForwarder.IsRunning("refresh " + mark));
             LogForwarder.Add("Info", "Tests", "after " + mark, null);
-            LogForwarder.D();
+            LogForwarder.SendPending();
 
             JObject operation = Received(mark).Single(e => (string)e["Kind"] == SliceLogEvent.KindOperation);
             Assert.Equal(42, (long)operation["DurationMs"]);
@@ -113,7 +113,7 @@ namespace Pelbedex.TM1.Tests
             logger.Info("request on GET /cubes " + mark);
             logger.Info("plain " + mark);
             LogManager.Configuration = saved;
-            LogForwarder.D();
+            LogForwarder.SendPending();
 
             JObject line = Received(mark).Single();
             Assert.StartsWith("plain", (string)line["Message"]);

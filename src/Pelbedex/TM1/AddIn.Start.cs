@@ -87,7 +87,7 @@ namespace Pelbedex.TM1
             application.SheetCalculate -= Addin.WorkbookEvents.OnSheetCalculate;
             application.WorkbookActivate -= Addin.PulseReporter.ReportWorkbook;
             application.SheetActivate -= Addin.PulseReporter.ReportWorksheet;
-            Start("Pulse sending", Addin.LogForwarder.D);
+            Start("Pulse sending", Addin.LogForwarder.SendPending);
             application.SheetChange -= OnSheetChange;
             application.SheetCalculate -= RefreshReports;
             application.SheetBeforeDoubleClick -= DrillReport;
