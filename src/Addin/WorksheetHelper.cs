@@ -827,7 +827,7 @@ namespace Addin
                 return false;
             }
 
-            int ws = AddIn.A(Sheet);
+            int ws = AddIn.FreeMarkerRows(Sheet);
             Titles.Offset += ws;
 
             Excel.Range marker = Sheet.Range[Sheet.Cells[1, 1], Sheet.Cells[9, 1]];
