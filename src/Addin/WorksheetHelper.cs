@@ -827,8 +827,8 @@ namespace Addin
                 return false;
             }
 
-            int ws = AddIn.FreeMarkerRows(Sheet);
-            Titles.Offset += ws;
+            int insertedRows = AddIn.FreeMarkerRows(Sheet);
+            Titles.Offset += insertedRows;
 
             Excel.Range marker = Sheet.Range[Sheet.Cells[1, 1], Sheet.Cells[9, 1]];
             marker.Value2 = new object[,]
