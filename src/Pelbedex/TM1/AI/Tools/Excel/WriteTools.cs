@@ -84,7 +84,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
             var address = (string)d["address"];
             // ToString keeps non-string JSON values usable: a numeric 42 arrives as "42" (in the
             // invariant culture), and Apply later coerces it back to a number.
-            var value = d["value"] is JValue v ? v.ToString(CultureInfo.InvariantCulture) : d["value"]?.ToString();
+            var value = TokenText(d["value"]);
             if (string.IsNullOrEmpty(address))
                 return Task.FromResult(ToolResult.Fail("'address' is required."));
             // A missing 'value' key is rejected here; every other string goes on to Apply.
@@ -180,6 +180,13 @@ namespace Pelbedex.TM1.AI.Tools.Excel
                 sheet = null; // degenerate "!A1" means current sheet
         }
 
+        /// <summary>The token as text; a JSON number is written in the invariant culture, which CoerceScalar reads back.</summary>
+        private static string TokenText(JToken t)
+        {
+            if (t is JValue v) return v.ToString(CultureInfo.InvariantCulture);
+            return t?.ToString();
+        }
+
         /// <summary>
         /// A bare number is written as a real number instead of quoted text.
         /// </summary>
@@ -224,7 +231,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
                 for (int j = 0; j < colCount; j++)
                 {
                     // Short rows are padded with null, which leaves those cells empty.
-                    string s = row != null && j < row.Count ? (row[j] as JValue)?.ToString(CultureInfo.InvariantCulture) ?? row[j]?.ToString() : null;
+                    string s = row != null && j < row.Count ? TokenText(row[j]) : null;
                     // Formulas are passed through unchanged.
                     rect[i, j] = s != null && s.StartsWith("=")
                         ? s
