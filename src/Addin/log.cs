@@ -1004,7 +1004,7 @@ namespace Addin
         }
 
         /// <summary>
-        /// Scans cells row by row from A1 up to AddInConfig.Instance().InspectRows rows and f() columns, and stops
+        /// Scans cells row by row from A1 up to AddInConfig.Instance().InspectRows rows and InspectColumns columns, and stops
         /// once both a server formula and a type are found; with limits of 50 and 20, at most 1000
         /// cells are read. It then applies the named-range and marker overrides, takes the
         /// used-range and pivot-table counts, and looks up the user logged in to the found server.

@@ -879,7 +879,7 @@ namespace App.ButtonMigration
         /// </summary>
         private static async Task<AliasLoadResult> LoadAliasesAsync(string aliasName)
         {
-            // The URL is null when AddIn.Settings returns null, and that null is passed on to
+            // The URL is null when AddIn.Settings is null, and that null is passed on to
             // LoadPairsAsync.
             string url = Pelbedex.TM1.AddIn.Settings != null ? Pelbedex.TM1.AddIn.Settings.UrlInUse : null;
             List<KeyValuePair<string, string>> pairs = await ExcelStyler.LoadPairsAsync(url);
