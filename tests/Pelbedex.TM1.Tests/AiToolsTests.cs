@@ -72,6 +72,18 @@ namespace Pelbedex.TM1.Tests
         }
 
         [Fact]
+        public void AGridRowGivenAsOneValueIsWrittenIntoItsOneCell()
+        {
+            var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());
+            host.Run("new");
+            var sheet = (Microsoft.Office.Interop.Excel.Worksheet)host.Excel.ActiveSheet;
+            Assert.True(SliceToolTests.Call("write_grid_data", "{address:'Sheet1!A1', data:[['Region','Total'],'US']}").Success);
+            Assert.Equal("US", sheet.Range["A2"].Value2);
+            Assert.Null(sheet.Range["B2"].Value2);
+            host.Run("quit");
+        }
+
+        [Fact]
         public void TheClearingToolRefusesAnUnknownOperationAndTheInspectionListsOnlyTheCellsThatHoldSomething()
         {
             var host = new Host(typeof(AddIn).Assembly.Location, new StringWriter());

@@ -229,11 +229,10 @@ namespace Pelbedex.TM1.AI.Tools.Excel
             var block = new object[rows.Count, maxCols];
             for (int i = 0; i < rows.Count; i++)
             {
-                var row = rows[i] as JArray;
+                var row = rows[i] as JArray ?? new JArray(rows[i]);
                 for (int j = 0; j < maxCols; j++)
                 {
-                    // Short rows and non-array rows fill missing columns with null, which leaves
-                    // those cells empty.
+                    // Short rows fill missing columns with null, which leaves those cells empty.
                     string raw = row != null && j < row.Count ? TokenText(row[j]) : null;
                     block[i, j] = (raw != null && raw.StartsWith(abo.aic.Fr())) ? raw : CoerceScalar(raw);
                 }

@@ -215,8 +215,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
             int rowCount = rows.Count;
             int colCount = 0;
             // The width is the length of the longest row. A row that is not an array counts as one
-            // column, but all its cells come out empty because it is read as null. Example:
-            // [["a"],["b","c","d"]] gives a 2×3 block.
+            // column and is written into it. Example: [["a"],["b","c","d"]] gives a 2×3 block.
             foreach (var r in rows)
                 colCount = Math.Max(colCount, (r as JArray)?.Count ?? 1);
 
@@ -227,7 +226,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
             var rect = new object[rowCount, colCount];
             for (int i = 0; i < rowCount; i++)
             {
-                var row = rows[i] as JArray;
+                var row = rows[i] as JArray ?? new JArray(rows[i]);
                 for (int j = 0; j < colCount; j++)
                 {
                     // Short rows are padded with null, which leaves those cells empty.
