@@ -867,13 +867,16 @@ namespace Addin
         }
 
         /// <summary>
-        /// Takes a workbook name rather than a Workbook; WorkbookActivated forwards here.
+        /// Takes a workbook name rather than a Workbook; WorkbookActivated forwards here. As with
+        /// opening, it is reported only when a base address is configured.
         /// </summary>
         public static void LogActivation(
             string workbookName)
         {
             Pelbedex.TM1.AddIn.Trace(Localization.Messages.nj(), workbookName);
-            LogWorkbook(workbookName, Labels.PulseToggle.Off);
+            if (!string.IsNullOrEmpty(
+                serverUrl))
+                LogWorkbook(workbookName, Labels.PulseToggle.Off);
         }
 
 
@@ -1062,8 +1065,8 @@ namespace Addin
                         Pelbedex.TM1.AddIn.Trace(Localization.Messages.nO(),
                             value);
                         // Only the first server and model found are kept. For a value srv:plan:x
-                        // the server is srv and the model is plan, and a value with a leading
-                        // colon leaves the sentinel in place.
+                        // the server is srv and the model is plan, a value with a leading colon
+                        // leaves the sentinel in place, and one with no colon leaves no model.
                         if (serverName.Equals
                             (Labels.Text12))
                         {
@@ -1083,8 +1086,8 @@ namespace Addin
                             null)
                             modelName =
                                 value.Split(
-                                    ':')[
-                                    1];
+                                    ':')
+                                    .ElementAtOrDefault(1);
 
                         // Fu() server formulas give Labels.Text28 and nn() ones Labels.Text29.
                         // Either one ends the scan and replaces any type found earlier.
