@@ -25,12 +25,12 @@ namespace Addin
     {
         /// <summary>
         /// Sends every write-back in one call to the server instance named by the first entry, so
-        /// the whole batch is expected to share that instance. As an async void method, it hands
-        /// control back to its caller at the first await, so the caller's ForceRefresh runs before
-        /// the response arrives. Any failure, in the call or in the recalculation, shows one error
+        /// the whole batch is expected to share that instance. It hands control back to its caller
+        /// at the first await, and the caller queues its ForceRefresh to run once it has ended, so
+        /// after the response. Any failure, in the call or in the recalculation, shows one error
         /// box and is logged with the batch size.
         /// </summary>
-        private static async void WriteToDB(List<IDB> DBBatch)
+        private static async System.Threading.Tasks.Task WriteToDB(List<IDB> DBBatch)
         {
             try
             {
@@ -283,9 +283,8 @@ namespace Addin
                 }
             }
 
-            // The batch request is started before the range is recalculated.
-            WriteToDB(DBBatch);
-            ForceRefresh(range);
+            // The range is recalculated once the batch request has returned.
+            WriteToDB(DBBatch).ContinueWith(t => ExcelAsyncUtil.QueueAsMacro(() => ForceRefresh(range)));
         }
 
         /// <summary>
@@ -336,8 +335,7 @@ namespace Addin
                 }
             }
 
-            WriteToDB(DBBatch);
-            ForceRefresh(range);
+            WriteToDB(DBBatch).ContinueWith(t => ExcelAsyncUtil.QueueAsMacro(() => ForceRefresh(range)));
         }
 
         /// <summary>
@@ -416,8 +414,7 @@ namespace Addin
                 counter++;
             }
 
-            WriteToDB(DBBatch);
-            ForceRefresh(range);
+            WriteToDB(DBBatch).ContinueWith(t => ExcelAsyncUtil.QueueAsMacro(() => ForceRefresh(range)));
         }
 
         /// <summary>
@@ -467,9 +464,8 @@ namespace Addin
                 counter++;
             }
 
-            WriteToDB(DBBatch);
             // The refresh covers the written area rather than the original selection.
-            ForceRefresh(clickedRanges);
+            WriteToDB(DBBatch).ContinueWith(t => ExcelAsyncUtil.QueueAsMacro(() => ForceRefresh(clickedRanges)));
         }
         #endregion
     }
