@@ -388,7 +388,7 @@ namespace Pelbedex.TM1.UI
                     temp += this.SelectedOption.Code;
                 }
 
-                // Only actions 0 and 1 add a token; action 2 adds nothing at this point.
+                // Each action adds its token; Multiply is "*", as the spreading operator reads it.
                 if (this.SelectedOption.UpdateAction != null)
                 {
                     if (this.SelectedOption.UpdateAction == 0)
@@ -398,6 +398,10 @@ namespace Pelbedex.TM1.UI
                     else if (this.SelectedOption.UpdateAction == 1)
                     {
                         temp += Constants.PLUS;
+                    }
+                    else if (this.SelectedOption.UpdateAction == 2)
+                    {
+                        temp += @"*";
                     }
                 }
 
