@@ -443,20 +443,22 @@ namespace Rx.Connect {
                 }
             } catch (API.APIException apiError) {
                 // Only 400 errors that name a known dimension or member problem are retried. The
-                // first regex group becomes an ignored dimension. The changed row set is restored
-                // first, so the retry starts from the state before this change.
+                // dimension the regex names becomes an ignored dimension. The changed row set is
+                // restored first, so the retry starts from the state before this change.
                 if (apiError.StatusCode == 400) {
                     var match = new Regex("Dimension '(\\w*)' is already defined in this set|Dimension '(\\w*)' appears more than once|The hierarchy of the tuple at position \\[(\\d*)\\] does not match the hierarchy of the set|Member '(.*)' was not found in dimension", RegexOptions.IgnoreCase).Match(apiError.Message);
                     var found = false;
+                    // The dimension is named by the first or the second alternative.
+                    var dimension = match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value;
                     if (match.Success && match.Groups.Count > 1) {
-                        ignoreErrorDimensions.Add(match.Groups[1].Value);
+                        ignoreErrorDimensions.Add(dimension);
                         found = true;
                     }
                     // The & here evaluates both sides. Because found is already set, this behaves
                     // the same as &&.
                     if ((retryCount < maxRetries) & found) {
                         retryCount++;
-                        AddIn.Info("{0} {1} Dimension {2} is already defined and was removed from MDX", reportName, sheet.Name, match.Groups[1].Value);
+                        AddIn.Info("{0} {1} Dimension {2} is already defined and was removed from MDX", reportName, sheet.Name, dimension);
                         if (changedRowIndex >= 0) {
                             rowSubsets[reportName][changedRowIndex] = previousRowSet;
                         }
