@@ -136,14 +136,15 @@ namespace Pelbedex.TM1.AI.Tools.Slice
                 }
             }
 
-            return ResolveFormRange(app);
+            return ResolveFormRange(app, target == "header");
         }
 
         /// <summary>
         /// Prefers the data block computed from the column snapshot and falls back to the form's
-        /// own data range when the snapshot is unusable or throws.
+        /// own data range when the snapshot is unusable or throws. For the header, the label row
+        /// just above that block is taken instead.
         /// </summary>
-        private static Range ResolveFormRange(Microsoft.Office.Interop.Excel.Application app)
+        private static Range ResolveFormRange(Microsoft.Office.Interop.Excel.Application app, bool header)
         {
             AddIn.PrepareSelectionContext();
             var active = AddIn.GetActiveForm();
@@ -159,6 +160,7 @@ namespace Pelbedex.TM1.AI.Tools.Slice
                     var ws = FindSheet(app, snap.SheetName);
                     if (ws != null)
                     {
+                        if (header) { return ws.Range[ws.Cells[snap.MonthHeaderRow, snap.DataFirstCol], ws.Cells[snap.MonthHeaderRow, snap.DataLastCol]]; }
                         // The last row is first row plus count minus one; for example, row 5 with
                         // 10 rows ends at row 14.
                         return ws.Range[ws.Cells[snap.DataFirstRow, snap.DataFirstCol],
@@ -168,7 +170,7 @@ namespace Pelbedex.TM1.AI.Tools.Slice
             }
             catch { }
 
-            try { return active.TM1RptDataRange; } catch { return null; }
+            try { return header ? ((Range)active.TM1RptDataRange.Rows[1]).Offset[-1, 0] : active.TM1RptDataRange; } catch { return null; }
         }
 
         /// <summary>Narrows the range to the columns whose header caption, above the range, matches a name.</summary>
