@@ -352,7 +352,8 @@ namespace Pelbedex.TM1.UI
 
                 if (SelectedOption.UpdateAction.HasValue)
                 {
-                    // UpdateAction 0 comes from the first radio button, and 1 from the second.
+                    // UpdateAction 0 comes from the first radio button, 1 from the second and 2
+                    // from the third; Subtract is "~", as the spreading operator reads it.
                     if (SelectedOption.UpdateAction == 0)
                     {
                         strRule += @"+";
@@ -360,6 +361,10 @@ namespace Pelbedex.TM1.UI
                     else if (SelectedOption.UpdateAction == 1) //Multiply
                     {
                         strRule += @"*";
+                    }
+                    else if (SelectedOption.UpdateAction == 2) //Subtract
+                    {
+                        strRule += @"~";
                     }
                 }
 
