@@ -233,7 +233,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
                 for (int j = 0; j < maxCols; j++)
                 {
                     // Short rows fill missing columns with null, which leaves those cells empty.
-                    string raw = row != null && j < row.Count ? TokenText(row[j]) : null;
+                    string raw = j < row.Count ? TokenText(row[j]) : null;
                     block[i, j] = (raw != null && raw.StartsWith(abo.aic.Fr())) ? raw : CoerceScalar(raw);
                 }
             }

@@ -230,7 +230,7 @@ namespace Pelbedex.TM1.AI.Tools.Excel
                 for (int j = 0; j < colCount; j++)
                 {
                     // Short rows are padded with null, which leaves those cells empty.
-                    string s = row != null && j < row.Count ? TokenText(row[j]) : null;
+                    string s = j < row.Count ? TokenText(row[j]) : null;
                     // Formulas are passed through unchanged.
                     rect[i, j] = s != null && s.StartsWith("=")
                         ? s
