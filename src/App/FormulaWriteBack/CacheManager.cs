@@ -450,11 +450,7 @@ namespace App.FormulaWriteBack
 				// analysed.
 				if (AddInContext.B().E())
 				{
-					Worksheet riFirstSheet = wb.Sheets.get__Default(1) as Worksheet;
-					if (riFirstSheet != null)
-					{
-						riFirstSheet.Calculate();
-					}
+					(wb.Sheets.get__Default(1) as Worksheet)?.Calculate();
 				}
 
 				SheetInfo rj = null;
